@@ -1,0 +1,11 @@
+using System.Windows.Media;
+using SecManager.Core.Response;
+
+namespace SecManager.App.Views;
+
+public sealed record LadderRow(StageInfo Info, string Title, string Text);
+
+/// <summary>
+/// Records compare by value, so identical field values make equal rows.
+/// </summary>
+public sealed record AlertRow(string Id, string Head, string Title, Brush Brush);
