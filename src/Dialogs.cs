@@ -16,7 +16,7 @@ public static class Dialogs
     /// Returns null when Cancel, Esc or the title bar close ends the dialog. With an empty item
     /// list the custom buttons never enable, so only Cancel is usable.
     /// </summary>
-    public static (List<Choice> picked, int button)? Choose(string title, string intro,
+    public static (List<Choice> Items, int Index)? Choose(string title, string intro,
         IReadOnlyList<Choice> items, bool multi, params string[] buttons)
     {
         var win = new Window { Title = title, Owner = Application.Current.MainWindow,

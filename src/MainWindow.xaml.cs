@@ -454,7 +454,7 @@ public partial class MainWindow : Window
         });
         panel.Children.Add(new TextBlock
         {
-            Text = string.Join("\n", Tiers.BusinessPrices.Select(x => x.Plan + ": " + x.Price)),
+            Text = string.Join("\n", Tiers.BusinessPrices.Select(x => x.Seats + ": " + x.Price)),
             TextWrapping = TextWrapping.Wrap, Opacity = 0.8, Margin = new Thickness(0, 0, 0, 14)
         });
         var btn = new Button { Content = "Zur Lizenzseite", HorizontalAlignment = System.Windows.HorizontalAlignment.Left };

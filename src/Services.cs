@@ -256,7 +256,7 @@ public static class Services
                     : Engine.Scan(folders).Findings;
             },
             Quarantine = p => apExecutor.Execute(
-                new SecManager.Core.Ai.ProposedAction(SecManager.Core.Ai.ActionType.Quarantine, p, "Autopilot"),
+                new SecManager.Core.Ai.ProposedAction(SecManager.Core.Ai.ActionType.QuarantineFile, p, "Autopilot"),
                 SecManager.Core.Ai.Decision.HigherLevel, false, "Autopilot", [p]),
             RestoreQuarantine = t => apExecutor.Rollback(t),
             Candidates = a => Response.Candidates(a),
@@ -333,9 +333,9 @@ public static class Services
         if (!License.IsBusiness)
             throw new ProfileException("Der Richtlinienmanager ist eine Business-Funktion.");
         // Eine nicht vertrauenswürdige Signatur schließt das Anwenden aus; ein Rückzug ist der einzige Ausnahmepfad.
-        if (!restore && Settings.RequireSignedProfiles && loaded.Status != SignatureStatus.Verified)
+        if (!restore && Settings.RequireSignedProfiles && loaded.Status != SignatureStatus.Valid)
             throw new ProfileException("Diese Installation akzeptiert nur Profile vertrauenswürdiger Aussteller.");
-        if (loaded.Status == SignatureStatus.Invalid)
+        if (loaded.Status == SignatureStatus.Tampered)
             throw new ProfileException("Die Signatur des Profils ist ungültig.");
 
         var before = Policy;
@@ -395,9 +395,9 @@ public static class Services
 
         if (silent)
         {
-            // Silent import always requires a Verified signature, whatever RequireSignedProfiles
+            // Silent import always requires a Valid signature, whatever RequireSignedProfiles
             // says.
-            if (loaded.Status != SignatureStatus.Verified)
+            if (loaded.Status != SignatureStatus.Valid)
             { Events.Write(EventLevel.Warning, "Richtlinie", "Profil nicht still angewendet: nur signierte Profile vertrauenswürdiger Aussteller sind erlaubt.", path); return; }
             // An identical profile is logged and not applied, so ApplyProfile writes no backup for
             // it.
@@ -454,11 +454,11 @@ public static class Services
     {
         try
         {
-            // Only New and Reviewing alerts count as open. Critical means open with severity High
+            // Only Neu and Gesehen alerts count as open. Critical means open with severity Hoch
             // or above.
-            var open = Detection.Alerts.Where(a => a.Status is AlertStatus.New or AlertStatus.Reviewing).ToList();
+            var open = Detection.Alerts.Where(a => a.Status is AlertStatus.Neu or AlertStatus.Gesehen).ToList();
             data["openAlerts"] = open.Count.ToString();
-            data["criticalAlerts"] = open.Count(a => a.Severity >= SeverityLevel.High).ToString();
+            data["criticalAlerts"] = open.Count(a => a.Severity >= AlertSeverity.Hoch).ToString();
         }
         catch (Exception ex) when (ex is not OutOfMemoryException) { }
         return data;

@@ -393,7 +393,7 @@ public partial class AiView : IRefreshable
         var dlg = new Microsoft.Win32.OpenFileDialog { Filter = "Konten-Profil (*.secaccounts)|*.secaccounts|Alle Dateien|*.*", Title = "Verschlüsseltes Konten-Profil" };
         if (dlg.ShowDialog() != true) return;
         // null means the prompt was cancelled.
-        var phrase = Ui.Prompt("Konten-Profil", "Passphrase des Profils:", secret: true);
+        var phrase = Ui.Prompt("Konten-Profil", "Passphrase des Profils:", password: true);
         if (phrase == null) return;
         try
         {

@@ -113,6 +113,7 @@ public partial class AttackView : UserControl
         AlertList.SelectedItem = rows.FirstOrDefault(r => r.Id == _selected);
         _loading = false;
         EmptyText.Visibility = rows.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
+        AlertList.Visibility = rows.Count == 0 ? Visibility.Collapsed : Visibility.Visible;
         ShowDetail();
     }
 
@@ -434,7 +435,7 @@ public partial class AttackView : UserControl
         Services.Settings.Save();
         // Start is called on every save, including when Enabled has just been turned off.
         Services.Detection.Start();
-        Services.Events.Write(EventLevel.Information, "Einstellungen",
+        Services.Events.Write(EventLevel.Info, "Einstellungen",
             $"Angriffserkennung: {(d.Enabled ? "an" : "aus")}, Empfindlichkeit {d.Sensitivity}, Windows-Protokolle {(d.ReadWindowsLogs ? "an" : "aus")}.");
         Refresh();
     }

@@ -36,10 +36,10 @@ public partial class CockpitView : UserControl, IRefreshable
                 HealthColor = HealthStyle.Color(i.Health),
                 Advice = i.NextStep is null ? Visibility.Collapsed : Visibility.Visible,
             }).ToList();
-            var bad = items.Count(i => i.Health == Health.NotOk);
-            // Warning and NotApplicable both count as hints. For example, 1 NotOk and 2 Warning
+            var bad = items.Count(i => i.Health == Health.Critical);
+            // Warning and Unknown both count as hints. For example, 1 Critical and 2 Warning
             // give "1 Problem(e), 2 Hinweis(e)/unbekannt."
-            var unknown = items.Count(i => i.Health is Health.Warning or Health.NotApplicable);
+            var unknown = items.Count(i => i.Health is Health.Warning or Health.Unknown);
             Summary.Text = bad + unknown == 0
                 ? "Alles in Ordnung."
                 : $"{bad} Problem(e), {unknown} Hinweis(e)/unbekannt.";

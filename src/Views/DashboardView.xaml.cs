@@ -153,7 +153,7 @@ public partial class DashboardView : UserControl, IRefreshable
         else if (Services.Detection.OpenCount > 0)
         {
             T("Angriffserkennung", $"{Services.Detection.OpenCount} Warnung(en)", "Bitte prüfen und Maßnahmen wählen",
-                "\uEA18", Services.Detection.WorstOpen >= Core.Detection.AlertSeverity.Critical ? Health.Critical : Health.Warning, "Angriffserkennung");
+                "\uEA18", Services.Detection.WorstOpen >= Core.Detection.AlertSeverity.Gefahr ? Health.Critical : Health.Warning, "Angriffserkennung");
         }
         else
         {

@@ -16,7 +16,7 @@ public partial class EventsView : System.Windows.Controls.UserControl, IRefresha
         // IsChecked is a nullable bool; only an explicit true filters, so an indeterminate box
         // shows everything.
         Grid.ItemsSource = HideInfo.IsChecked == true
-            ? all.Where(e => e.Level != SecManager.Core.Events.SecurityEvent.LogLevel.Info).ToList()
+            ? all.Where(e => e.Level != SecManager.Core.Events.EventLevel.Info).ToList()
             : all;
     }
 

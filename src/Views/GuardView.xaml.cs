@@ -256,7 +256,7 @@ namespace SecManager.App.Views
                     foreach (FileVerdict finding in report.Findings)
                     {
                         Services.Events.Write(
-                            finding.Verdict == Verdict.Malicious ? EventLevel.Error : EventLevel.Warning,
+                            finding.Verdict == Verdict.Malicious ? EventLevel.Critical : EventLevel.Warning,
                             "Dateiwächter", finding.Path, finding.Summary, null);
                     }
                 }

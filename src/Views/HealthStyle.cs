@@ -11,9 +11,9 @@ namespace SecManager.App.Views
             // on every call.
             return h switch
             {
-                Health.Ok => new SolidColorBrush(System.Windows.Media.Color.FromRgb(22, 163, 74)),
+                Health.Good => new SolidColorBrush(System.Windows.Media.Color.FromRgb(22, 163, 74)),
                 Health.Warning => new SolidColorBrush(System.Windows.Media.Color.FromRgb(217, 119, 6)),
-                Health.Problem => new SolidColorBrush(System.Windows.Media.Color.FromRgb(220, 38, 38)),
+                Health.Critical => new SolidColorBrush(System.Windows.Media.Color.FromRgb(220, 38, 38)),
                 _ => new SolidColorBrush(System.Windows.Media.Color.FromRgb(107, 114, 128))
             };
         }
@@ -23,9 +23,9 @@ namespace SecManager.App.Views
             // Unlisted states get the same "Unbekannt" fallback as in Color.
             return h switch
             {
-                Health.Ok => "In Ordnung",
+                Health.Good => "In Ordnung",
                 Health.Warning => "Hinweis",
-                Health.Problem => "Problem",
+                Health.Critical => "Problem",
                 _ => "Unbekannt"
             };
         }

@@ -3,7 +3,7 @@ using SecManager.Core.Response;
 
 namespace SecManager.App.Views;
 
-public sealed record LadderRow(StageInfo Info, string Title, string Text);
+public sealed record LadderRow(StageInfo Info, string Label, string Tip);
 
 /// <summary>
 /// Records compare by value, so identical field values make equal rows.

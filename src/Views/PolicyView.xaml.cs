@@ -84,7 +84,7 @@ public partial class PolicyView : IRefreshable
         var backup = ProfileService.LatestBackup(Services.BackupDir);
         // LatestBackup is queried again because the file may have disappeared since Refresh
         // enabled the button.
-        if (backup != null) Services.OpenProfileImport(backup, asBackup: true);
+        if (backup != null) Services.OpenProfileImport(backup, restore: true);
     }
 
     private void PickSync_Click(object s, RoutedEventArgs e)

@@ -166,7 +166,7 @@ public partial class PresentationView : System.Windows.Controls.UserControl
         if (during > 0)
         {
             Services.Notifications.Notify("after-meeting", NotifyKind.AfterMeeting,
-                SecManager.Core.Events.EventLevel.Normal, "Meeting beendet",
+                SecManager.Core.Events.EventLevel.Info, "Meeting beendet",
                 $"{during} Mitteilung(en) sind während der Präsentation eingegangen.", "Mitteilungen",
                 TimeSpan.FromSeconds(5), null);
         }

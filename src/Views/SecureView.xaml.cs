@@ -346,7 +346,7 @@ public partial class SecureView : UserControl
         if (ActiveList.SelectedItem is not ListBoxItem { Tag: ActiveMeasure m }) { Ui.Info("Bitte eine Maßnahme auswählen."); return; }
         // Undoing a Contain or Isolate measure needs administrator rights, so the user is warned
         // about the Windows prompt.
-        var elevated = m.Stage is ResponseStage.Contain or ResponseStage.Isolate;
+        var elevated = m.Stage is ResponseStage.NetzwerkProgramm or ResponseStage.Netzwerk;
         if (!Ui.Confirm("Zurücknehmen: " + m.Description + (elevated ? "\n\nDazu erscheint die Windows-Rückfrage (Administratorrechte)." : "") + "\n\nFortfahren?"))
             return;
         var result = await Task.Run(() => Services.Response.Undo(m.Id, Environment.UserName));
