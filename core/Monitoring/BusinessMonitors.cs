@@ -151,8 +151,6 @@ internal sealed class RansomwareWatch : IDisposable
         }
     }
 
-    internal int Watching => _watchers.Count;
-
     /// <summary>True when a path relative to a watched folder is build output, hidden, or a temp file.</summary>
     internal static bool Ignored(string relative)
     {

@@ -64,8 +64,6 @@ public sealed class SiemForwarder : IDisposable
     private bool _busy, _on;
     private long _sent;
 
-    /// <summary>Ersatz für die Zertifikatsprüfung (nur Tests); null = Vertrauensspeicher des Systems.</summary>
-    internal RemoteCertificateValidationCallback? CertCheck { get; set; }
     internal TimeSpan RetryInterval { get; set; } = TimeSpan.FromMinutes(1);
 
     public SiemForwarder(AppSettings settings, EventLog events, string dataDir, Func<bool> isBusiness, string version)
@@ -215,13 +213,8 @@ public sealed class SiemForwarder : IDisposable
             await using Stream stream = tls ? new SslStream(tcp.GetStream()) : tcp.GetStream();
             if (stream is SslStream ssl)
                 await ssl.AuthenticateAsClientAsync(new SslClientAuthenticationOptions
-                    { TargetHost = s.Host.Trim(), RemoteCertificateValidationCallback = CertCheck }, cts.Token).ConfigureAwait(false);
-            foreach (var l in lines)
-            {
-                // TLS uses octet counting (RFC 5425), plain TCP one message per line (RFC 6587).
-                byte[] frame = tls ? [.. Encoding.ASCII.GetBytes(l.Length + " "), .. l] : l.Append((byte)'\n').ToArray();
-                await stream.WriteAsync(frame, cts.Token).ConfigureAwait(false);
-            }
+                    { TargetHost = s.Host.Trim() }, cts.Token).ConfigureAwait(false);
+            foreach (var l in lines) await stream.WriteAsync(Wire.Frame(l, tls), cts.Token).ConfigureAwait(false);
             await stream.FlushAsync(cts.Token).ConfigureAwait(false);
             return null;
         }

@@ -45,6 +45,9 @@ internal static class Wire
             $"rt={new DateTimeOffset(e.Time).ToUnixTimeMilliseconds()} dvchost={X(host)} externalId={X(e.Id)} cat={X(e.Source)}{(e.Detail is null ? "" : " msg=" + X(e.Detail))}");
     }
 
+    /// <summary>TLS uses octet counting (RFC 5425), plain TCP one message per line (RFC 6587).</summary>
+    internal static byte[] Frame(byte[] msg, bool tls) => tls ? [.. Encoding.ASCII.GetBytes(msg.Length + " "), .. msg] : [.. msg, (byte)'\n'];
+
     internal static object Json(SecurityEvent e, string host, string version) => new
     {
         id = e.Id, time = new DateTimeOffset(e.Time), level = e.Level.ToString(), source = e.Source,
