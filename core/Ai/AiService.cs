@@ -127,7 +127,7 @@ public sealed class AiService
     {
         var s = Effective();
         var now = _clock();
-        var events = Suspicious(now);
+        List<SecurityEvent> events = [];
         AnalysisResult End(AiOutcome o, string msg, Proposal? p = null)
         {
             Audit.Append("analysis", new
@@ -147,6 +147,7 @@ public sealed class AiService
             : s.KillSwitch ? "Notaus ist aktiv: Es wird nichts analysiert oder gesendet."
             : s.Provider == "None" ? "Kein Anbieter gewählt." : null;
         if (stop != null) return End(AiOutcome.Disabled, stop);
+        events = Suspicious(now);
         if (events.Count == 0) return End(AiOutcome.Skipped, "Keine auffälligen Ereignisse in den letzten 24 Stunden.");
         if (s.Provider == "Cloud")
         {
@@ -168,7 +169,8 @@ public sealed class AiService
         var parsed = FindingSchema.Parse(r.Text ?? "", sent.Select(e => e.id).ToHashSet());
         if (!parsed.Ok) return End(AiOutcome.InvalidResponse, "Die Antwort entspricht nicht dem Schema: " + string.Join(" ", parsed.Errors.Take(3)));
 
-        var f = parsed.Finding!;
+        // Title and summary are shown as they are, so the placeholders go back to the real names here.
+        var f = parsed.Finding! with { Title = Pseudonymizer.Resolve(parsed.Finding.Title), Summary = Pseudonymizer.Resolve(parsed.Finding.Summary) };
         var evidence = string.Join("\n", sent.Where(e => f.EvidenceIds.Contains(e.id)).Select(e => $"{e.source} {e.message} {e.detail}"));
         var level = AiPolicy.EffectiveLevel(s, RoleStore.Read());
         var p = new Proposal { Id = Guid.NewGuid().ToString("N")[..12], Created = now, Expires = now + Validity, Finding = f };

@@ -80,7 +80,8 @@ public sealed class AuditLog
 
     private static AuditEntry? Parse(string line)
     {
-        try { return JsonSerializer.Deserialize<AuditEntry>(line); } catch (JsonException) { return null; }
+        try { return JsonSerializer.Deserialize<AuditEntry>(line) is { Kind: not null, Data: not null, Prev: not null, Hash.Length: 64 } e ? e : null; }
+        catch (JsonException) { return null; }
     }
 
     private static string HashOf(int seq, DateTime t, string kind, string data, string prev) =>

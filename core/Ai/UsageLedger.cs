@@ -24,6 +24,7 @@ public sealed class UsageLedger
         _path = path; _clock = clock;
         try { if (File.Exists(path)) _s = JsonSerializer.Deserialize<State>(File.ReadAllText(path)) ?? new(); }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException) { }
+        _s.Recent ??= new();
     }
 
     /// <summary>Der Stand dieses Monats; ein neuer Monat beginnt bei null.</summary>
