@@ -102,7 +102,7 @@ public static class Services
         Notifications.Attach(Events);
         Notifications.Posted += (_, _) => UnreadChanged?.Invoke();
         Compliance = new ComplianceService();
-        Ai = new SecManager.Core.Ai.AiService(() => Settings, Events, dir, null, null, null, null, null, () => License.IsBusiness);
+        Ai = new SecManager.Core.Ai.AiService(() => Settings, Events, dir, null, null, new SecManager.Core.Ai.ResponseExecutor(() => Settings.Ai, Path.Combine(dir, "quarantine"), null, ScanForMeasure), null, null, () => License.IsBusiness);
         Ai.StartAuto();
 
         Detection = new DetectionService(() => Settings, Events, dir, ScanForMeasure);
