@@ -1,0 +1,46 @@
+using System.IO.Compression;
+using System.Security.Cryptography;
+using SecManager.Core.Events;
+using SecManager.Core.Forensics;
+
+namespace SecManager.Core.Tests.Detection;
+
+public class EvidenceTests
+{
+    [Fact]
+    public void Ransomware_alert_gives_a_zip_with_numbered_samples_notes_scrubbed_events_and_its_hash()
+    {
+        using var dir = new TempDir();
+        var docs = Directory.CreateDirectory(dir.File("docs")).FullName;
+        var locked = RandomNumberGenerator.GetBytes(8192);
+        File.WriteAllBytes(Path.Combine(docs, "bericht.docx.locked"), locked);
+        File.WriteAllBytes(Path.Combine(docs, "tool.exe"), RandomNumberGenerator.GetBytes(8192));
+        File.WriteAllBytes(Path.Combine(docs, "fotos.zip"), [0x50, 0x4B, 0x03, 0x04, .. RandomNumberGenerator.GetBytes(8192)]);
+        File.WriteAllText(Path.Combine(docs, "brief.txt"), "Sehr geehrte Damen und Herren, anbei die Unterlagen.");
+        File.WriteAllText(Path.Combine(docs, "README_DECRYPT.txt"), "All your files are encrypted. Pay 1 bitcoin to decrypt them.");
+        var s = new AppSettings();
+        using var svc = DetectionTests.New(dir, s, out var log);
+        log.Write(EventLevel.Critical, "Überwachung", "Ransomware-Verdacht: 40 Dateien in 20 s umbenannt",
+            $"{docs} auf {Environment.MachineName}");
+        var a = Assert.Single(svc.RunOnce());
+        Assert.Contains(a.Reasons, r => r.Contains("Verschlüsselung"));
+
+        // The BackupService is another area's and not built here; without originals it is not asked.
+        var r = new EvidenceCollector(() => s, log, dir.Path, null!, null, "2.0.0")
+            .Collect(a, dir.File("out"), new EvidenceOptions());
+        Assert.Equal((1, 1, 1), (r.Samples, r.EncryptedFound, r.Notes));
+        Assert.Equal(Convert.ToHexStringLower(SHA256.HashData(File.ReadAllBytes(r.ZipPath))), r.ZipSha256);
+        using var zip = ZipFile.OpenRead(r.ZipPath);
+        using (var sample = new MemoryStream())
+        {
+            zip.GetEntry("stichproben/001.bin")!.Open().CopyTo(sample);
+            Assert.Equal(locked, sample.ToArray());
+        }
+        Assert.NotNull(zip.GetEntry("notizen/01.txt"));
+        var events = new StreamReader(zip.GetEntry("ereignisse.jsonl")!.Open()).ReadToEnd();
+        Assert.Contains("Ransomware-Verdacht", events);
+        Assert.Contains("[RECHNER]", events);
+        Assert.DoesNotContain(Environment.MachineName, events);
+        Assert.DoesNotContain("bericht", new StreamReader(zip.GetEntry("manifest.json")!.Open()).ReadToEnd());
+    }
+}
