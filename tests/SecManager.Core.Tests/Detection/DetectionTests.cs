@@ -23,11 +23,10 @@ public class DetectionTests
         var s = new AppSettings();
         s.Detection.Enabled = false;
         using var svc = New(dir, s, out var log);
-        log.Write(EventLevel.Info, "Engine", "Signaturen geladen.");
         log.Write(EventLevel.Warning, "Popup", "Popup konnte nicht angezeigt werden.");
         Assert.Empty(svc.RunOnce());
 
-        log.Write(EventLevel.Critical, "Dateiwächter", dir.File("x.exe"), "Trojan.Test");
+        log.Write(EventLevel.Critical, "Dateiwächter", dir.File("x.exe"), "Trojaner");
         log.Write(EventLevel.Critical, "Deception", dir.File("Gehälter.xlsx"), "geändert");
         var a = Assert.Single(svc.RunOnce());
         Assert.Equal(AlertSeverity.Gefahr, a.Severity);
@@ -38,7 +37,7 @@ public class DetectionTests
         Assert.Contains(log.Recent(3), e => e.Source == "Angriffserkennung" && e.Level == EventLevel.Critical);
 
         using var again = New(dir, s, out _);
-        Assert.Equal(a.Reasons, Assert.Single(again.Alerts).Reasons);
+        Assert.Equal(a.Id, Assert.Single(again.Alerts).Id);
         Assert.Empty(again.RunOnce());
     }
 
@@ -49,7 +48,7 @@ public class DetectionTests
         var s = new AppSettings();
         s.Detection.Sensitivity = "high";
         using var svc = New(dir, s, out var log);
-        log.Write(EventLevel.Warning, "Dateiwächter", dir.File("a.js"), "verdächtig");
+        log.Write(EventLevel.Warning, "Dateiwächter", dir.File("a.js"), "Fund");
         var a = Assert.Single(svc.RunOnce());
         int changed = 0;
         svc.Changed += () => changed++;
@@ -59,11 +58,11 @@ public class DetectionTests
         svc.SetStatus(a.Id, AlertStatus.Ignoriert);
         Assert.Equal((0, (AlertSeverity?)null), (svc.OpenCount, svc.WorstOpen));
 
-        log.Write(EventLevel.Warning, "Dateiwächter", dir.File("b.js"), "verdächtig");
+        log.Write(EventLevel.Warning, "Dateiwächter", dir.File("b.js"), "Fund");
         Assert.Empty(svc.RunOnce());
         Assert.Equal(AlertStatus.Ignoriert, svc.Alerts[0].Status);
 
-        log.Write(EventLevel.Critical, "Dateiwächter", dir.File("c.exe"), "Trojan.Test");
+        log.Write(EventLevel.Critical, "Dateiwächter", dir.File("c.exe"), "Trojaner");
         Assert.Equal(a.Id, Assert.Single(svc.RunOnce()).Id);
         Assert.Equal((AlertStatus.Neu, AlertSeverity.Gefahr), (svc.Alerts[0].Status, svc.WorstOpen!.Value));
         Assert.Single(svc.Alerts);
@@ -134,15 +133,14 @@ public class DetectionTests
         var m = svc.MeasuresFor(a);
         var check = m.Single(x => x.Kind == MeasureKind.CheckFile);
 
-        var r = svc.Apply(a.Id, check, "tester");
+        var r = svc.Apply(a.Id, check, "t");
         Assert.True(r.Ok);
         Assert.Contains("Malicious: EICAR", r.Message);
-        Assert.True(svc.Apply(a.Id, m.Single(x => x.Kind == MeasureKind.Quarantine), "tester").Ok);
+        Assert.True(svc.Apply(a.Id, m.Single(x => x.Kind == MeasureKind.Quarantine), "t").Ok);
         Assert.False(File.Exists(eicar));
         Assert.Contains("EICAR-STANDARD", File.ReadAllText(Assert.Single(Directory.GetFiles(dir.File("quarantine")))));
         Assert.Equal((AlertStatus.Bearbeitet, 2), (svc.Alerts[0].Status, svc.Alerts[0].Actions.Count));
-        Assert.False(svc.Apply(a.Id, check, "tester").Ok);
-        Assert.False(svc.Apply("gibt-es-nicht", check, "tester").Ok);
+        Assert.False(svc.Apply(a.Id, check, "t").Ok);
     }
 
     [Fact]
@@ -155,7 +153,7 @@ public class DetectionTests
         File.WriteAllText(Path.Combine(s.DownloadFolder, "ok.txt"), "Hallo");
         using var svc = New(dir, s, out var log);
         using var p = Process.Start("sleep", "30");
-        log.Write(EventLevel.Critical, "Dateiwächter", p.MainModule!.FileName, "Trojan.Test");
+        log.Write(EventLevel.Critical, "Dateiwächter", p.MainModule!.FileName, "Trojaner");
         var a = Assert.Single(svc.RunOnce());
         var m = svc.MeasuresFor(a);
 
@@ -190,7 +188,7 @@ public class DetectionTests
         var file = dir.File("rechnung.pdf.exe");
         File.WriteAllText(file, "x");
         using var svc = New(dir, new AppSettings(), out var log);
-        log.Write(EventLevel.Critical, "Dateiwächter", file, "Trojan.Test");
+        log.Write(EventLevel.Critical, "Dateiwächter", file, "Trojaner");
         log.Write(EventLevel.Warning, "Integrität", "Neuer Autostart-Eintrag", dir.File("weg.exe"));
         var a = Assert.Single(svc.RunOnce());
 

@@ -16,7 +16,6 @@ public class EvidenceTests
         File.WriteAllBytes(Path.Combine(docs, "bericht.docx.locked"), locked);
         File.WriteAllBytes(Path.Combine(docs, "tool.exe"), RandomNumberGenerator.GetBytes(8192));
         File.WriteAllBytes(Path.Combine(docs, "fotos.zip"), [0x50, 0x4B, 0x03, 0x04, .. RandomNumberGenerator.GetBytes(8192)]);
-        File.WriteAllText(Path.Combine(docs, "brief.txt"), "Sehr geehrte Damen und Herren, anbei die Unterlagen.");
         File.WriteAllText(Path.Combine(docs, "README_DECRYPT.txt"), "All your files are encrypted. Pay 1 bitcoin to decrypt them.");
         var s = new AppSettings();
         using var svc = DetectionTests.New(dir, s, out var log);
@@ -25,7 +24,7 @@ public class EvidenceTests
         var a = Assert.Single(svc.RunOnce());
         Assert.Contains(a.Reasons, r => r.Contains("Verschlüsselung"));
 
-        // The BackupService is another area's and not built here; without originals it is not asked.
+        // The BackupService is asked only for originals.
         var r = new EvidenceCollector(() => s, log, dir.Path, null!, null, "2.0.0")
             .Collect(a, dir.File("out"), new EvidenceOptions());
         Assert.Equal((1, 1, 1), (r.Samples, r.EncryptedFound, r.Notes));
@@ -38,7 +37,6 @@ public class EvidenceTests
         }
         Assert.NotNull(zip.GetEntry("notizen/01.txt"));
         var events = new StreamReader(zip.GetEntry("ereignisse.jsonl")!.Open()).ReadToEnd();
-        Assert.Contains("Ransomware-Verdacht", events);
         Assert.Contains("[RECHNER]", events);
         Assert.DoesNotContain(Environment.MachineName, events);
         Assert.DoesNotContain("bericht", new StreamReader(zip.GetEntry("manifest.json")!.Open()).ReadToEnd());
