@@ -46,24 +46,16 @@ public sealed class ComplianceService
             "Benutzerkontensteuerung auf die Standardstufe stellen (EnableLUA = 1); wirksam nach Neustart."),
         Def("guest", "Konten", "Gastkonto ist deaktiviert",
             "Computerverwaltung → Lokale Benutzer: das Gastkonto deaktivieren."),
-        Def("builtin-admin", "Konten", "Integriertes Administratorkonto ist deaktiviert",
-            "Ein eigenes Administratorkonto verwenden und das integrierte Konto „Administrator“ deaktivieren.", false),
         Def("admins", "Konten", "Höchstens drei Administratoren, keine verwaisten Konten",
             "Administratorgruppe prüfen: nicht benötigte und verwaiste (gelöschte) Konten entfernen.", false),
-        Def("password-length", "Kennwörter", "Kennwörter haben mindestens 8 Zeichen",
-            "Lokale Sicherheitsrichtlinie → Kennwortrichtlinien: minimale Kennwortlänge auf 8 oder mehr setzen."),
-        Def("lockout", "Kennwörter", "Konten werden nach höchstens 10 Fehlversuchen gesperrt",
-            "Lokale Sicherheitsrichtlinie → Kontosperrungsrichtlinien: Schwellenwert zwischen 1 und 10 setzen."),
+        Def("passwords", "Konten", "Kennwörter mit mindestens 8 Zeichen, Sperre nach höchstens 10 Fehlversuchen",
+            "Lokale Sicherheitsrichtlinie: minimale Kennwortlänge 8, Kontosperrschwelle zwischen 1 und 10."),
         Def("screen-lock", "Arbeitsplatz", "Bildschirm sperrt nach höchstens 15 Minuten Inaktivität",
             "Bildschirmschoner mit Anmeldung bei Reaktivierung oder die Richtlinie „Inaktivitätsgrenze“ auf höchstens 900 Sekunden setzen."),
-        Def("autorun", "Arbeitsplatz", "Autostart von Wechseldatenträgern ist aus",
-            "Richtlinie „Autoplay deaktivieren“ für alle Laufwerke setzen (NoDriveTypeAutoRun = 255)."),
         Def("smb1", "Netzwerk", "SMBv1 ist abgeschaltet",
             "Windows-Features: „SMB 1.0/CIFS-Dateifreigabeunterstützung“ entfernen oder SMB1 im Serverdienst abschalten."),
         Def("rdp-nla", "Netzwerk", "Remotedesktop nur mit Authentifizierung auf Netzwerkebene (NLA)",
             "Systemeigenschaften → Remote: nur Verbindungen mit Authentifizierung auf Netzwerkebene zulassen oder Remotedesktop ausschalten."),
-        Def("secure-boot", "System", "Secure Boot ist aktiv",
-            "Im UEFI-Setup des Geräts Secure Boot einschalten.", false),
     ];
 
     /// <summary>Liest eine Prüfung; wirft, wenn sie nicht lesbar ist.</summary>
@@ -95,7 +87,7 @@ public sealed class ComplianceService
     {
         var failed = report.Results.Where(r => r.Status == CheckStatus.Fail).Select(r => r.Def.Title).ToList();
         events.Write(failed.Count > 0 ? EventLevel.Warning : EventLevel.Info, "Compliance",
-            $"Compliance-Prüfung ({report.PolicyName}): {(report.Known == 0 ? "–" : report.Score + " %")}, " +
+            $"Compliance-Prüfung ({report.PolicyName}): {ScoreText(report)}, " +
             $"{report.Failed} nicht erfüllt, {report.UnknownCount} unbekannt.",
             failed.Count > 0 ? "Nicht erfüllt: " + string.Join("; ", failed) : null);
     }
@@ -108,27 +100,27 @@ public sealed class ComplianceService
         _ => "Übersprungen",
     };
 
+    private static string ScoreText(ComplianceReport r) => r.Known == 0 ? "–" : r.Score + " %";
+
     /// <summary>Bericht als eigenständige HTML-Seite.</summary>
     public static string ToHtml(ComplianceReport report, string machine)
     {
         static string H(string s) => WebUtility.HtmlEncode(s);
-        var sb = new StringBuilder();
-        sb.Append("<!DOCTYPE html>\n<html lang=\"de\"><head><meta charset=\"utf-8\"><title>Compliance-Bericht ")
-          .Append(H(machine)).Append("</title>\n<style>body{font-family:Segoe UI,Arial,sans-serif;margin:24px}" +
-            "table{border-collapse:collapse;width:100%}th,td{border:1px solid #ccc;padding:6px;text-align:left;vertical-align:top}" +
-            "th{background:#f3f4f6}.Pass{color:#15803d}.Fail{color:#b91c1c;font-weight:bold}.Unknown,.Skipped{color:#6b7280}</style></head><body>\n")
-          .Append("<h1>Compliance-Bericht</h1>\n<p>Rechner: <b>").Append(H(machine))
-          .Append("</b><br>Richtlinie: ").Append(H(report.PolicyName))
-          .Append("<br>Geprüft: ").Append(report.Time.ToString("dd.MM.yyyy HH:mm"))
-          .Append("<br>Ergebnis: <b>").Append(report.Known == 0 ? "–" : report.Score + " %").Append("</b> (")
-          .Append(report.Known - report.Failed).Append(" erfüllt, ").Append(report.Failed).Append(" nicht erfüllt, ")
-          .Append(report.UnknownCount).Append(" unbekannt)</p>\n<table><tr><th>Status</th><th>Bereich</th><th>Prüfung</th><th>Befund</th><th>Abhilfe</th></tr>\n");
-        foreach (var r in report.Results)
-            sb.Append("<tr><td class=\"").Append(r.Status).Append("\">").Append(StatusText(r.Status))
-              .Append("</td><td>").Append(H(r.Def.Category)).Append("</td><td>").Append(H(r.Def.Title))
-              .Append("</td><td>").Append(H(r.Detail)).Append("</td><td>")
-              .Append(r.Status == CheckStatus.Fail ? H(r.Def.Remedy) : "").Append("</td></tr>\n");
-        return sb.Append("</table>\n</body></html>\n").ToString();
+        var rows = string.Concat(report.Results.Select(r => $"<tr class=\"{r.Status}\"><td>{StatusText(r.Status)}</td>" +
+            $"<td>{H(r.Def.Category)}</td><td>{H(r.Def.Title)}</td><td>{H(r.Detail)}</td>" +
+            $"<td>{(r.Status == CheckStatus.Fail ? H(r.Def.Remedy) : "")}</td></tr>\n"));
+        return $$"""
+            <!DOCTYPE html>
+            <html lang="de"><head><meta charset="utf-8"><title>Compliance-Bericht {{H(machine)}}</title>
+            <style>body{font-family:Segoe UI,Arial,sans-serif;margin:24px} table{border-collapse:collapse;width:100%}
+            th,td{border:1px solid #ccc;padding:6px;text-align:left} .Pass{color:#15803d} .Fail{color:#b91c1c;font-weight:bold}</style></head><body>
+            <h1>Compliance-Bericht</h1>
+            <p>Rechner: <b>{{H(machine)}}</b><br>Richtlinie: {{H(report.PolicyName)}}<br>Geprüft: {{report.Time:dd.MM.yyyy HH:mm}}<br>
+            Ergebnis: <b>{{ScoreText(report)}}</b> ({{report.Known - report.Failed}} erfüllt, {{report.Failed}} nicht erfüllt, {{report.UnknownCount}} unbekannt)</p>
+            <table><tr><th>Status</th><th>Bereich</th><th>Prüfung</th><th>Befund</th><th>Abhilfe</th></tr>
+            {{rows}}</table></body></html>
+
+            """;
     }
 
     /// <summary>Bericht als CSV (Semikolon, für Excel mit deutscher Ländereinstellung).</summary>

@@ -13,7 +13,6 @@ internal static class WindowsChecks
 {
     private const string Lm = @"HKEY_LOCAL_MACHINE\", Cu = @"HKEY_CURRENT_USER\";
     private const string PolSystem = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Policies\System";
-    private const string PolExplorer = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Policies\Explorer";
     private const string Ts = @"SYSTEM\CurrentControlSet\Control\Terminal Server";
     private const string Smb = @"SYSTEM\CurrentControlSet\Services\LanmanServer\Parameters";
     private const string AuPolicy = @"SOFTWARE\Policies\Microsoft\Windows\WindowsUpdate\AU";
@@ -57,33 +56,18 @@ internal static class WindowsChecks
         "uac" => (Dword(Lm + PolSystem, "EnableLUA") ?? 1) == 0 ? Fail("Benutzerkontensteuerung ist ausgeschaltet.")
             : Is((Dword(Lm + PolSystem, "ConsentPromptBehaviorAdmin") ?? 5) != 0, "Benutzerkontensteuerung ist aktiv.",
                 "Administratoren werden ohne Nachfrage erhöht."),
-        "guest" => Account("501", "Gastkonto"),
-        "builtin-admin" => Account("500", "Integriertes Administratorkonto"),
+        "guest" => LocalAccount("501") is not { } g ? Pass("Kein Gastkonto vorhanden.")
+            : Is(g.Disabled, $"Gastkonto „{g.Name}“ ist deaktiviert.", $"Gastkonto „{g.Name}“ ist aktiv."),
         "admins" => Admins(),
-        "password-length" => Modals(0, 1) is { } m
-            ? Is(m[0] >= 8, $"Mindestlänge {m[0]} Zeichen.", $"Mindestlänge nur {m[0]} Zeichen.")
+        "passwords" => (Modals(0, 1), Modals(3, 3)) is ({ } m, { } l)
+            ? Is(m[0] >= 8 && l[2] is >= 1 and <= 10, $"Mindestlänge {m[0]} Zeichen, Sperre nach {l[2]} Fehlversuchen.",
+                $"Mindestlänge {m[0]} Zeichen, Sperre {(l[2] == 0 ? "nie" : $"nach {l[2]} Fehlversuchen")}.")
             : Unknown("Kennwortrichtlinie nicht lesbar."),
-        "lockout" => Modals(3, 3) is { } l
-            ? Is(l[2] is >= 1 and <= 10, $"Sperre nach {l[2]} Fehlversuchen.",
-                l[2] == 0 ? "Keine Kontosperre eingerichtet." : $"Sperre erst nach {l[2]} Fehlversuchen.")
-            : Unknown("Kontosperrungsrichtlinie nicht lesbar."),
         "screen-lock" => ScreenLock(),
-        "autorun" => (Dword(Lm + PolExplorer, "NoDriveTypeAutoRun") ?? Dword(Cu + PolExplorer, "NoDriveTypeAutoRun")) switch
-        {
-            0xFF => Pass("Autostart ist für alle Laufwerke aus."),
-            null => Fail("Autostart ist nicht abgeschaltet (Windows-Vorgabe)."),
-            var v => Fail($"Autostart ist nur für einige Laufwerksarten aus (Wert {v})."),
-        },
         "smb1" => Dword(Lm + Smb, "SMB1") == 0 ? Pass("SMBv1 ist im Serverdienst abgeschaltet.")
             : Registry.GetValue(Lm + @"SYSTEM\CurrentControlSet\Services\mrxsmb10", "Start", null) is null
                 ? Pass("SMBv1 ist nicht installiert.") : Fail("SMBv1 ist installiert und nicht abgeschaltet."),
         "rdp-nla" => Rdp(),
-        "secure-boot" => Dword(Lm + @"SYSTEM\CurrentControlSet\Control\SecureBoot\State", "UEFISecureBootEnabled") switch
-        {
-            1 => Pass("Secure Boot ist aktiv."),
-            0 => Fail("Secure Boot ist ausgeschaltet."),
-            _ => Unknown("Kein Secure-Boot-Status (ältere Firmware oder BIOS-Modus)."),
-        },
         _ => Unknown("Unbekannte Prüfung."),
     };
 
@@ -147,10 +131,6 @@ internal static class WindowsChecks
     private static (string Name, bool Disabled)? LocalAccount(string rid) =>
         Wmi(@"root\CIMV2", $"SELECT Name, Disabled FROM Win32_UserAccount WHERE LocalAccount=True AND SID LIKE '%-{rid}'")
             .Select(o => ((string Name, bool Disabled)?)((string)o["Name"], o["Disabled"] is true)).FirstOrDefault();
-
-    private static (CheckStatus, string) Account(string rid, string what) => LocalAccount(rid) is not { } a
-        ? Pass($"{what} ist nicht vorhanden.")
-        : Is(a.Disabled, $"{what} „{a.Name}“ ist deaktiviert.", $"{what} „{a.Name}“ ist aktiv.");
 
     /// <summary>Mitglieder der Administratorgruppe, verwaiste (gelöschte) Konten eingeschlossen.</summary>
     private static (CheckStatus, string) Admins()
@@ -237,18 +217,12 @@ internal static class WindowsChecks
             case "guest":
                 Run("net.exe", "user", LocalAccount("501")?.Name ?? throw new InvalidOperationException("Gastkonto nicht gefunden."), "/active:no");
                 return "Gastkonto deaktiviert.";
-            case "password-length":
-                Run("net.exe", "accounts", "/minpwlen:8");
-                return "Minimale Kennwortlänge auf 8 Zeichen gesetzt.";
-            case "lockout":
-                Run("net.exe", "accounts", "/lockoutthreshold:10");
-                return "Konten werden nach 10 Fehlversuchen gesperrt.";
+            case "passwords":
+                Run("net.exe", "accounts", "/minpwlen:8", "/lockoutthreshold:10");
+                return "Mindestlänge 8 Zeichen und Kontosperre nach 10 Fehlversuchen eingerichtet.";
             case "screen-lock":
                 SetDword(PolSystem, "InactivityTimeoutSecs", 900);
                 return "Computer sperrt nach 15 Minuten Inaktivität (wirksam nach einem Neustart).";
-            case "autorun":
-                SetDword(PolExplorer, "NoDriveTypeAutoRun", 0xFF);
-                return "Autostart für alle Laufwerke abgeschaltet.";
             case "smb1":
                 SetDword(Smb, "SMB1", 0);
                 return "SMBv1 im Serverdienst abgeschaltet (wirksam nach einem Neustart).";

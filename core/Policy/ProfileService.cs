@@ -49,7 +49,6 @@ public sealed class ProfileException(string message) : Exception(message);
 public sealed class ProfileService
 {
     private const string Format = "secprofile";
-    private const int Version = 1;
     private const int KeepBackups = 20;
     private const string NotAProfile = "Das ist keine gültige Profildatei.";
     private static readonly JsonSerializerOptions Indented = new() { WriteIndented = true };
@@ -69,11 +68,11 @@ public sealed class ProfileService
         };
         foreach (var area in ProfileFields.All.Where(f => ProfileFields.Chosen(options, f.Area)).GroupBy(f => f.Area))
             payload[area.Key] = new JsonObject(area.Select(f =>
-                KeyValuePair.Create(f.Key, JsonSerializer.SerializeToNode(f.Get(settings, policy), f.Type))));
+                KeyValuePair.Create(f.Path, JsonSerializer.SerializeToNode(f.Get(settings, policy), f.Type))));
 
         // Parsed back once, so the signature covers exactly what Load will read.
         payload = JsonNode.Parse(payload.ToJsonString())!.AsObject();
-        var doc = new JsonObject { ["format"] = Format, ["version"] = Version, ["payload"] = payload };
+        var doc = new JsonObject { ["format"] = Format, ["version"] = 1, ["payload"] = payload };
         if (privatePem != null)
         {
             using var ec = ProfileSigner.Private(privatePem);
@@ -123,12 +122,10 @@ public sealed class ProfileService
         }
 
         var warnings = new List<string>();
-        if (doc["version"] is JsonValue v && v.TryGetValue<int>(out var version) && version > Version)
-            warnings.Add("Das Profil stammt aus einer neueren Programmversion; Unbekanntes wird übergangen.");
         foreach (var (f, value) in ProfileFields.Values(payload, warnings))
             if (f.Sensitive && value is string s && Uri.TryCreate(s, UriKind.Absolute, out var u) && u.Scheme == "http" && !u.IsLoopback)
                 warnings.Add($"„{f.Label}“ wird unverschlüsselt (http) angesprochen: {s}");
-        if (payload["siem"] is JsonObject siem && Str(siem["mode"]) is "Splunk HEC" or "Webhook (JSON)")
+        if (payload["siem"] is JsonObject siem && Str(siem["Siem.Mode"]) is "Splunk HEC" or "Webhook (JSON)")
             warnings.Add("Profile enthalten nie das SIEM-Token: es gilt das auf diesem PC eingetragene (SIEM-Anbindung).");
 
         return new LoadedProfile
