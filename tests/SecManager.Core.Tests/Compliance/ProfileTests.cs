@@ -109,6 +109,7 @@ public class ProfileTests
         (s.MonitorEnabled, policy) = (false, new CompliancePolicy { Name = "Fremd", DisabledChecks = ["uac"] });
         var backup = Profiles.Load(File.ReadAllText(path), []);
         Assert.Equal("Stand vor „Neu“", backup.Payload.Meta.Name);
+        Assert.InRange(backup.Payload.Meta.Created, DateTime.Now.AddMinutes(-5), DateTime.Now);
         Assert.Equal(3, Profiles.Apply(backup, s, ref policy));
         Assert.Equal((true, "Lokal", 0), (s.MonitorEnabled, policy.Name, policy.DisabledChecks.Count));
     }
