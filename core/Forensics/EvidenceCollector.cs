@@ -32,7 +32,7 @@ public sealed class EvidenceCollector
 
     private readonly Func<AppSettings> _settings;
     private readonly EventLog _events;
-    private readonly string _dataDir, _version;
+    private readonly string _version;
     private readonly BackupService _backup;
     private readonly Func<string, string> _scrub;
 
@@ -41,7 +41,6 @@ public sealed class EvidenceCollector
     {
         _settings = settings;
         _events = events;
-        _dataDir = dataDir;
         _backup = backup;
         _scrub = scrub ?? Scrub;
         _version = version;
@@ -133,7 +132,7 @@ public sealed class EvidenceCollector
             .DistinctBy(f => f.FullName, StringComparer.OrdinalIgnoreCase);
     }
 
-    /// <summary>Stellt die letzte saubere Generation in einen Arbeitsordner her und legt die Originale der Stichproben bei.</summary>
+    /// <summary>Legt die Originale der Stichproben aus der letzten sauberen Generation bei (nur unverändert gespeicherte).</summary>
     private void Originals(ZipArchive zip, List<FileInfo> samples, List<string> warnings)
     {
         if (_backup.LastClean() is not { } gen)
@@ -141,31 +140,20 @@ public sealed class EvidenceCollector
             warnings.Add("Es gibt keine saubere Sicherung; Originale wurden nicht beigelegt.");
             return;
         }
-        var work = Path.Combine(_dataDir, "evidence-" + Guid.NewGuid().ToString("N")[..8]);
-        try
+        var stored = _backup.FilesOf(gen.Id).ToList();
+        int found = 0;
+        for (int i = 0; i < samples.Count; i++)
         {
-            var (_, folder) = _backup.RestoreToFolder(gen.Id, work);
-            var restored = Directory.EnumerateFiles(folder, "*", new EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true }).ToList();
-            int found = 0;
-            for (int i = 0; i < samples.Count; i++)
-            {
-                var f = samples[i];
-                // Ransomware mostly appends its own extension: "bericht.docx.locked" was "bericht.docx".
-                var names = new[] { f.Name, Path.GetFileNameWithoutExtension(f.Name) };
-                var match = restored.Where(r => names.Contains(Path.GetFileName(r), StringComparer.OrdinalIgnoreCase))
-                    .OrderByDescending(r => Path.GetFileName(Path.GetDirectoryName(r)) == f.Directory?.Name).FirstOrDefault();
-                if (match == null) continue;
-                zip.CreateEntryFromFile(match, $"originale/{i + 1:000}{Path.GetExtension(match)}");
-                found++;
-            }
-            if (found < samples.Count)
-                warnings.Add($"Zu {samples.Count - found} Stichprobe(n) fand sich kein Original in der Sicherung vom {gen.TimeUtc.ToLocalTime():dd.MM.yyyy HH:mm}.");
+            var f = samples[i];
+            // Ransomware mostly appends its own extension: "bericht.docx.locked" was "bericht.docx".
+            var names = new[] { f.FullName, Path.Combine(f.DirectoryName ?? "", Path.GetFileNameWithoutExtension(f.Name)) };
+            var match = stored.FirstOrDefault(s => names.Contains(Path.GetFullPath(s.Original), StringComparer.OrdinalIgnoreCase));
+            if (match.Blob == null || !File.Exists(match.Blob) || BackupService.HashFile(match.Blob) != match.Hash) continue;
+            zip.CreateEntryFromFile(match.Blob, $"originale/{i + 1:000}{Path.GetExtension(match.Original)}");
+            found++;
         }
-        finally
-        {
-            try { if (Directory.Exists(work)) Directory.Delete(work, true); }
-            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
-        }
+        if (found < samples.Count)
+            warnings.Add($"Zu {samples.Count - found} Stichprobe(n) fand sich kein Original in der Sicherung vom {gen.TimeUtc.ToLocalTime():dd.MM.yyyy HH:mm}.");
     }
 
     private static FileStream Open(string path) => new(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);

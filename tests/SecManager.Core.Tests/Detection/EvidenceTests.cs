@@ -1,3 +1,4 @@
+using SecManager.Core.Backup;
 using System.IO.Compression;
 using System.Security.Cryptography;
 using SecManager.Core.Events;
@@ -12,21 +13,26 @@ public class EvidenceTests
     {
         using var dir = new TempDir();
         var docs = Directory.CreateDirectory(dir.File("docs")).FullName;
+        var s = new AppSettings();
+        s.Backup.Sources = [docs];
+        using var log0 = new TempDir();
+        var backup = new BackupService(() => s, new EventLog(log0.File("events.jsonl")), dir.Path, new WmiVssEngine());
+        File.WriteAllText(Path.Combine(docs, "bericht.docx"), "Original");
+        Assert.NotNull(backup.RunAsync("manual", "t").Result);
+        File.Delete(Path.Combine(docs, "bericht.docx"));
         var locked = RandomNumberGenerator.GetBytes(8192);
         File.WriteAllBytes(Path.Combine(docs, "bericht.docx.locked"), locked);
         File.WriteAllBytes(Path.Combine(docs, "tool.exe"), RandomNumberGenerator.GetBytes(8192));
         File.WriteAllBytes(Path.Combine(docs, "fotos.zip"), [0x50, 0x4B, 0x03, 0x04, .. RandomNumberGenerator.GetBytes(8192)]);
         File.WriteAllText(Path.Combine(docs, "README_DECRYPT.txt"), "All your files are encrypted. Pay 1 bitcoin to decrypt them.");
-        var s = new AppSettings();
         using var svc = DetectionTests.New(dir, s, out var log);
         log.Write(EventLevel.Critical, "Überwachung", "Ransomware-Verdacht: 40 Dateien in 20 s umbenannt",
             $"{docs} auf {Environment.MachineName}");
         var a = Assert.Single(svc.RunOnce());
         Assert.Contains(a.Reasons, r => r.Contains("Verschlüsselung"));
 
-        // The BackupService is asked only for originals.
-        var r = new EvidenceCollector(() => s, log, dir.Path, null!, null, "2.0.0")
-            .Collect(a, dir.File("out"), new EvidenceOptions());
+        var r = new EvidenceCollector(() => s, log, dir.Path, backup, null, "2.0.0")
+            .Collect(a, dir.File("out"), new EvidenceOptions { IncludeOriginals = true });
         Assert.Equal((1, 1, 1), (r.Samples, r.EncryptedFound, r.Notes));
         Assert.Equal(Convert.ToHexStringLower(SHA256.HashData(File.ReadAllBytes(r.ZipPath))), r.ZipSha256);
         using var zip = ZipFile.OpenRead(r.ZipPath);
@@ -36,6 +42,7 @@ public class EvidenceTests
             Assert.Equal(locked, sample.ToArray());
         }
         Assert.NotNull(zip.GetEntry("notizen/01.txt"));
+        Assert.Equal("Original", new StreamReader(zip.GetEntry("originale/001.docx")!.Open()).ReadToEnd());
         var events = new StreamReader(zip.GetEntry("ereignisse.jsonl")!.Open()).ReadToEnd();
         Assert.Contains("[RECHNER]", events);
         Assert.DoesNotContain(Environment.MachineName, events);
