@@ -1,0 +1,64 @@
+using PdfSharp.Drawing;
+using PdfSharp.Pdf.IO;
+using SecManager.Core.Pdf;
+
+namespace SecManager.Core.Tests.Pdf;
+
+public class PdfServiceTests : IDisposable
+{
+    private readonly PdfService _pdf = new();
+    private readonly TempDir _t = new();
+    public void Dispose() => _t.Dispose();
+
+    [Fact]
+    public void Merge_adds_up_pages_even_onto_an_input()
+    {
+        var a = Samples.Pdf(_t.File("a.pdf"), "A1", "A2");
+        var b = Samples.Pdf(_t.File("b.pdf"), "B1");
+        Assert.Equal(3, PdfService.GetPageCount(_pdf.Merge([a, b], _t.File("out.pdf"))));
+        Assert.Equal(3, PdfService.GetPageCount(_pdf.Merge([a, b], a)));
+    }
+
+    [Theory]
+    [InlineData(new[] { "1-2", "3" }, new[] { 2, 1 })]
+    [InlineData(new[] { "2-" }, new[] { 2 })]
+    [InlineData(null, new[] { 1, 1, 1 })]
+    public void Split_by_ranges_or_page_by_page(string[]? ranges, int[] pages) =>
+        Assert.Equal(pages, _pdf.Split(Samples.Pdf(_t.File("s.pdf"), "1", "2", "3"), _t.File("s"), ranges).Select(PdfService.GetPageCount));
+
+    [Theory]
+    [InlineData("x", typeof(FormatException))]
+    [InlineData("2-9", typeof(ArgumentException))]
+    public void Split_rejects_bad_ranges_before_writing(string range, Type error)
+    {
+        Assert.Throws(error, () => _pdf.Split(Samples.Pdf(_t.File("s.pdf"), "1", "2", "3"), _t.File("out"), [range]));
+        Assert.False(Directory.Exists(_t.File("out")));
+    }
+
+    [Fact]
+    public void Rotate_adds_to_the_given_pages()
+    {
+        var src = Samples.Pdf(_t.File("r.pdf"), "1", "2", "3");
+        var once = _pdf.Rotate(src, _t.File("r1.pdf"), 90, "2, 3");
+        int[] Rot(string p) { using var d = PdfReader.Open(p, PdfDocumentOpenMode.Import); return [.. Enumerable.Range(0, 3).Select(i => d.Pages[i].Rotate)]; }
+        Assert.Equal([0, 90, 90], Rot(once));
+        Assert.Equal([270, 0, 0], Rot(_pdf.Rotate(once, _t.File("r2.pdf"), 270, "")));
+        Assert.Equal([0, 0, 0], Rot(src));
+    }
+
+    [Fact]
+    public void Compress_packs_plain_streams_and_never_grows()
+    {
+        using (var doc = new PdfSharp.Pdf.PdfDocument())
+        {
+            doc.Options.CompressContentStreams = false;
+            using (var g = XGraphics.FromPdfPage(doc.AddPage()))
+                for (int i = 0; i < 400; i++) g.DrawLine(XPens.Black, 10, i, 500, i);
+            doc.Save(_t.File("p.pdf"));
+        }
+        var r = _pdf.Compress(_t.File("p.pdf"), _t.File("c.pdf"));
+        Assert.True(r.SavedPercent > 40 && PdfService.GetPageCount(r.OutputPath) == 1);
+        var again = _pdf.Compress(r.OutputPath, _t.File("c2.pdf"));
+        Assert.True(again.NewBytes <= again.OriginalBytes && again.SavedPercent >= 0);
+    }
+}
