@@ -94,7 +94,7 @@ public sealed class PdfService
     }
 
     /// <summary>"3" → 3–3, "2-5" → 2–5, "4-" → 4 bis Ende, "-2" → 1–2.</summary>
-    internal static (int From, int To) Range(string text, int count)
+    private static (int From, int To) Range(string text, int count)
     {
         var bits = text.Split('-', '–');
         if (bits.Length > 2 || !Page(bits[0], 1, out int from) || !Page(bits[^1], count, out int to))

@@ -99,7 +99,7 @@ internal static partial class Detector
         return null;
     }
 
-    internal static bool Mod97(string iban)
+    private static bool Mod97(string iban)
     {
         var s = new string(iban.Where(char.IsAsciiLetterOrDigit).Select(char.ToUpperInvariant).ToArray());
         var digits = new StringBuilder();
@@ -107,7 +107,7 @@ internal static partial class Detector
         return BigInteger.Parse(digits.ToString()) % 97 == 1;
     }
 
-    internal static bool Luhn(string number)
+    private static bool Luhn(string number)
     {
         var d = number.Where(char.IsAsciiDigit).Select(c => c - '0').Reverse().ToArray();
         if (d.Distinct().Count() == 1) return false;
@@ -118,7 +118,7 @@ internal static partial class Detector
         new(start, length, kind, kind is null ? Context(text, start, length) : Mask(text.Substring(start, length), kind.Value));
 
     /// <summary>Maskierte Vorschau: "DE89 •••• •••• •••• ••30 00", "m•••@beispiel.de".</summary>
-    internal static string Mask(string value, FindingKind kind)
+    private static string Mask(string value, FindingKind kind)
     {
         if (kind == FindingKind.Email && value.IndexOf('@') is var at and > 0)
             return value[0] + "•••" + value[at..];

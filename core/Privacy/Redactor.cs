@@ -18,7 +18,7 @@ public sealed record RedactionReport(string OutputPath, int Replacements, bool V
 public static class Redactor
 {
     /// <summary>Resolution of the page images a redacted PDF is rebuilt from (and read back by OCR).</summary>
-    internal const double Dpi = 200;
+    private const double Dpi = 200;
 
     /// <summary>Treffer mit Ort, ohne etwas zu verändern; auch Treffer in den Dokumenteigenschaften.</summary>
     public static List<(string Where, string Preview)> Preview(string path, RedactionSpec spec, IPdfOcr? ocr) =>

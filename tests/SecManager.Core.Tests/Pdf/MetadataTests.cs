@@ -2,19 +2,16 @@ using SecManager.Core.Metadata;
 
 namespace SecManager.Core.Tests.Pdf;
 
-public class MetadataTests : IDisposable
+public class MetadataTests : WithTemp
 {
-    private readonly TempDir _t = new();
-    public void Dispose() => _t.Dispose();
-
     [Fact]
     public void Docx_author_is_shown_and_gone_from_the_clean_copy()
     {
-        var src = Samples.Docx(_t.File("a.docx"), "Max Muster", ["Text"]);
+        var src = Samples.Docx(F("a.docx"), "Max Muster", ["Text"]);
         Assert.Contains(new MetaField("Autor", "Max Muster"), MetadataService.Inspect(src));
 
         var (outPath, kept) = MetadataService.Clean(src, null);
-        Assert.Equal((_t.File("a_bereinigt.docx"), 0), (outPath, kept.Count));
+        Assert.Equal((F("a_bereinigt.docx"), 0), (outPath, kept.Count));
         Assert.Empty(MetadataService.Inspect(outPath));
         Assert.Contains(new MetaField("Autor", "Max Muster"), MetadataService.Inspect(src));
     }
@@ -26,13 +23,13 @@ public class MetadataTests : IDisposable
         {
             doc.AddPage();
             doc.Info.Title = "Geheimprojekt";
-            doc.Save(_t.File("t.pdf"));
+            doc.Save(F("t.pdf"));
         }
-        var before = MetadataService.Inspect(_t.File("t.pdf"));
+        var before = MetadataService.Inspect(F("t.pdf"));
         Assert.Contains(new MetaField("Titel", "Geheimprojekt"), before);
         Assert.Contains(new MetaField("XMP dc:title", "Geheimprojekt"), before);
 
-        var (outPath, kept) = MetadataService.Clean(_t.File("t.pdf"), _t.File("c.pdf"));
+        var (outPath, kept) = MetadataService.Clean(F("t.pdf"), F("c.pdf"));
         Assert.Empty(kept);
         Assert.DoesNotContain(MetadataService.Inspect(outPath), f => f.Value.Contains("Geheimprojekt"));
     }
@@ -42,9 +39,9 @@ public class MetadataTests : IDisposable
     [InlineData("x.txt", typeof(NotSupportedException))]
     public void Unreadable_files_raise_what_the_page_catches(string name, Type error)
     {
-        File.WriteAllText(_t.File(name), "kein Dokument");
-        Assert.Throws(error, () => MetadataService.Inspect(_t.File(name)));
-        Assert.Throws(error, () => MetadataService.Clean(_t.File(name), null));
-        Assert.False(File.Exists(_t.File("x_bereinigt" + Path.GetExtension(name))));
+        File.WriteAllText(F(name), "kein Dokument");
+        Assert.Throws(error, () => MetadataService.Inspect(F(name)));
+        Assert.Throws(error, () => MetadataService.Clean(F(name), null));
+        Assert.False(File.Exists(F("x_bereinigt" + Path.GetExtension(name))));
     }
 }

@@ -4,18 +4,16 @@ using SecManager.Core.Pdf;
 
 namespace SecManager.Core.Tests.Pdf;
 
-public class PdfServiceTests : IDisposable
+public class PdfServiceTests : WithTemp
 {
     private readonly PdfService _pdf = new();
-    private readonly TempDir _t = new();
-    public void Dispose() => _t.Dispose();
 
     [Fact]
     public void Merge_adds_up_pages_even_onto_an_input()
     {
-        var a = Samples.Pdf(_t.File("a.pdf"), "A1", "A2");
-        var b = Samples.Pdf(_t.File("b.pdf"), "B1");
-        Assert.Equal(3, PdfService.GetPageCount(_pdf.Merge([a, b], _t.File("out.pdf"))));
+        var a = Samples.Pdf(F("a.pdf"), "A1", "A2");
+        var b = Samples.Pdf(F("b.pdf"), "B1");
+        Assert.Equal(3, PdfService.GetPageCount(_pdf.Merge([a, b], F("out.pdf"))));
         Assert.Equal(3, PdfService.GetPageCount(_pdf.Merge([a, b], a)));
     }
 
@@ -24,25 +22,25 @@ public class PdfServiceTests : IDisposable
     [InlineData(new[] { "2-" }, new[] { 2 })]
     [InlineData(null, new[] { 1, 1, 1 })]
     public void Split_by_ranges_or_page_by_page(string[]? ranges, int[] pages) =>
-        Assert.Equal(pages, _pdf.Split(Samples.Pdf(_t.File("s.pdf"), "1", "2", "3"), _t.File("s"), ranges).Select(PdfService.GetPageCount));
+        Assert.Equal(pages, _pdf.Split(Samples.Pdf(F("s.pdf"), "1", "2", "3"), F("s"), ranges).Select(PdfService.GetPageCount));
 
     [Theory]
     [InlineData("x", typeof(FormatException))]
     [InlineData("2-9", typeof(ArgumentException))]
     public void Split_rejects_bad_ranges_before_writing(string range, Type error)
     {
-        Assert.Throws(error, () => _pdf.Split(Samples.Pdf(_t.File("s.pdf"), "1", "2", "3"), _t.File("out"), [range]));
-        Assert.False(Directory.Exists(_t.File("out")));
+        Assert.Throws(error, () => _pdf.Split(Samples.Pdf(F("s.pdf"), "1", "2", "3"), F("out"), [range]));
+        Assert.False(Directory.Exists(F("out")));
     }
 
     [Fact]
     public void Rotate_adds_to_the_given_pages()
     {
-        var src = Samples.Pdf(_t.File("r.pdf"), "1", "2", "3");
-        var once = _pdf.Rotate(src, _t.File("r1.pdf"), 90, "2, 3");
+        var src = Samples.Pdf(F("r.pdf"), "1", "2", "3");
+        var once = _pdf.Rotate(src, F("r1.pdf"), 90, "2, 3");
         int[] Rot(string p) { using var d = PdfReader.Open(p, PdfDocumentOpenMode.Import); return [.. Enumerable.Range(0, 3).Select(i => d.Pages[i].Rotate)]; }
         Assert.Equal([0, 90, 90], Rot(once));
-        Assert.Equal([270, 0, 0], Rot(_pdf.Rotate(once, _t.File("r2.pdf"), 270, "")));
+        Assert.Equal([270, 0, 0], Rot(_pdf.Rotate(once, F("r2.pdf"), 270, "")));
         Assert.Equal([0, 0, 0], Rot(src));
     }
 
@@ -54,11 +52,11 @@ public class PdfServiceTests : IDisposable
             doc.Options.CompressContentStreams = false;
             using (var g = XGraphics.FromPdfPage(doc.AddPage()))
                 for (int i = 0; i < 400; i++) g.DrawLine(XPens.Black, 10, i, 500, i);
-            doc.Save(_t.File("p.pdf"));
+            doc.Save(F("p.pdf"));
         }
-        var r = _pdf.Compress(_t.File("p.pdf"), _t.File("c.pdf"));
+        var r = _pdf.Compress(F("p.pdf"), F("c.pdf"));
         Assert.True(r.SavedPercent > 40 && PdfService.GetPageCount(r.OutputPath) == 1);
-        var again = _pdf.Compress(r.OutputPath, _t.File("c2.pdf"));
+        var again = _pdf.Compress(r.OutputPath, F("c2.pdf"));
         Assert.True(again.NewBytes <= again.OriginalBytes && again.SavedPercent >= 0);
     }
 }

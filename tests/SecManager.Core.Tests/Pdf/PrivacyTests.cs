@@ -2,28 +2,25 @@ using SecManager.Core.Privacy;
 
 namespace SecManager.Core.Tests.Pdf;
 
-public class PrivacyTests : IDisposable
+public class PrivacyTests : WithTemp
 {
-    private readonly TempDir _t = new();
-    public void Dispose() => _t.Dispose();
-
     [Fact]
     public void Scan_finds_each_kind_with_its_place_and_skips_unreadable_files()
     {
-        File.WriteAllText(_t.File("kunde.txt"), "Hallo\nIBAN: DE89 3704 0044 0532 0130 00\nMail an max.muster@beispiel.de");
-        Samples.Docx(_t.File("brief.docx"), null, ["Betreff"], ["Rückruf unter ", "+49 30 1234567"]);
-        Samples.Pdf(_t.File("karte.pdf"), "Deckblatt", "Text\nKarte 4111 1111 1111 1111 gueltig");
-        File.WriteAllText(_t.File("kaputt.docx"), "kein zip");
-        File.WriteAllText(_t.File("bild.png"), "");
+        File.WriteAllText(F("kunde.txt"), "Hallo\nIBAN: DE89 3704 0044 0532 0130 00\nMail an max.muster@beispiel.de");
+        Samples.Docx(F("brief.docx"), null, ["Betreff"], ["Rückruf unter ", "+49 30 1234567"]);
+        Samples.Pdf(F("karte.pdf"), "Deckblatt", "Text\nKarte 4111 1111 1111 1111 gueltig");
+        File.WriteAllText(F("kaputt.docx"), "kein zip");
+        File.WriteAllText(F("bild.png"), "");
 
-        var r = new PrivacyScanner { Ocr = null }.Scan([_t.Path], default);
+        var r = new PrivacyScanner { Ocr = null }.Scan([T.Path], default);
 
         Assert.Equal(3, r.FilesScanned);
         Assert.Equal(["brief.docx Absatz 2 Telefon", "karte.pdf Seite 2 2 CardNumber", "kunde.txt Zeile 2 Iban", "kunde.txt Zeile 3 Email"],
             r.Findings.Select(f => $"{Path.GetFileName(f.File)} {f.Location}{(f.Location.StartsWith("Seite") ? " " + f.Line : "")} {f.Kind}").Order());
         Assert.DoesNotContain(r.Findings, f => f.Preview.Contains("0532") || f.Preview.Contains("max.muster"));
-        Assert.StartsWith(_t.File("kaputt.docx") + " (", Assert.Single(r.Skipped));
-        Assert.Throws<OperationCanceledException>(() => new PrivacyScanner().Scan([_t.Path], new CancellationToken(true)));
+        Assert.StartsWith(F("kaputt.docx") + " (", Assert.Single(r.Skipped));
+        Assert.Throws<OperationCanceledException>(() => new PrivacyScanner().Scan([T.Path], new CancellationToken(true)));
     }
 
     [Theory]
@@ -44,7 +41,7 @@ public class PrivacyTests : IDisposable
     [Fact]
     public void Pages_without_text_layer_are_read_by_ocr()
     {
-        var pdf = Samples.Pdf(_t.File("scan.pdf"), "");
+        var pdf = Samples.Pdf(F("scan.pdf"), "");
         Assert.Empty(new PrivacyScanner().Scan([pdf], default).Findings);
         var f = Assert.Single(new PrivacyScanner { Ocr = new FixedOcr(new OcrWord("a@b.de", 95, 60, 40, 12, 0)) }.Scan([pdf], default).Findings);
         Assert.Equal(("Seite 1 (Texterkennung)", FindingKind.Email), (f.Location, f.Kind));

@@ -7,6 +7,14 @@ using UglyToad.PdfPig.Writer;
 
 namespace SecManager.Core.Tests.Pdf;
 
+/// <summary>A fresh temp folder per test; F(name) is a path in it.</summary>
+public abstract class WithTemp : IDisposable
+{
+    protected readonly TempDir T = new();
+    protected string F(string name) => T.File(name);
+    public void Dispose() => T.Dispose();
+}
+
 internal static class Samples
 {
     /// <summary>One A4 page per text ("" = no text layer), lines split by '\n'.</summary>
