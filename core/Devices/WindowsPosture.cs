@@ -1,0 +1,86 @@
+using System.Globalization;
+using System.Management;
+using System.Runtime.InteropServices;
+using System.Runtime.Versioning;
+using Microsoft.Win32;
+
+namespace SecManager.Core.Devices;
+
+/// <summary>Zustand dieses Geräts für den Master: Betriebssystem, Firewall, Virenschutz, Verschlüsselung, Updates.</summary>
+public static class WindowsPosture
+{
+    /// <summary>Schlüssel/Wert-Paare; "on", "off" oder "unknown" für die Schutzfunktionen.</summary>
+    public static Dictionary<string, string> Collect()
+    {
+        var d = new Dictionary<string, string>
+        {
+            ["hostname"] = Environment.MachineName,
+            ["os"] = RuntimeInformation.OSDescription,
+            ["osVersion"] = Environment.OSVersion.Version.ToString(),
+            ["architecture"] = RuntimeInformation.OSArchitecture.ToString(),
+            ["firewall"] = "unknown", ["antivirus"] = "unknown", ["encryption"] = "unknown", ["lastUpdate"] = "unknown"
+        };
+        if (OperatingSystem.IsWindows()) CollectWindows(d);
+        return d;
+    }
+
+    [SupportedOSPlatform("windows")]
+    private static void CollectWindows(Dictionary<string, string> d)
+    {
+        Try(() =>
+        {
+            using var k = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion");
+            if (k?.GetValue("ProductName") is string p) d["os"] = p + (k.GetValue("DisplayVersion") is string v ? " " + v : "");
+            if (k?.GetValue("CurrentBuild") is string b) d["osVersion"] = $"10.0.{b}.{k.GetValue("UBR") ?? 0}";
+        });
+        Try(() =>
+        {
+            // All three profiles (domain, private, public) must be switched on.
+            var on = new[] { "DomainProfile", "StandardProfile", "PublicProfile" }.Select(p =>
+                Registry.GetValue(@"HKEY_LOCAL_MACHINE\SYSTEM\CurrentControlSet\Services\SharedAccess\Parameters\FirewallPolicy\" + p, "EnableFirewall", null) as int?).ToList();
+            if (on.All(v => v != null)) d["firewall"] = on.All(v => v == 1) ? "on" : "off";
+        });
+        Try(() =>
+        {
+            // Security Center (client Windows): bit 0x1000 of productState means real-time protection on.
+            var av = Query(@"root\SecurityCenter2", "SELECT displayName, productState FROM AntiVirusProduct");
+            if (av.Count > 0)
+            {
+                d["antivirus"] = av.Any(o => (Convert.ToInt64(o["productState"]) & 0x1000) != 0) ? "on" : "off";
+                d["antivirusName"] = string.Join(", ", av.Select(o => o["displayName"]?.ToString()).Distinct());
+            }
+            else if (Query(@"root\Microsoft\Windows\Defender", "SELECT RealTimeProtectionEnabled FROM MSFT_MpComputerStatus").FirstOrDefault() is { } mp)
+                (d["antivirus"], d["antivirusName"]) = (mp["RealTimeProtectionEnabled"] is true ? "on" : "off", "Microsoft Defender");
+        });
+        Try(() =>
+        {
+            // BitLocker on the system drive; reading it needs administrator rights, else it stays unknown.
+            var sys = Environment.GetEnvironmentVariable("SystemDrive") ?? "C:";
+            var vol = Query(@"root\CIMV2\Security\MicrosoftVolumeEncryption",
+                $"SELECT ProtectionStatus FROM Win32_EncryptableVolume WHERE DriveLetter = '{sys.Replace("'", "")}'").FirstOrDefault();
+            if (vol?["ProtectionStatus"] is { } ps) d["encryption"] = Convert.ToInt32(ps) switch { 1 => "on", 0 => "off", _ => "unknown" };
+        });
+        Try(() =>
+        {
+            var last = Query(@"root\CIMV2", "SELECT InstalledOn FROM Win32_QuickFixEngineering")
+                .Select(o => DateTime.TryParse(o["InstalledOn"]?.ToString(), CultureInfo.InvariantCulture, DateTimeStyles.None, out var t) ? t : (DateTime?)null)
+                .Max();
+            if (last != null) d["lastUpdate"] = last.Value.ToString("yyyy-MM-dd");
+        });
+    }
+
+    [SupportedOSPlatform("windows")]
+    private static List<ManagementBaseObject> Query(string scope, string wql)
+    {
+        using var s = new ManagementObjectSearcher(scope, wql);
+        return s.Get().Cast<ManagementBaseObject>().ToList();
+    }
+
+    // A part that cannot be read (no rights, service off, class missing) keeps "unknown".
+    private static void Try(Action read)
+    {
+        try { read(); }
+        catch (Exception ex) when (ex is ManagementException or COMException or UnauthorizedAccessException
+            or System.Security.SecurityException or InvalidCastException or FormatException or IOException) { }
+    }
+}
