@@ -24,6 +24,15 @@ public sealed class DeviceTests : IDisposable
         return a;
     }
 
+    private async Task<DeviceAgent> Running()
+    {
+        var a = await Enrolled();
+        a.Interval = TimeSpan.FromMilliseconds(50);
+        a.Start();
+        await Until(() => a.State.LastCheckin != null);
+        return a;
+    }
+
     [Fact]
     public void Link_fills_url_fingerprint_and_code_or_is_null()
     {
@@ -109,10 +118,7 @@ public sealed class DeviceTests : IDisposable
     [Fact]
     public async Task Start_checks_in_periodically_while_enrolled()
     {
-        using var a = await Enrolled();
-        a.Interval = TimeSpan.FromMilliseconds(50);
-        a.Start();
-        await Until(() => a.State.LastCheckin != null);
+        using var a = await Running();
         var first = a.State.LastCheckin;
         await Until(() => a.State.LastCheckin != first);
         Assert.NotEqual(first, a.State.LastCheckin);
@@ -121,10 +127,7 @@ public sealed class DeviceTests : IDisposable
     [Fact]
     public async Task Unenroll_forgets_the_master_and_stops_checkins()
     {
-        using var a = await Enrolled();
-        a.Interval = TimeSpan.FromMilliseconds(50);
-        a.Start();
-        await Until(() => a.State.LastCheckin != null);
+        using var a = await Running();
         a.Unenroll();
         await Task.Delay(200);
         Assert.Equal((false, null, ""), (a.State.Enrolled, a.State.LastCheckin, a.State.Url));
