@@ -1,4 +1,5 @@
 using SecManager.Core.Presentation;
+using SecManager.Core.Privacy;
 using Xunit;
 
 namespace SecManager.Core.Tests.Presentation;
@@ -44,22 +45,26 @@ public class PresentationTests
     public void Save_to_an_unwritable_place_does_not_throw()
     {
         using var dir = new TempDir();
-        File.WriteAllText(dir.File("file"), "");
-        new ProfileStore(Path.Combine(dir.File("file"), "profiles.json")).Save([new PresentationProfile()]);
+        File.WriteAllText(dir.File("f"), "");
+        new ProfileStore(Path.Combine(dir.File("f"), "profiles.json")).Save([new PresentationProfile()]);
     }
 
     [Fact]
-    public void Missing_items_are_reported_as_failed_and_End_without_Start_is_harmless()
+    public void End_without_Start_does_not_throw() => new PresentationService().End();
+
+    [Fact]
+    public void Start_with_a_text_item_holding_an_IBAN_reports_it()
     {
         using var dir = new TempDir();
-        var service = new PresentationService();
-        service.End();
-        var report = service.Start(new PresentationProfile
+        File.WriteAllText(dir.File("notizen.txt"), "Agenda\nKonto: DE89 3704 0044 0532 0130 00\n");
+        var opened = new List<string>();
+        var report = new PresentationService { Open = opened.Add }.Start(new PresentationProfile
         {
-            Items = [dir.File("fehlt.pptx")], MinimizeOtherWindows = false, CheckDocumentsForSensitiveContent = false,
+            Items = [dir.File("notizen.txt"), dir.File("fehlt.pptx")], MinimizeOtherWindows = false,
         });
-        Assert.Empty(report.Started);
         Assert.Equal("fehlt.pptx: Datei nicht gefunden", Assert.Single(report.Failed));
-        service.End();
+        Assert.Equal([dir.File("notizen.txt")], opened);
+        var f = Assert.Single(report.SensitiveFindings);
+        Assert.Equal((dir.File("notizen.txt"), 2, FindingKind.Iban), (f.File, f.Line, f.Kind));
     }
 }
