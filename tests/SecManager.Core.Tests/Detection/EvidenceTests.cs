@@ -9,7 +9,7 @@ namespace SecManager.Core.Tests.Detection;
 public class EvidenceTests
 {
     [Fact]
-    public void Ransomware_alert_gives_a_zip_with_numbered_samples_notes_scrubbed_events_and_its_hash()
+    public async Task Ransomware_alert_gives_a_zip_with_numbered_samples_notes_scrubbed_events_and_its_hash()
     {
         using var dir = new TempDir();
         var docs = Directory.CreateDirectory(dir.File("docs")).FullName;
@@ -18,7 +18,7 @@ public class EvidenceTests
         using var log0 = new TempDir();
         var backup = new BackupService(() => s, new EventLog(log0.File("events.jsonl")), dir.Path, new WmiVssEngine());
         File.WriteAllText(Path.Combine(docs, "bericht.docx"), "Original");
-        Assert.NotNull(backup.RunAsync("manual", "t").Result);
+        Assert.NotNull(await backup.RunAsync("manual", "t"));
         File.Delete(Path.Combine(docs, "bericht.docx"));
         var locked = RandomNumberGenerator.GetBytes(8192);
         File.WriteAllBytes(Path.Combine(docs, "bericht.docx.locked"), locked);
