@@ -6,13 +6,33 @@ public sealed record PatternCounts(int NdbCount, int LdbCount, int SectionCount)
 /// <summary>Geladene ClamAV-Signaturen.</summary>
 public sealed class SignatureStore
 {
-    public static string DefaultDir => throw new NotImplementedException("Engine");
+    const string LinuxSystemDir = "/var/lib/secmanager/signatures";
+    volatile SignatureDb _db = new();
+
+    /// <summary>Signaturordner des Rechners (ProgramData; unter Linux /var/lib, falls eingerichtet, sonst im Profil).</summary>
+    public static string DefaultDir => OperatingSystem.IsWindows()
+        ? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "SecManager", "Signatures")
+        : Directory.Exists(LinuxSystemDir) ? LinuxSystemDir
+        : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "SecManager", "Signatures");
+
     public bool Loaded { get; internal set; }
-    public int Count => throw new NotImplementedException("Engine");
-    public IReadOnlyList<string> Sources => throw new NotImplementedException("Engine");
-    public DateTime? Newest => throw new NotImplementedException("Engine");
+
+    /// <summary>Hash-Signaturen über ganze Dateien (.hdb/.hsb).</summary>
+    public int Count => _db.Hashes.Count;
+    public IReadOnlyList<string> Sources => _db.Sources;
+    public DateTime? Newest => _db.Newest;
+
+    /// <summary>Pro: lädt zusätzlich Muster (.ndb), Logik (.ldb) und PE-Abschnitte (.mdb/.msb).</summary>
     public bool AllowExtended { get; set; }
-    public int PatternCount => throw new NotImplementedException("Engine");
-    public PatternCounts Patterns => throw new NotImplementedException("Engine");
-    public bool IsStale(int days) => throw new NotImplementedException("Engine");
+    public int PatternCount => _db.Patterns.NdbCount + _db.Patterns.LdbCount + _db.Sections.Count;
+    public PatternCounts Patterns => new(_db.Patterns.NdbCount, _db.Patterns.LdbCount, _db.Sections.Count);
+    public bool IsStale(int days) => Newest is not { } n || n < DateTime.Now.AddDays(-days);
+
+    internal SignatureDb Db => _db;
+
+    internal void Set(SignatureDb db)
+    {
+        _db = db;
+        Loaded = true;
+    }
 }
