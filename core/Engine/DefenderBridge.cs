@@ -1,3 +1,6 @@
+using System.ComponentModel;
+using System.Diagnostics;
+
 namespace SecManager.Core.Engine;
 
 public enum DefenderOutcome { NoThreat, ThreatFound, Error, NotAvailable }
@@ -6,6 +9,50 @@ public sealed record DefenderResult(DefenderOutcome Outcome, string Output);
 /// <summary>Microsoft Defender als zweite Meinung (MpCmdRun).</summary>
 public static class DefenderBridge
 {
-    public static string? FindMpCmdRun() => throw new NotImplementedException("Engine");
-    public static Task<DefenderResult> ScanAsync(string path, CancellationToken ct) => throw new NotImplementedException("Engine");
+    /// <summary>Pfad zu MpCmdRun.exe oder null (außerhalb von Windows immer).</summary>
+    public static string? FindMpCmdRun()
+    {
+        // The Program Files copy is present on every Windows 10/11; updated platforms add newer copies under ProgramData.
+        if (!OperatingSystem.IsWindows()) return null;
+        var exe = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "Windows Defender", "MpCmdRun.exe");
+        return File.Exists(exe) ? exe : null;
+    }
+
+    /// <summary>Prüft eine Datei oder einen Ordner, ohne etwas zu entfernen (Exit 0: sauber, 2: Bedrohung).</summary>
+    public static async Task<DefenderResult> ScanAsync(string path, CancellationToken ct)
+    {
+        if (FindMpCmdRun() is not { } exe)
+            return new(DefenderOutcome.NotAvailable, "Microsoft Defender (MpCmdRun.exe) ist auf diesem System nicht verfügbar.");
+        var psi = new ProcessStartInfo(exe) { UseShellExecute = false, RedirectStandardOutput = true, CreateNoWindow = true };
+        foreach (var a in new[] { "-Scan", "-ScanType", "3", "-File", path, "-DisableRemediation" }) psi.ArgumentList.Add(a);
+        Process p;
+        try
+        {
+            p = Process.Start(psi) ?? throw new InvalidOperationException("MpCmdRun wurde nicht gestartet.");
+        }
+        catch (Exception ex) when (ex is Win32Exception or InvalidOperationException)
+        {
+            return new(DefenderOutcome.Error, "Microsoft Defender ließ sich nicht starten: " + ex.Message);
+        }
+        using (p)
+        {
+            var output = p.StandardOutput.ReadToEndAsync(CancellationToken.None);
+            try
+            {
+                await p.WaitForExitAsync(ct);
+            }
+            catch (OperationCanceledException)
+            {
+                try { p.Kill(true); } catch (Exception ex) when (ex is InvalidOperationException or Win32Exception) { }
+                throw;
+            }
+            string text = (await output).Trim();
+            return p.ExitCode switch
+            {
+                0 => new(DefenderOutcome.NoThreat, text),
+                2 => new(DefenderOutcome.ThreatFound, text),
+                _ => new(DefenderOutcome.Error, $"MpCmdRun endete mit Code {p.ExitCode}: {text}"),
+            };
+        }
+    }
 }
