@@ -16,7 +16,7 @@ internal static class Authenticode
         Marshal.StructureToPtr(file, pFile, false);
         try
         {
-            // No UI, no revocation check and no network retrieval: the answer must come from the file itself.
+            // No UI, no revocation check, no network retrieval.
             var data = new TrustData { Size = Marshal.SizeOf<TrustData>(), UiChoice = 2, UnionChoice = 1, File = pFile, ProviderFlags = 0x1000 };
             var action = new Guid("00AAC56B-CD44-11d0-8CC2-00C04FC295EE"); // WINTRUST_ACTION_GENERIC_VERIFY_V2
             return WinVerifyTrust(new IntPtr(-1), ref action, ref data) == 0;

@@ -12,13 +12,12 @@ public static class DefenderBridge
     /// <summary>Pfad zu MpCmdRun.exe oder null (außerhalb von Windows immer).</summary>
     public static string? FindMpCmdRun()
     {
-        // The Program Files copy is present on every Windows 10/11; updated platforms add newer copies under ProgramData.
         if (!OperatingSystem.IsWindows()) return null;
         var exe = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "Windows Defender", "MpCmdRun.exe");
         return File.Exists(exe) ? exe : null;
     }
 
-    /// <summary>Prüft eine Datei oder einen Ordner, ohne etwas zu entfernen (Exit 0: sauber, 2: Bedrohung).</summary>
+    /// <summary>Prüft Datei oder Ordner ohne Entfernen (Exit 0: sauber, 2: Bedrohung).</summary>
     public static async Task<DefenderResult> ScanAsync(string path, CancellationToken ct)
     {
         if (FindMpCmdRun() is not { } exe)
@@ -28,7 +27,7 @@ public static class DefenderBridge
         Process p;
         try
         {
-            p = Process.Start(psi) ?? throw new InvalidOperationException("MpCmdRun wurde nicht gestartet.");
+            p = Process.Start(psi)!;
         }
         catch (Exception ex) when (ex is Win32Exception or InvalidOperationException)
         {

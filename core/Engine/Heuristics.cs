@@ -20,13 +20,12 @@ internal static partial class Heuristics
         (50, "löscht Schattenkopien oder die Wiederherstellung", ["delete shadows", "shadowcopy delete", "wbadmin delete catalog", "recoveryenabled no"]),
         (35, "schaltet den Virenschutz ab", ["disablerealtimemonitoring", "add-mppreference -exclusionpath", "set-mppreference -disable"]),
         (15, "richtet Autostart ein", ["\\currentversion\\run", "schtasks /create", "register-scheduledtask", "\\start menu\\programs\\startup"]),
-        (10, "schreibt Dateien oder verschleiert Text", ["adodb.stream", "writeallbytes", "string.fromcharcode", "chrw(", "[char]"]),
         (15, "startet beim Öffnen automatisch", ["autoopen", "auto_open", "document_open", "workbook_open", "autoexec"]),
     ];
 
     static readonly string[] Scripts = [".ps1", ".psm1", ".vbs", ".vbe", ".js", ".jse", ".wsf", ".hta", ".bat", ".cmd"];
     static readonly string[] Runnable = [.. Scripts, ".exe", ".scr", ".com", ".pif", ".lnk", ".msi"];
-    static readonly string[] Documents = [".pdf", ".doc", ".docx", ".xls", ".xlsx", ".ppt", ".pptx", ".txt", ".rtf", ".jpg", ".jpeg", ".png", ".gif", ".mp3", ".mp4", ".zip"];
+    static readonly string[] Documents = [".pdf", ".doc", ".docx", ".xls", ".xlsx", ".ppt", ".pptx", ".txt", ".rtf", ".jpg", ".jpeg", ".png", ".zip"];
 
     [GeneratedRegex("[a-z0-9+/]{200,}")]
     private static partial Regex LongBase64();

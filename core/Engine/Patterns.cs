@@ -36,7 +36,7 @@ internal readonly record struct Offset(char Kind, int N, int Section, int Shift)
 }
 
 /// <summary>Körpersignatur (.ndb oder Teilsignatur einer .ldb). Das Hexmuster wird erst zum regulären Ausdruck
-/// (über die Datei als Latin-1-Text), wenn seine Ankerbytes in einer Datei vorkommen.</summary>
+/// über die Datei als Latin-1-Text, sobald seine Ankerbytes vorkommen, und prüft möglichst nur dort.</summary>
 internal sealed class BodySig
 {
     internal required string Name, Hex;
@@ -45,23 +45,25 @@ internal sealed class BodySig
     internal Offset Off = Offset.Any;
     internal LogicSig? Owner;
     internal int Sub;
-    Regex? _re;
+    /// <summary>Bytes from the start of a match to the anchor, -1 if a variable gap lies between.</summary>
+    int _before;
+    Regex? _at, _scan;
 
     /// <summary>null, wenn Teile nicht auswertbar sind ((B), (L) …) oder vier feste Bytes am Stück fehlen.</summary>
     internal static BodySig? Parse(string name, string hex)
     {
-        var runs = new List<List<byte>> { new() };
+        var runs = new List<(int Start, List<byte> Bytes)> { (0, []) };
         if (Translate(hex, runs) == null) return null;
-        // Anchor: four fixed bytes in a row, preferably varied and not filler (00, FF, CC, 90, 20).
-        var best = runs.SelectMany(r => Enumerable.Range(0, Math.Max(0, r.Count - 3)).Select(i => r.GetRange(i, 4)))
-            .MaxBy(b => b.Distinct().Count() * 2 - b.Count(x => x is 0 or 0xFF or 0xCC or 0x90 or 0x20));
-        return best == null ? null : new BodySig { Name = name, Hex = hex, Anchor = (uint)(best[0] | best[1] << 8 | best[2] << 16 | best[3] << 24) };
+        // Anchor: four fixed bytes in a row, preferably at a fixed distance from the start, varied and not filler.
+        var (at, b) = runs.SelectMany(r => Enumerable.Range(0, Math.Max(0, r.Bytes.Count - 3)).Select(i => (At: r.Start < 0 ? -1 : r.Start + i, B: r.Bytes.GetRange(i, 4))))
+            .MaxBy(w => (w.At < 0 ? 0 : 100) + w.B.Distinct().Count() * 2 - w.B.Count(x => x is 0 or 0xFF or 0xCC or 0x90 or 0x20));
+        return b == null ? null : new BodySig { Name = name, Hex = hex, _before = at, Anchor = (uint)(b[0] | b[1] << 8 | b[2] << 16 | b[3] << 24) };
     }
 
-    static string? Translate(string hex, List<List<byte>>? runs)
+    static string? Translate(string hex, List<(int Start, List<byte> Bytes)>? runs)
     {
         var re = new StringBuilder();
-        for (int i = 0; i < hex.Length;)
+        for (int i = 0, at = 0; i < hex.Length;)
         {
             char c = hex[i];
             if (c is '*' or '{' or '[')
@@ -71,6 +73,7 @@ internal sealed class BodySig
                 int lo = 0, hi = int.MaxValue;
                 if (r.Length is 0 or > 2 || r[0].Length + r.Length == 1 || !r.All(x => x.All(char.IsAsciiDigit)) || r[0].Length > 0 && !int.TryParse(r[0], out lo) || r[^1].Length > 0 && !int.TryParse(r[^1], out hi) || lo > hi) return null;
                 re.Append(r.Length == 1 ? $".{{{r[0]}}}" : $".{{{(r[0].Length == 0 ? "0" : r[0])},{r[1]}}}?");
+                at = r.Length == 1 && at >= 0 ? at + lo : -1;
                 i = j + 1;
             }
             else if (c == '(' || c == '!' && i + 1 < hex.Length && hex[i + 1] == '(')
@@ -82,30 +85,42 @@ internal sealed class BodySig
                 if (options.Contains(null)) return null;
                 string group = "(?:" + string.Join('|', options) + ")";
                 re.Append(c == '!' ? $"(?!{group}).{{{alts[0].Length / 2}}}" : group);
+                at = at < 0 ? -1 : at + alts[0].Length / 2;
                 i = j + 1;
             }
             else if (i + 1 < hex.Length && Nibble(hex[i]) is var h and >= -1 && Nibble(hex[i + 1]) is var l and >= -1)
             {
                 re.Append(h >= 0 && l >= 0 ? $"\\x{h << 4 | l:X2}" : h >= 0 ? $"[\\x{h:X}0-\\x{h:X}F]"
                     : l >= 0 ? "[" + string.Concat(Enumerable.Range(0, 16).Select(x => $"\\x{x:X}{l:X}")) + "]" : ".");
-                if (h >= 0 && l >= 0) runs?[^1].Add((byte)(h << 4 | l));
+                if (h >= 0 && l >= 0) runs?[^1].Bytes.Add((byte)(h << 4 | l));
+                at = at < 0 ? -1 : at + 1;
                 i += 2;
-                continue;
+                if (h >= 0 && l >= 0) continue;
             }
             else return null;
-            runs?.Add([]);
+            runs?.Add((at, []));
         }
         return re.ToString();
     }
 
     static int Nibble(char c) => char.IsAsciiHexDigit(c) ? Convert.ToInt32(c.ToString(), 16) : c == '?' ? -1 : -2;
 
-    internal int Count(string text, PeFile? pe, int max)
+    /// <summary>Treffer im erlaubten Bereich (höchstens max): an den Ankerstellen, sonst per Suche.</summary>
+    internal int Count(string text, PeFile? pe, List<int>? anchors, int max, Action tick)
     {
         if (!Off.Range(text.Length, pe, out var lo, out var hi)) return 0;
-        _re ??= new Regex(Translate(Hex, null)!, RegexOptions.Singleline | RegexOptions.CultureInvariant, TimeSpan.FromSeconds(5));
+        const RegexOptions options = RegexOptions.Singleline | RegexOptions.CultureInvariant;
         int n = 0;
-        for (var m = _re.Match(text, (int)lo); m.Success && m.Index <= hi && n < max; m = m.NextMatch()) n++;
+        if (_before >= 0 && anchors != null)
+        {
+            _at ??= new Regex(@"\G(?:" + Translate(Hex, null) + ")", options, TimeSpan.FromSeconds(5));
+            foreach (var p in anchors)
+                if (p - _before >= lo && p - _before <= hi && n < max && _at.IsMatch(text, p - _before)) n++;
+                else tick();
+            return n;
+        }
+        _scan ??= new Regex(Translate(Hex, null)!, options, TimeSpan.FromSeconds(5));
+        for (var m = _scan.Match(text, (int)lo); m.Success && m.Index <= hi && n < max; m = m.NextMatch(), tick()) n++;
         return n;
     }
 }
@@ -186,7 +201,7 @@ internal sealed class LogicSig
 /// <summary>Alle Muster- und Logiksignaturen, über je vier Ankerbytes indiziert.</summary>
 internal sealed class PatternSet
 {
-    /// <summary>ClamAV target types judged by the raw file: any, PE, ELF, PDF.</summary>
+    // ClamAV target types judged on the raw file: any, PE, ELF, PDF
     static readonly byte[] Targets = [0, 1, 6, 10];
     readonly Dictionary<uint, List<BodySig>> _anchors = [];
     ulong[]? _filter;
@@ -217,7 +232,7 @@ internal sealed class PatternSet
             var r = t[^1].Split('-');
             if (t.Length == 2 && t[0] == "Target" && byte.TryParse(t[1], out var target) && Targets.Contains(target)) ls.Target = target;
             else if (t.Length == 2 && t[0] == "FileSize" && r.Length <= 2 && long.TryParse(r[0], out var a) && long.TryParse(r[^1], out var b)) ls.Size = (a, b);
-            else if (t[0] != "Engine") return false; // containers, icons, sections, handler types: not evaluated here
+            else if (t[0] != "Engine") return false; // containers, icons, sections …: not evaluated
         }
         var subs = new List<BodySig>();
         for (int i = 3; i < p.Length; i++)
@@ -251,20 +266,27 @@ internal sealed class PatternSet
             if (Stopwatch.GetTimestamp() >= deadline) throw new TimeoutException();
         }
         var candidates = new HashSet<BodySig>();
+        var seen = new Dictionary<uint, List<int>?>();
         for (int i = 0; _filter != null && i + 4 <= d.Length; i++)
         {
             if ((i & 0xFFFF) == 0) Tick();
             uint k = (uint)(d[i] | d[i + 1] << 8 | d[i + 2] << 16);
-            if ((_filter[k >> 6] & 1UL << (int)(k & 63)) != 0 && _anchors.TryGetValue(k | (uint)d[i + 3] << 24, out var list))
+            if ((_filter[k >> 6] & 1UL << (int)(k & 63)) == 0 || !_anchors.TryGetValue(k |= (uint)d[i + 3] << 24, out var list)) continue;
+            if (!seen.TryGetValue(k, out var at))
+            {
+                seen[k] = at = [];
                 candidates.UnionWith(list.Where(s => s.Owner != null || (s.Target == 0 || s.Target == kind) && !ignored.Contains(s.Name)));
+            }
+            // An anchor found in more than 4096 places is left to a search through the whole file.
+            if (at?.Count < 4096) at.Add(i);
+            else seen[k] = null;
         }
         if (candidates.Count == 0) return null;
         string text = Encoding.Latin1.GetString(d);
         var counts = new Dictionary<LogicSig, int[]>();
         foreach (var s in candidates.OrderBy(s => s.Owner != null))
         {
-            Tick();
-            if (s.Count(text, pe, s.Owner == null ? 1 : 1000) is var n && n == 0) continue;
+            if (s.Count(text, pe, seen[s.Anchor], s.Owner == null ? 1 : 1000, Tick) is var n && n == 0) continue;
             if (s.Owner == null) return (s.Name, "Muster");
             if (!counts.TryGetValue(s.Owner, out var c)) counts[s.Owner] = c = new int[s.Owner.SubCount];
             c[s.Sub] = n;

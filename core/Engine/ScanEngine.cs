@@ -20,17 +20,16 @@ public sealed class ScanEngine
 {
     /// <summary>Größte geprüfte Datei bzw. größter Archiveintrag.</summary>
     internal const int MaxContent = 128 << 20;
-    const int MaxDepth = 3;
-    /// <summary>EICAR-Testzeichenfolge, zur Laufzeit zusammengesetzt (die Bibliothek selbst gilt so nicht als Testdatei).</summary>
+    /// <summary>EICAR-Testzeichenfolge, zur Laufzeit zusammengesetzt.</summary>
     internal static readonly string Eicar = string.Concat(@"X5O!P%@AP[4\PZX54(P^)7CC)7}$", "EICAR-STANDARD-ANTIVIRUS-TEST-FILE!$H+H*");
     readonly Lock _load = new();
 
     public SignatureStore Signatures { get; } = new();
 
-    /// <summary>Zeitlimit der Mustersuche je Datei; danach gilt die Datei als nicht vollständig geprüft.</summary>
+    /// <summary>Zeitlimit der Mustersuche je Datei.</summary>
     internal TimeSpan PatternTimeLimit { get; set; } = TimeSpan.FromSeconds(10);
 
-    /// <summary>Lädt den Signaturordner neu; beschädigte Dateien werden übersprungen und danach als IOException gemeldet.</summary>
+    /// <summary>Lädt den Signaturordner neu; beschädigte Dateien meldet danach eine IOException.</summary>
     public void LoadSignatures(string? dir = null)
     {
         var problems = new List<string>();
@@ -57,7 +56,7 @@ public sealed class ScanEngine
         return new([.. findings.OrderBy(f => f.Path, StringComparer.Ordinal)], skip, scanned, skip.Count == 0);
     }
 
-    /// <summary>Prüft eine Datei. Was nicht vollständig geprüft werden konnte, steht danach in <paramref name="incomplete"/>.</summary>
+    /// <summary>Prüft eine Datei; Lücken der Prüfung landen in <paramref name="incomplete"/>.</summary>
     public IReadOnlyList<FileVerdict> ScanFile(string path, List<string> incomplete, CancellationToken ct, out bool complete)
     {
         int before = incomplete.Count;
@@ -91,7 +90,7 @@ public sealed class ScanEngine
                 }
                 foreach (var e in entries)
                 {
-                    // Linked folders are not followed: they may loop, and their target lies outside the chosen folder.
+                    // Linked folders are not followed (loops; the target lies elsewhere).
                     if (e is DirectoryInfo sub) { if (!sub.Attributes.HasFlag(FileAttributes.ReparsePoint)) stack.Push(sub); }
                     else yield return e.FullName;
                 }
@@ -101,7 +100,7 @@ public sealed class ScanEngine
 
     static string Reason(Exception ex) => ex switch
     {
-        FileNotFoundException or DirectoryNotFoundException => "nicht gefunden",
+        FileNotFoundException => "nicht gefunden",
         UnauthorizedAccessException => "Zugriff verweigert",
         _ => ex.Message,
     };
@@ -141,10 +140,7 @@ public sealed class ScanEngine
     static bool IsEicar(byte[] d)
     {
         // The 68 characters, then only white space, at most 128 bytes in all.
-        if (d.Length < 68 || d.Length > 128) return false;
-        for (int i = 0; i < d.Length; i++)
-            if (i < 68 ? d[i] != Eicar[i] : d[i] is not (9 or 10 or 13 or 26 or 32)) return false;
-        return true;
+        return d.Length is >= 68 and <= 128 && d.Select((b, i) => i < 68 ? b == Eicar[i] : b is 9 or 10 or 13 or 26 or 32).All(x => x);
     }
 
     static byte Kind(byte[] d, PeFile? pe) =>
@@ -152,9 +148,8 @@ public sealed class ScanEngine
         : d.AsSpan().StartsWith("\u007FELF"u8) ? (byte)6
         : d.AsSpan(0, Math.Min(d.Length, 1024)).IndexOf("%PDF-"u8) >= 0 ? (byte)10 : (byte)0;
 
-    static bool OtherArchive(byte[] d) =>
-        d.AsSpan().StartsWith("Rar!\x1A\x07"u8) || d.AsSpan().StartsWith(new byte[] { 0x37, 0x7A, 0xBC, 0xAF, 0x27, 0x1C })
-        || d.AsSpan().StartsWith("MSCF"u8) || d.AsSpan().StartsWith(new byte[] { 0x1F, 0x8B });
+    // RAR, 7-Zip, CAB, gzip
+    static bool OtherArchive(byte[] d) => d is [0x52, 0x61, 0x72, 0x21, ..] or [0x37, 0x7A, 0xBC, 0xAF, ..] or [0x4D, 0x53, 0x43, 0x46, ..] or [0x1F, 0x8B, ..];
 
     sealed class Job(SignatureDb db, List<FileVerdict> found, List<string> incomplete, TimeSpan limit, CancellationToken ct)
     {
@@ -169,7 +164,7 @@ public sealed class ScanEngine
             var odd = new List<(int Score, string Text)>();
             void Hit(string? hit, string kind, bool signed = false)
             {
-                // Potentially unwanted applications and hits on validly signed files are not clear-cut malware.
+                // PUA and hits on validly signed files are not clear-cut malware.
                 if (hit == null || db.Ignored.Contains(hit)) return;
                 if (hit.StartsWith("PUA.", StringComparison.Ordinal)) odd.Add((50, $"potenziell unerwünschte Anwendung ({kind} {hit})"));
                 else if (signed) odd.Add((60, $"{kind} {hit} – Datei mit gültiger Herstellersignatur, daher nur verdächtig"));
@@ -187,7 +182,7 @@ public sealed class ScanEngine
                     Hit(SignatureDb.Find(db.Sections, k, db.Names), "PE-Abschnitt");
             try
             {
-                // Only a file on disk carries a publisher signature WinVerifyTrust can check; archive entries never do.
+                // Only a file on disk has a publisher signature WinVerifyTrust can check.
                 if (db.Patterns.Find(data, Kind(data, pe), pe, db.Ignored, Stopwatch.GetTimestamp() + (long)(limit.TotalSeconds * Stopwatch.Frequency), ct) is { } hit)
                     Hit(hit.Name, hit.Kind, disk != null && pe is { HasCertificate: true } && Authenticode.IsValid(disk));
             }
@@ -206,7 +201,7 @@ public sealed class ScanEngine
 
         void Zip(string shown, byte[] data, int depth)
         {
-            if (depth >= MaxDepth)
+            if (depth >= 3)
             {
                 incomplete.Add($"{shown}: Archiv zu tief verschachtelt, Inhalt nicht geprüft");
                 return;

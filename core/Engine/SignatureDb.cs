@@ -7,7 +7,7 @@ using System.Text;
 
 namespace SecManager.Core.Engine;
 
-/// <summary>Hash einer Datei oder eines PE-Abschnitts (MD5, SHA-1 oder SHA-256; Größe -1 = beliebig).</summary>
+/// <summary>Hash einer Datei oder eines PE-Abschnitts (Größe -1 = beliebig).</summary>
 internal readonly record struct HashKey(UInt128 Hash, long Size, byte Kind)
 {
     internal static bool TryParse(string hex, string size, out HashKey key)
@@ -88,7 +88,7 @@ internal sealed class SignatureDb
         {
             problems.Add($"{dir} ({ex.Message})");
         }
-        // A .cld is freshclam's updated form of the .cvd of the same name, so the .cvd is then left out.
+        // A .cld is the updated form of the .cvd of the same name.
         foreach (var f in files.Where(f => Ext(f) == ".cld" || Ext(f) == ".cvd" && !files.Contains(Path.ChangeExtension(f, ".cld"), StringComparer.OrdinalIgnoreCase) || db.Wanted(Ext(f), extended)))
         {
             try
@@ -110,7 +110,7 @@ internal sealed class SignatureDb
 
     bool Wanted(string ext, bool extended) => Basic.Contains(ext) || extended && Extended.Contains(ext);
 
-    /// <summary>Kopf (512 Byte, "ClamAV-VDB:Zeit:Version:…:MD5:…:Sekunden"), dann tar.gz (.cvd) oder tar (.cld).</summary>
+    /// <summary>Kopf (512 Byte, "ClamAV-VDB:…:MD5:…:Sekunden"), dann tar.gz (.cvd) oder tar (.cld).</summary>
     void LoadContainer(FileStream fs, bool cvd, bool extended)
     {
         var head = new byte[512];

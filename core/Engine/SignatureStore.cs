@@ -6,14 +6,12 @@ public sealed record PatternCounts(int NdbCount, int LdbCount, int SectionCount)
 /// <summary>Geladene ClamAV-Signaturen.</summary>
 public sealed class SignatureStore
 {
-    const string LinuxSystemDir = "/var/lib/secmanager/signatures";
     volatile SignatureDb _db = new();
 
-    /// <summary>Signaturordner des Rechners (ProgramData; unter Linux /var/lib, falls eingerichtet, sonst im Profil).</summary>
+    /// <summary>Signaturordner des Rechners (Windows: ProgramData, Linux: /var/lib).</summary>
     public static string DefaultDir => OperatingSystem.IsWindows()
         ? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "SecManager", "Signatures")
-        : Directory.Exists(LinuxSystemDir) ? LinuxSystemDir
-        : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "SecManager", "Signatures");
+        : "/var/lib/secmanager/signatures";
 
     public bool Loaded { get; internal set; }
 
@@ -24,7 +22,7 @@ public sealed class SignatureStore
 
     /// <summary>Pro: lädt zusätzlich Muster (.ndb), Logik (.ldb) und PE-Abschnitte (.mdb/.msb).</summary>
     public bool AllowExtended { get; set; }
-    public int PatternCount => _db.Patterns.NdbCount + _db.Patterns.LdbCount + _db.Sections.Count;
+    public int PatternCount => Patterns.NdbCount + Patterns.LdbCount + Patterns.SectionCount;
     public PatternCounts Patterns => new(_db.Patterns.NdbCount, _db.Patterns.LdbCount, _db.Sections.Count);
     public bool IsStale(int days) => Newest is not { } n || n < DateTime.Now.AddDays(-days);
 

@@ -22,7 +22,7 @@ internal static class VbaMacros
         return text.Length > 0 ? text.ToString() : null;
     }
 
-    /// <summary>MS-OVBA: Blöcke aus Literalen und Rückverweisen; endet am ersten ungültigen Block oder Steuerzeichen.</summary>
+    /// <summary>MS-OVBA-Entpackung bis zum ersten ungültigen Block.</summary>
     static string Decompress(byte[] src, int start)
     {
         var o = new List<byte>();
@@ -50,6 +50,5 @@ internal static class VbaMacros
         return Text(o);
     }
 
-    /// <summary>Source is text: a control character means the bytes no longer belong to it.</summary>
     static string Text(List<byte> o) => Encoding.Latin1.GetString([.. o.TakeWhile(c => c is >= 32 or 9 or 10 or 13)]);
 }

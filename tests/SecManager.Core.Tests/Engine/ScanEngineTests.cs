@@ -167,7 +167,8 @@ public sealed class ScanEngineTests : IDisposable
     }
 
     [Theory]
-    [InlineData("t.ndb", "X:0:*:41424344*5a5a5a5a", "..ABCD......ZZZZ", true)]
+    [InlineData("t.ndb", "X:0:*:2e2e*5a5a5a5a", "..ABCD......ZZZZ", true)] // anchor after a gap: whole-file search
+    [InlineData("t.ndb", "X:0:*:4142??43444546", "ABxCDEF", true)]
     [InlineData("t.ndb", "X:0:*:41424344{2-3}45464748", "ABCD.....EFGH", false)]
     [InlineData("t.ndb", "X:0:*:41424344(58|59)4546??48", "ABCDYEFxH", true)]
     [InlineData("t.ndb", "X:0:*:41424344!(58|59)45464748", "ABCDYEFGH", false)]
