@@ -1,3 +1,4 @@
+using SecManager.Core.Ai;
 using SecManager.Core.Autopilot;
 using SecManager.Core.Compliance;
 using SecManager.Core.Detection;
@@ -18,7 +19,6 @@ public class AutopilotTests
         return (s, a);
     }
 
-    /// <summary>Eine Prüfung, die die Dateien als Schadsoftware meldet; die Quarantäne zählt nur mit.</summary>
     private static AutopilotHost Malware(List<string> moved, params string[] files)
     {
         foreach (var f in files) File.WriteAllText(f, "x");
@@ -48,6 +48,38 @@ public class AutopilotTests
         var again = Make(dir, new AutopilotHost()).A.Decisions;
         Assert.Equal(["Aktiv", "Beobachten"], again.Select(d => d.Mode));
         Assert.Equal(("quarantine", "t1", 1), (again[0].UndoKind, again[0].UndoData, a.ActionsLastHour));
+    }
+
+    [Fact]
+    public async Task Run_now_over_the_real_engine_observes_eicar_then_quarantines_it_and_undo_puts_it_back()
+    {
+        using var dir = new TempDir();
+        var folder = Directory.CreateDirectory(dir.File("Downloads")).FullName;
+        var eicar = Path.Combine(folder, "eicar.com");
+        File.WriteAllText(eicar, @"X5O!P%@AP[4\PZX54(P^)7CC)7}$EICAR-STANDARD-ANTIVIRUS-TEST-FILE!$H+H*");
+        var engine = new ScanEngine();
+        engine.LoadSignatures(Directory.CreateDirectory(dir.File("sig")).FullName);
+        AppSettings s = null!;
+        var ex = new ResponseExecutor(() => s.Ai, dir.File("quarantine"), null, scanForMeasure: _ => null);
+        var host = new AutopilotHost
+        {
+            SignaturesNewest = () => DateTime.Now,
+            QuickScan = () => engine.Scan([folder]).Findings,
+            Quarantine = p => ex.Execute(new ProposedAction(ActionType.QuarantineFile, p, "Autopilot"), Decision.HigherLevel, false, "Autopilot", [p]),
+            RestoreQuarantine = t => ex.Rollback(t)
+        };
+        (s, var a) = Make(dir, host, AutopilotMode.Observe);
+
+        await a.Tick();
+        Assert.Equal((eicar, "Beobachten", null), (a.Decisions.Single().Target, a.Decisions[0].Mode, a.Decisions[0].UndoKind));
+        Assert.True(File.Exists(eicar));
+        (s.Autopilot.Mode, s.Autopilot.ConsentAt) = (AutopilotMode.Active, DateTime.Now);
+        await a.Tick();
+        Assert.False(File.Exists(eicar));
+        Assert.True(a.Undo(a.Decisions[0].Id).Ok);
+        Assert.True(File.Exists(eicar));
+        await a.Tick();
+        Assert.True(File.Exists(eicar));
     }
 
     [Fact]
@@ -103,10 +135,10 @@ public class AutopilotTests
             active.Add(new(what + "-id", DateTime.Now, ResponseStage.Prozess, what, "p"));
             return new(true, what);
         }
-        DetectionAlert Alert(string id, AlertSeverity sev, AlertStatus st) => new() { Id = id, Severity = sev, Status = st };
+        DetectionAlert Al(string id, AlertSeverity v, AlertStatus st) => new() { Id = id, Severity = v, Status = st };
         var host = new AutopilotHost
         {
-            OpenAlerts = () => [Alert("a", AlertSeverity.Gefahr, AlertStatus.Gesehen), Alert("b", AlertSeverity.Hoch, AlertStatus.Bearbeitet), Alert("c", AlertSeverity.Mittel, AlertStatus.Neu)],
+            OpenAlerts = () => [Al("a", AlertSeverity.Gefahr, AlertStatus.Gesehen), Al("b", AlertSeverity.Hoch, AlertStatus.Bearbeitet), Al("c", AlertSeverity.Mittel, AlertStatus.Neu)],
             Candidates = al => { calls.Add("candidates " + al.Id); return [new("evil", 42, dir.File("evil.exe"), "Test")]; },
             Pause = _ => Add("pause"),
             BlockProgram = _ => Add("block"),
