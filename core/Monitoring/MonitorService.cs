@@ -28,8 +28,6 @@ public sealed class MonitorService : IDisposable
 
     // Test seams: intervals, the wait for a download to settle, the downloader and its source, the signature folder.
     internal TimeSpan? IntegrityInterval { get; set; }
-    internal TimeSpan? UpdateInterval { get; set; }
-    internal TimeSpan UpdateDelay { get; set; } = TimeSpan.FromMinutes(2);
     internal TimeSpan SettlePoll { get; set; } = TimeSpan.FromSeconds(1);
     internal string? SeccavPath { get; set; }
     internal string SeccavSource { get; set; } = "auto";
@@ -57,7 +55,7 @@ public sealed class MonitorService : IDisposable
                 _ = Every(every, every, RunIntegrityAsync, ct);
             }
             if (_settings.AutoUpdateSignatures)
-                _ = Every(UpdateDelay, UpdateInterval ?? TimeSpan.FromHours(Math.Max(1, _settings.SignatureUpdateHours)), UpdateSignaturesAsync, ct);
+                _ = Every(TimeSpan.FromMinutes(2), TimeSpan.FromHours(Math.Max(1, _settings.SignatureUpdateHours)), UpdateSignaturesAsync, ct);
             if (_settings.DownloadScanEnabled) WatchDownloads(ct);
         }
     }
@@ -140,7 +138,7 @@ public sealed class MonitorService : IDisposable
         var dir = _settings.DownloadFolder;
         try
         {
-            var w = new FileSystemWatcher(dir) { NotifyFilter = NotifyFilters.FileName | NotifyFilters.Size };
+            var w = new FileSystemWatcher(dir) { NotifyFilter = NotifyFilters.FileName };
             w.Created += (_, e) => Arrived(e.FullPath, ct);
             w.Renamed += (_, e) => Arrived(e.FullPath, ct);
             w.EnableRaisingEvents = true;

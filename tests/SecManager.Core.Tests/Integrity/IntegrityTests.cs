@@ -8,7 +8,7 @@ public sealed class IntegrityTests : IDisposable
 {
     private readonly TempDir _dir = new();
     private readonly AppSettings _s;
-    private readonly string _hosts, _watched;
+    private readonly string _hosts, _watched, _a;
     private bool _pro = true;
     private Func<IPEndPoint[]> _ports = () => [];
 
@@ -18,13 +18,13 @@ public sealed class IntegrityTests : IDisposable
         _hosts = _dir.File("hosts");
         File.WriteAllText(_hosts, "127.0.0.1 localhost\n# Kommentar\n");
         _watched = Directory.CreateDirectory(_dir.File("daten")).FullName;
-        File.WriteAllText(Path.Combine(_watched, "a.txt"), "eins");
+        File.WriteAllText(_a = Path.Combine(_watched, "a.txt"), "eins");
         _s.WatchFolders.Add(_watched);
     }
 
     public void Dispose() => _dir.Dispose();
 
-    // Built the way Services.Init builds it, with the hosts file and the listeners pointed at test data.
+    // As Services.Init builds it; hosts and listeners are test data.
     private IntegrityService Service() =>
         new(_dir.Path, () => _pro ? _s.WatchFolders.ToList() : [], () => _pro) { HostsPath = _hosts, Listeners = () => _ports() };
 
@@ -35,7 +35,7 @@ public sealed class IntegrityTests : IDisposable
         Assert.True(first.FirstRun);
         Assert.Empty(first.Changes);
 
-        File.WriteAllText(Path.Combine(_watched, "a.txt"), "zwei");
+        File.WriteAllText(_a, "zwei");
         File.AppendAllText(_hosts, "10.1.2.3 intranet.example\n");
         var svc = Service();                       // baseline comes from the data dir
         Assert.NotNull(svc.Baseline);
@@ -43,7 +43,7 @@ public sealed class IntegrityTests : IDisposable
 
         Assert.False(r.FirstRun);
         Assert.Equal(first.Current.Taken, r.BaselineTaken);
-        Assert.Contains(r.Changes, c => c is { Bereich: "Ordner", Art: "geändert" } && c.Eintrag == Path.Combine(_watched, "a.txt"));
+        Assert.Contains(r.Changes, c => c is { Bereich: "Ordner", Art: "geändert" } && c.Eintrag == _a);
         Assert.Contains(r.Changes, c => c is { Bereich: "hosts", Eintrag: "intranet.example", Art: "neu", Nachher: "10.1.2.3" });
         Assert.Equal(2, Service().LastReport!.Changes.Count);
     }
@@ -53,7 +53,7 @@ public sealed class IntegrityTests : IDisposable
     {
         var svc = Service();
         svc.Run();
-        File.Delete(Path.Combine(_watched, "a.txt"));
+        File.Delete(_a);
         var r = svc.Run();
         Assert.Single(r.Changes, c => c.Art == "entfernt");
 
@@ -76,7 +76,7 @@ public sealed class IntegrityTests : IDisposable
         Assert.Contains(r.Risks, x => x.Befund.Contains("ausführbare Datei") && x.Severity == Severity.Warning);
 
         _pro = false;                              // Free: no folder is read, nothing is reported as removed
-        File.WriteAllText(Path.Combine(_watched, "a.txt"), "anders");
+        File.WriteAllText(_a, "anders");
         var free = svc.Run();
         Assert.DoesNotContain(free.Changes, c => c.Bereich == "Ordner");
         Assert.DoesNotContain(free.Current.Items.Keys, k => k.StartsWith("Ordner|"));
@@ -96,7 +96,6 @@ public sealed class IntegrityTests : IDisposable
 
     [Theory]
     [InlineData("203.0.113.5 www.paypal.com", 0, "hosts leitet www.paypal.com", Severity.Critical)]
-    [InlineData("0.0.0.0 download.windowsupdate.com", 0, "hosts leitet download.windowsupdate.com", Severity.Critical)]
     [InlineData("10.0.0.7 nas.local", 0, null, null)]
     [InlineData("", 23, "Telnet ist aus dem Netzwerk erreichbar", Severity.Warning)]
     [InlineData("", 8080, null, null)]

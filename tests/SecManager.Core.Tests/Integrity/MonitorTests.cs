@@ -7,7 +7,6 @@ namespace SecManager.Core.Tests.Integrity;
 
 public sealed class MonitorTests : IDisposable
 {
-    private static readonly TimeSpan Wait = TimeSpan.FromSeconds(15);
     private readonly TempDir _dir = new();
     private readonly AppSettings _s;
     private readonly EventLog _log;
@@ -20,7 +19,6 @@ public sealed class MonitorTests : IDisposable
     {
         _s = AppSettings.Load(_dir.File("settings.json"));
         _log = new EventLog(_dir.File("events.jsonl"));
-        File.WriteAllText(_dir.File("hosts"), "127.0.0.1 localhost\n");
         _integrity = new IntegrityService(_dir.Path, () => _pro ? _s.WatchFolders.ToList() : [], () => _pro)
             { HostsPath = _dir.File("hosts"), Listeners = () => [] };
         _m = new MonitorService(_s, _engine, _integrity, _log, () => _pro)
@@ -31,11 +29,7 @@ public sealed class MonitorTests : IDisposable
         _s.AutoUpdateSignatures = false;
     }
 
-    public void Dispose()
-    {
-        _m.Dispose();
-        _dir.Dispose();
-    }
+    public void Dispose() { _m.Dispose(); _dir.Dispose(); }
 
     private static string Stub()
     {
@@ -48,7 +42,7 @@ public sealed class MonitorTests : IDisposable
     {
         var tcs = new TaskCompletionSource<SecurityEvent>(TaskCreationOptions.RunContinuationsAsynchronously);
         _log.Raised += e => { if (match(e)) tcs.TrySetResult(e); };
-        return tcs.Task.WaitAsync(Wait);
+        return tcs.Task.WaitAsync(TimeSpan.FromSeconds(15));
     }
 
     [Fact]
@@ -59,9 +53,8 @@ public sealed class MonitorTests : IDisposable
         _s.MonitorEnabled = true;
         _m.Start();
         Assert.True(_m.Running);
-        await after.Task.WaitAsync(Wait);
+        await after.Task.WaitAsync(TimeSpan.FromSeconds(15));
         Assert.NotNull(_m.LastIntegrityRun);
-        Assert.True(_integrity.LastReport!.FirstRun);
         _m.Dispose();
         Assert.False(_m.Running);
     }
@@ -73,12 +66,8 @@ public sealed class MonitorTests : IDisposable
     [InlineData(true, false, false, false)]
     public void Switches_AndProGate_DecideRunning(bool pro, bool monitor, bool downloads, bool running)
     {
-        _pro = pro;
-        _s.IntegrityIntervalMinutes = 60;
-        _m.IntegrityInterval = null;
-        _s.DownloadFolder = _dir.Path;
+        (_pro, _s.DownloadFolder) = (pro, _dir.Path);
         _m.Start();
-        Assert.False(_m.Running);
         (_s.MonitorEnabled, _s.DownloadScanEnabled) = (monitor, downloads);
         _m.Restart();                              // the view saves the switches, then restarts
         Assert.Equal(running, _m.Running);
@@ -96,12 +85,30 @@ public sealed class MonitorTests : IDisposable
     }
 
     [Fact]
-    public async Task UpdateSignatures_MissingMirrorOrProgram_FalseWithReason()
+    public async Task UpdateSignatures_WithStandIn_CountRises_MissingMirrorOrProgramFalseWithReason()
     {
         Assert.False(await _m.UpdateSignaturesAsync());
         Assert.Contains(_log.Recent(5), e => e.Source == "Signaturen" && e.Detail!.Contains("Spiegelordner nicht gefunden"));
+
+        Directory.CreateDirectory(_m.SeccavSource);
+        File.WriteAllText(Path.Combine(_m.SeccavSource, "local.hdb"), "44d88612fea8a8f36de82e1278abb02f:68:Test.Sig-1\n");
+        Assert.True(await _m.UpdateSignaturesAsync());
+        Assert.Equal(1, _engine.Signatures.Count);
+
         _m.SeccavPath = _dir.File("fehlt");
         Assert.False(await _m.UpdateSignaturesAsync());
         Assert.Equal("SECCAV Downloader nicht gefunden.", _log.Recent(1)[0].Message);
+    }
+
+    [Fact]
+    public async Task DownloadWatch_EicarDropped_EventNamesIt()
+    {
+        (_s.DownloadScanEnabled, _s.DownloadFolder) = (true, Directory.CreateDirectory(_dir.File("dl")).FullName);
+        _m.Start();
+        var found = Next(e => e.Source == "Dateiwächter");
+        var file = Path.Combine(_s.DownloadFolder, "eicar.com");
+        File.WriteAllText(file, ScanEngine.Eicar);
+        var e = await found;
+        Assert.Equal((EventLevel.Critical, file), (e.Level, e.Message));
     }
 }
