@@ -4,6 +4,7 @@ using System.Runtime.InteropServices;
 using System.Runtime.Versioning;
 using System.Security.Principal;
 using Microsoft.Win32;
+using SecManager.Core.Security;
 
 namespace SecManager.Core.Compliance;
 
@@ -22,27 +23,13 @@ internal static class WindowsChecks
     private static (CheckStatus, string) Unknown(string d) => (CheckStatus.Unknown, d);
     private static (CheckStatus, string) Is(bool ok, string pass, string fail) => ok ? Pass(pass) : Fail(fail);
 
-    private static int? Dword(string key, string name) => Registry.GetValue(key, name, null) switch
-    {
-        int i => i,
-        string s when int.TryParse(s, out var i) => i,
-        _ => null,
-    };
-
-    private static List<ManagementBaseObject> Wmi(string scope, string query)
-    {
-        using var searcher = new ManagementObjectSearcher(scope, query);
-        return searcher.Get().Cast<ManagementBaseObject>().ToList();
-    }
+    private static int? Dword(string key, string name) => WindowsState.Dword(key, name);
+    private static List<ManagementBaseObject> Wmi(string scope, string query) => WindowsState.Wmi(scope, query);
 
     /// <summary>Produkte, die das Windows-Sicherheitscenter kennt; auf Servern (ohne Sicherheitscenter) keine.</summary>
-    private static List<(string Name, uint State)> SecurityCenter(string cls)
+    private static List<(string Name, bool On, bool Current)> SecurityCenter(string cls)
     {
-        try
-        {
-            return Wmi(@"root\SecurityCenter2", $"SELECT displayName, productState FROM {cls}")
-                .Select(o => ((string)o["displayName"], Convert.ToUInt32(o["productState"]))).ToList();
-        }
+        try { return WindowsState.SecurityCenter(cls); }
         catch (ManagementException) { return []; }
     }
 
@@ -73,13 +60,12 @@ internal static class WindowsChecks
 
     private static (CheckStatus, string) Firewall()
     {
-        var other = SecurityCenter("FirewallProduct").Where(p => (p.State & 0x1000) != 0).Select(p => p.Name).ToList();
+        var other = SecurityCenter("FirewallProduct").Where(p => p.On).Select(p => p.Name).ToList();
         if (other.Count > 0) return Pass("Aktiv: " + string.Join(", ", other) + ".");
         var off = new List<string>();
-        foreach (var (key, name) in new[] { ("DomainProfile", "Domäne"), ("StandardProfile", "Privat"), ("PublicProfile", "Öffentlich") })
+        foreach (var (key, name) in WindowsState.FirewallProfiles)
         {
-            var on = Dword(Lm + @"SOFTWARE\Policies\Microsoft\WindowsFirewall\" + key, "EnableFirewall")
-                     ?? Dword(Lm + @"SYSTEM\CurrentControlSet\Services\SharedAccess\Parameters\FirewallPolicy\" + key, "EnableFirewall");
+            var on = WindowsState.Firewall(key);
             if (on is null) return Unknown("Firewall-Einstellung nicht lesbar.");
             if (on == 0) off.Add(name);
         }
@@ -91,9 +77,9 @@ internal static class WindowsChecks
         var products = SecurityCenter("AntiVirusProduct");
         if (products.Count > 0)
         {
-            var on = products.Where(p => (p.State & 0x1000) != 0).ToList();
+            var on = products.Where(p => p.On).ToList();
             if (on.Count == 0) return Fail("Kein Virenschutz mit aktivem Echtzeitschutz (" + string.Join(", ", products.Select(p => p.Name)) + ").");
-            var old = on.Where(p => (p.State & 0x10) != 0).Select(p => p.Name).ToList();
+            var old = on.Where(p => !p.Current).Select(p => p.Name).ToList();
             return realtime ? Pass("Aktiv: " + string.Join(", ", on.Select(p => p.Name)) + ".")
                 : Is(old.Count == 0, "Definitionen aktuell.", "Veraltete Definitionen: " + string.Join(", ", old) + ".");
         }
@@ -108,10 +94,8 @@ internal static class WindowsChecks
 
     private static (CheckStatus, string) BitLocker()
     {
-        var drive = Environment.GetEnvironmentVariable("SystemDrive") ?? "C:";
-        var v = Wmi(@"root\CIMV2\Security\MicrosoftVolumeEncryption",
-            $"SELECT ProtectionStatus FROM Win32_EncryptableVolume WHERE DriveLetter='{drive.Replace("'", "")}'").FirstOrDefault();
-        return Convert.ToInt32(v?["ProtectionStatus"] ?? 2) switch
+        var (drive, status) = WindowsState.SystemDriveEncryption();
+        return status switch
         {
             1 => Pass($"Laufwerk {drive} ist verschlüsselt."),
             0 => Fail($"Laufwerk {drive} ist nicht verschlüsselt."),

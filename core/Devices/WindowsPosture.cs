@@ -3,6 +3,7 @@ using System.Management;
 using System.Runtime.InteropServices;
 using System.Runtime.Versioning;
 using Microsoft.Win32;
+using SecManager.Core.Security;
 
 namespace SecManager.Core.Devices;
 
@@ -36,18 +37,17 @@ public static class WindowsPosture
         Try(() =>
         {
             // All three profiles (domain, private, public) must be switched on.
-            var on = new[] { "DomainProfile", "StandardProfile", "PublicProfile" }.Select(p =>
-                Registry.GetValue(@"HKEY_LOCAL_MACHINE\SYSTEM\CurrentControlSet\Services\SharedAccess\Parameters\FirewallPolicy\" + p, "EnableFirewall", null) as int?).ToList();
+            var on = WindowsState.FirewallProfiles.Select(p => WindowsState.Firewall(p.Key)).ToList();
             if (on.All(v => v != null)) d["firewall"] = on.All(v => v == 1) ? "on" : "off";
         });
         Try(() =>
         {
             // Security Center (client Windows): bit 0x1000 of productState means real-time protection on.
-            var av = Query(@"root\SecurityCenter2", "SELECT displayName, productState FROM AntiVirusProduct");
+            var av = WindowsState.SecurityCenter("AntiVirusProduct");
             if (av.Count > 0)
             {
-                d["antivirus"] = av.Any(o => (Convert.ToInt64(o["productState"]) & 0x1000) != 0) ? "on" : "off";
-                d["antivirusName"] = string.Join(", ", av.Select(o => o["displayName"]?.ToString()).Distinct());
+                d["antivirus"] = av.Any(p => p.On) ? "on" : "off";
+                d["antivirusName"] = string.Join(", ", av.Select(p => p.Name).Distinct());
             }
             else if (Query(@"root\Microsoft\Windows\Defender", "SELECT RealTimeProtectionEnabled FROM MSFT_MpComputerStatus").FirstOrDefault() is { } mp)
                 (d["antivirus"], d["antivirusName"]) = (mp["RealTimeProtectionEnabled"] is true ? "on" : "off", "Microsoft Defender");
@@ -55,10 +55,7 @@ public static class WindowsPosture
         Try(() =>
         {
             // BitLocker on the system drive; reading it needs administrator rights, else it stays unknown.
-            var sys = Environment.GetEnvironmentVariable("SystemDrive") ?? "C:";
-            var vol = Query(@"root\CIMV2\Security\MicrosoftVolumeEncryption",
-                $"SELECT ProtectionStatus FROM Win32_EncryptableVolume WHERE DriveLetter = '{sys.Replace("'", "")}'").FirstOrDefault();
-            if (vol?["ProtectionStatus"] is { } ps) d["encryption"] = Convert.ToInt32(ps) switch { 1 => "on", 0 => "off", _ => "unknown" };
+            if (WindowsState.SystemDriveEncryption().Status is { } ps) d["encryption"] = ps switch { 1 => "on", 0 => "off", _ => "unknown" };
         });
         Try(() =>
         {
@@ -70,11 +67,7 @@ public static class WindowsPosture
     }
 
     [SupportedOSPlatform("windows")]
-    private static List<ManagementBaseObject> Query(string scope, string wql)
-    {
-        using var s = new ManagementObjectSearcher(scope, wql);
-        return s.Get().Cast<ManagementBaseObject>().ToList();
-    }
+    private static List<ManagementBaseObject> Query(string scope, string wql) => WindowsState.Wmi(scope, wql);
 
     // A part that cannot be read (no rights, service off, class missing) keeps "unknown".
     private static void Try(Action read)

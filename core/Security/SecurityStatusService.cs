@@ -2,7 +2,6 @@ using System.Management;
 using System.Runtime.InteropServices;
 using System.Runtime.Versioning;
 using System.ServiceProcess;
-using Microsoft.Win32;
 
 namespace SecManager.Core.Security;
 
@@ -38,23 +37,9 @@ public sealed class SecurityStatusService
     });
 
     [SupportedOSPlatform("windows")]
-    private static List<ManagementBaseObject> Wmi(string scope, string query)
-    {
-        using var searcher = new ManagementObjectSearcher(scope, query);
-        return searcher.Get().Cast<ManagementBaseObject>().ToList();
-    }
-
-    /// <summary>Produkte aus dem Windows-Sicherheitscenter; productState 0x1000 = an, 0x10 = Signaturen veraltet.</summary>
-    [SupportedOSPlatform("windows")]
-    private static List<(string Name, bool On, bool Current)> SecurityCenter(string cls) =>
-        Wmi(@"root\SecurityCenter2", $"SELECT displayName, productState FROM {cls}")
-            .Select(o => (o["displayName"] as string ?? "?", Convert.ToUInt32(o["productState"])))
-            .Select(p => (p.Item1, (p.Item2 & 0x1000) != 0, (p.Item2 & 0x10) == 0)).ToList();
-
-    [SupportedOSPlatform("windows")]
     private static (Health, string, string?) Antivirus()
     {
-        var all = SecurityCenter("AntiVirusProduct");
+        var all = WindowsState.SecurityCenter("AntiVirusProduct");
         if (all.Count == 0)
             return (Health.Critical, "Bei Windows ist kein Virenschutz registriert.", "Microsoft Defender einschalten oder einen Virenschutz installieren.");
         var on = all.Where(p => p.On).ToList();
@@ -70,17 +55,13 @@ public sealed class SecurityStatusService
     [SupportedOSPlatform("windows")]
     private static (Health, string, string?) Firewall()
     {
-        (string Name, string Key)[] profiles = [("Domäne", "DomainProfile"), ("Privat", "StandardProfile"), ("Öffentlich", "PublicProfile")];
-        // A group policy value overrides the local one.
-        int? Enabled(string key) =>
-            (Registry.GetValue($@"HKEY_LOCAL_MACHINE\SOFTWARE\Policies\Microsoft\WindowsFirewall\{key}", "EnableFirewall", null)
-             ?? Registry.GetValue($@"HKEY_LOCAL_MACHINE\SYSTEM\CurrentControlSet\Services\SharedAccess\Parameters\FirewallPolicy\{key}", "EnableFirewall", null)) as int?;
-        var states = profiles.Select(p => (p.Name, On: Enabled(p.Key))).ToList();
+        var profiles = WindowsState.FirewallProfiles;
+        var states = profiles.Select(p => (p.Name, On: WindowsState.Firewall(p.Key))).ToList();
         if (states.All(s => s.On is null))
             return (Health.Unknown, "Die Einstellungen der Windows-Firewall sind nicht lesbar.", null);
         var off = states.Where(s => s.On == 0).Select(s => s.Name).ToList();
         if (off.Count == 0) return (Health.Good, "Windows-Firewall in allen Netzwerkprofilen aktiv.", null);
-        var other = SecurityCenter("FirewallProduct").FirstOrDefault(p => p.On);
+        var other = WindowsState.SecurityCenter("FirewallProduct").FirstOrDefault(p => p.On);
         if (other.Name is not null)
             return (Health.Good, $"Firewall von {other.Name} aktiv (Windows-Firewall aus: {string.Join(", ", off)}).", null);
         return (off.Count == profiles.Length ? Health.Critical : Health.Warning,
@@ -93,7 +74,7 @@ public sealed class SecurityStatusService
     {
         var drive = Environment.GetEnvironmentVariable("SystemDrive") ?? "C:";
         List<ManagementBaseObject> volumes;
-        try { volumes = Wmi(@"root\CIMV2\Security\MicrosoftVolumeEncryption", "SELECT DriveLetter, ProtectionStatus FROM Win32_EncryptableVolume"); }
+        try { volumes = WindowsState.Wmi(@"root\CIMV2\Security\MicrosoftVolumeEncryption", "SELECT DriveLetter, ProtectionStatus FROM Win32_EncryptableVolume"); }
         catch (Exception ex) when (ex is UnauthorizedAccessException || ex is ManagementException { ErrorCode: ManagementStatus.AccessDenied })
         { return (Health.Unknown, "Der BitLocker-Status ist nur mit Administratorrechten lesbar.", "Das Programm als Administrator starten und erneut prüfen."); }
         catch (ManagementException ex) when (ex.ErrorCode == ManagementStatus.InvalidNamespace)
@@ -151,7 +132,7 @@ public sealed class SecurityStatusService
     {
         try
         {
-            return Wmi(@"root\CIMV2", "SELECT InstalledOn FROM Win32_QuickFixEngineering")
+            return WindowsState.Wmi(@"root\CIMV2", "SELECT InstalledOn FROM Win32_QuickFixEngineering")
                 .Select(o => DateTime.TryParseExact(o["InstalledOn"] as string, "M/d/yyyy", System.Globalization.CultureInfo.InvariantCulture,
                     System.Globalization.DateTimeStyles.None, out var d) && d <= DateTime.Now ? d : (DateTime?)null)
                 .Max();
