@@ -89,12 +89,19 @@ public sealed class ResponseExecutor
     {
         if (!Path.IsPathFullyQualified(path) || !File.Exists(path)) return new(false, $"Datei nicht gefunden: {path}", null);
         if (dryRun) return new(true, $"Würde „{path}“ in die Quarantäne verschieben.", null);
-        var token = Guid.NewGuid().ToString("N");
-        Directory.CreateDirectory(_dir);
-        File.WriteAllText(Path.Combine(_dir, token + ".json"), JsonSerializer.Serialize(new QuarantineRecord(path, by, _clock().ToUniversalTime())));
-        try { File.Move(path, Path.Combine(_dir, token + ".quarantine")); }
-        catch { File.Delete(Path.Combine(_dir, token + ".json")); throw; }
+        var token = MoveToQuarantine(_dir, path, by, _clock());
         return new(true, $"„{path}“ in die Quarantäne verschoben (rückgängig zu machen).", token);
+    }
+
+    /// <summary>Verschiebt eine Datei mit Herkunftsangabe in den Quarantäne-Ordner; das Kennzeichen holt sie mit Rollback zurück.</summary>
+    internal static string MoveToQuarantine(string dir, string path, string by, DateTime time)
+    {
+        var token = Guid.NewGuid().ToString("N");
+        Directory.CreateDirectory(dir);
+        File.WriteAllText(Path.Combine(dir, token + ".json"), JsonSerializer.Serialize(new QuarantineRecord(path, by, time.ToUniversalTime())));
+        try { File.Move(path, Path.Combine(dir, token + ".quarantine")); }
+        catch { File.Delete(Path.Combine(dir, token + ".json")); throw; }
+        return token;
     }
 
     private static ExecutionResult Terminate(string target, bool dryRun)

@@ -272,7 +272,7 @@ public sealed class DetectionService : IDisposable
             r = measure.Kind switch
             {
                 MeasureKind.CheckFile => new(true, $"{Path.GetFileName(measure.Target)}: {_scan(measure.Target) ?? "Keine Auffälligkeit gefunden."}"),
-                MeasureKind.Quarantine => Quarantine(measure.Target),
+                MeasureKind.Quarantine => Quarantine(measure.Target, user),
                 MeasureKind.KillProcess => Kill(int.Parse(measure.Target)),
                 _ => QuickScan()
             };
@@ -294,13 +294,11 @@ public sealed class DetectionService : IDisposable
         return r;
     }
 
-    private MeasureResult Quarantine(string path)
+    // The same quarantine folder and record as the AI and the Autopilot use, so the file can be put back.
+    private MeasureResult Quarantine(string path, string user)
     {
-        Directory.CreateDirectory(_quarantine);
-        // The added extension keeps the file from being started by a double click.
-        var dest = Path.Combine(_quarantine, $"{Now():yyyyMMdd-HHmmss}-{Path.GetFileName(path)}.quarantine");
-        File.Move(path, dest);
-        return new(true, $"{Path.GetFileName(path)} wurde in die Quarantäne verschoben: {path} → {dest}");
+        SecManager.Core.Ai.ResponseExecutor.MoveToQuarantine(_quarantine, path, user, Now());
+        return new(true, $"{Path.GetFileName(path)} wurde in die Quarantäne verschoben: {path}");
     }
 
     private static MeasureResult Kill(int pid)

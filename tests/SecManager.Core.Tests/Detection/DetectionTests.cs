@@ -138,7 +138,7 @@ public class DetectionTests
         Assert.Contains("Malicious: EICAR", r.Message);
         Assert.True(svc.Apply(a.Id, m.Single(x => x.Kind == MeasureKind.Quarantine), "t").Ok);
         Assert.False(File.Exists(eicar));
-        Assert.Contains("EICAR-STANDARD", File.ReadAllText(Assert.Single(Directory.GetFiles(dir.File("quarantine")))));
+        Assert.Contains("EICAR-STANDARD", File.ReadAllText(Assert.Single(Directory.GetFiles(dir.File("quarantine"), "*.quarantine"))));
         Assert.Equal((AlertStatus.Bearbeitet, 2), (svc.Alerts[0].Status, svc.Alerts[0].Actions.Count));
         Assert.False(svc.Apply(a.Id, check, "t").Ok);
     }
