@@ -32,7 +32,7 @@ public static class MetadataService
     {
         if (DocumentText.IsPdf(path))
         {
-            using var doc = PdfReader.Open(path, PdfDocumentOpenMode.Import);
+            using var doc = PdfService.Open(path, PdfDocumentOpenMode.Import);
             return PdfFields(doc);
         }
         using var pkg = OfficeText.Open(path, false);
@@ -49,7 +49,7 @@ public static class MetadataService
             Path.GetFileNameWithoutExtension(path) + "_bereinigt" + Path.GetExtension(path));
         if (DocumentText.IsPdf(path))
         {
-            using (var doc = PdfReader.Open(path, PdfDocumentOpenMode.Modify))
+            using (var doc = PdfService.Open(path, PdfDocumentOpenMode.Modify))
             {
                 doc.Info.Elements.Clear();
                 foreach (var d in doc.Pages.Cast<PdfDictionary>().Prepend(doc.Internals.Catalog))

@@ -8,9 +8,22 @@ public sealed record CompressResult(long OriginalBytes, long NewBytes, double Sa
 /// <summary>PDF-Werkzeuge: zusammenführen, teilen, drehen, komprimieren.</summary>
 public sealed class PdfService
 {
+    /// <summary>
+    /// Öffnet eine PDF-Datei. Beschädigte oder fremde Dateien (PDFsharp wirft dann auch schlichte Exceptions)
+    /// werden zur InvalidDataException mit deutschem Text, die PdfView und MetadataView abfangen.
+    /// </summary>
+    internal static PdfDocument Open(string path, PdfDocumentOpenMode mode)
+    {
+        try { return PdfReader.Open(path, mode); }
+        catch (Exception ex) when (ex is not (IOException or UnauthorizedAccessException))
+        {
+            throw new InvalidDataException($"„{Path.GetFileName(path)}“ ist keine lesbare PDF-Datei (beschädigt oder unvollständig).", ex);
+        }
+    }
+
     public static int GetPageCount(string path)
     {
-        using var doc = PdfReader.Open(path, PdfDocumentOpenMode.Import);
+        using var doc = Open(path, PdfDocumentOpenMode.Import);
         return doc.PageCount;
     }
 
@@ -18,7 +31,7 @@ public sealed class PdfService
     public string Merge(IReadOnlyList<string> inputs, string output)
     {
         using var result = new PdfDocument();
-        var sources = inputs.Select(p => PdfReader.Open(p, PdfDocumentOpenMode.Import)).ToList();
+        var sources = inputs.Select(p => Open(p, PdfDocumentOpenMode.Import)).ToList();
         try
         {
             foreach (var src in sources)
@@ -31,7 +44,7 @@ public sealed class PdfService
     /// <summary>Teilt nach Bereichen ("1-3", "4", "5-") oder, ohne Bereiche, Seite für Seite.</summary>
     public IReadOnlyList<string> Split(string path, string outputDir, string[]? ranges)
     {
-        using var src = PdfReader.Open(path, PdfDocumentOpenMode.Import);
+        using var src = Open(path, PdfDocumentOpenMode.Import);
         int count = src.PageCount;
         var name = Path.GetFileNameWithoutExtension(path);
         var parts = ranges is null
@@ -53,7 +66,7 @@ public sealed class PdfService
     public string Rotate(string path, string output, int degrees, string pages)
     {
         if (degrees % 90 != 0) throw new ArgumentException("Drehung nur in Schritten von 90 Grad.", nameof(degrees));
-        using var doc = PdfReader.Open(path, PdfDocumentOpenMode.Modify);
+        using var doc = Open(path, PdfDocumentOpenMode.Modify);
         var chosen = string.IsNullOrWhiteSpace(pages)
             ? Enumerable.Range(1, doc.PageCount)
             : pages.Split([',', ';'], StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
@@ -71,7 +84,7 @@ public sealed class PdfService
     {
         long before = new FileInfo(path).Length;
         byte[] bytes;
-        using (var doc = PdfReader.Open(path, PdfDocumentOpenMode.Modify))
+        using (var doc = Open(path, PdfDocumentOpenMode.Modify))
         {
             doc.Options.FlateEncodeMode = PdfFlateEncodeMode.BestCompression;
             doc.Options.CompressContentStreams = true;

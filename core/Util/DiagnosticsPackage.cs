@@ -21,6 +21,7 @@ public static class DiagnosticsPackage
         if (!zipPath.EndsWith(".zip", StringComparison.OrdinalIgnoreCase)) zipPath += ".zip";
         var dir = Path.GetDirectoryName(Path.GetFullPath(zipPath));
         if (!string.IsNullOrEmpty(dir)) Directory.CreateDirectory(dir);
+        File.Delete(zipPath); // the save dialog has already confirmed the overwrite
         using var zip = ZipFile.Open(zipPath, ZipArchiveMode.Create);
         Add(zip, "status.txt", status);
         Add(zip, "settings.json", WithoutSecrets(settings));

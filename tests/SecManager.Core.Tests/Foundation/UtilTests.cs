@@ -30,6 +30,18 @@ public class UtilTests
     }
 
     [Fact]
+    public void Diagnostics_package_replaces_an_existing_file()
+    {
+        using var dir = new TempDir();
+        var settings = AppSettings.Load(dir.File("settings.json"));
+        DiagnosticsPackage.Create(dir.File("diag.zip"), dir.Path, settings, "erste");
+        var saved = DiagnosticsPackage.Create(dir.File("diag.zip"), dir.Path, settings, "zweite");
+        using var zip = ZipFile.OpenRead(saved);
+        using var r = new StreamReader(zip.GetEntry("status.txt")!.Open());
+        Assert.Equal("zweite", r.ReadToEnd());
+    }
+
+    [Fact]
     public void Crash_log_appends_and_never_throws()
     {
         using var dir = new TempDir();

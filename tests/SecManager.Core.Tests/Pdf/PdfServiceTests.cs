@@ -1,5 +1,6 @@
 using PdfSharp.Drawing;
 using PdfSharp.Pdf.IO;
+using SecManager.Core.Metadata;
 using SecManager.Core.Pdf;
 
 namespace SecManager.Core.Tests.Pdf;
@@ -58,5 +59,15 @@ public class PdfServiceTests : WithTemp
         Assert.True(r.SavedPercent > 40 && PdfService.GetPageCount(r.OutputPath) == 1);
         var again = _pdf.Compress(r.OutputPath, F("c2.pdf"));
         Assert.True(again.NewBytes <= again.OriginalBytes && again.SavedPercent >= 0);
+    }
+
+    [Fact]
+    public void Damaged_pdf_raises_a_german_error_the_pages_catch()
+    {
+        var bytes = File.ReadAllBytes(Samples.Pdf(F("a.pdf"), "A1", "A2"));
+        File.WriteAllBytes(F("half.pdf"), bytes[..(bytes.Length / 2)]); // an interrupted download
+        foreach (var act in new Action[] { () => PdfService.GetPageCount(F("half.pdf")), () => _pdf.Rotate(F("half.pdf"), F("r.pdf"), 90, ""),
+                     () => MetadataService.Inspect(F("half.pdf")) })
+            Assert.Contains("keine lesbare PDF-Datei", Assert.Throws<InvalidDataException>(act).Message);
     }
 }
