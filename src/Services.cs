@@ -166,7 +166,7 @@ public static class Services
             _ = System.Threading.Tasks.Task.Run(() => { try { Engine.LoadSignatures(); } catch (IOException) { } catch (UnauthorizedAccessException) { } });
             // Monitor restarts only if it is enabled; Business always restarts and checks the
             // license itself.
-            if (Settings.MonitorEnabled || Settings.DownloadScanEnabled) Monitor.Restart();
+            if (Settings.MonitorEnabled || Settings.DownloadScanEnabled || Settings.AutoUpdateSignatures) Monitor.Restart();
             Business.Restart();
         };
 
@@ -185,7 +185,7 @@ public static class Services
                 Events.Write(EventLevel.Warning, "Engine", "Signaturen konnten nicht geladen werden.", ex.Message);
             }
         });
-        if (Settings.MonitorEnabled || Settings.DownloadScanEnabled) Monitor.Start();
+        if (Settings.MonitorEnabled || Settings.DownloadScanEnabled || Settings.AutoUpdateSignatures) Monitor.Start();
         Business.Restart();
         _scheduler = new NotificationScheduler(Notifications, Events,
             () => Engine.Signatures.Loaded,
