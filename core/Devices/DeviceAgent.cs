@@ -105,7 +105,7 @@ public sealed class DeviceAgent : IDisposable
                 LastCheckin = DateTime.Now, LastError = error
             });
             var msg = done.Count == 0 ? "gemeldet" : "gemeldet; Befehle des Masters: " + string.Join(", ", done);
-            return (error == "", error == "" ? msg : msg + "\n" + error);
+            return (error == "", msg); // an error stands in LastError, which the page shows
         }
         finally { _gate.Release(); }
     }
@@ -135,10 +135,11 @@ public sealed class DeviceAgent : IDisposable
     private Task<(int Status, string Body, string? Error)> Call(Stored s, HttpMethod method, string path, object? body) =>
         _transport.SendAsync(method, s.State.Url + path, s.Fingerprint, s.Credential, body);
 
+    // The error goes into LastError, which the page shows; the answer does not repeat it.
     private (bool, string) Fail(Stored s, string error)
     {
         Update(s, st => st with { LastError = error });
-        return (false, error);
+        return (false, "Meldung fehlgeschlagen.");
     }
 
     // Applies a check-in's outcome only while the same enrolment still stands (not after Unenroll).

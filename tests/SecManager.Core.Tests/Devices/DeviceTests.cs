@@ -143,8 +143,8 @@ public sealed class DeviceTests : IDisposable
         _master.Dispose();
         var (ok, msg) = await a.CheckInAsync();
         Assert.False(ok);
-        Assert.Equal(msg, a.State.LastError);
-        Assert.Contains("nicht erreichbar", msg);
+        Assert.Contains("nicht erreichbar", a.State.LastError);
+        Assert.DoesNotContain(a.State.LastError, msg); // the page shows LastError already
     }
 
     [Theory]
