@@ -27,11 +27,7 @@ internal static class WindowsChecks
     private static List<ManagementBaseObject> Wmi(string scope, string query) => WindowsState.Wmi(scope, query);
 
     /// <summary>Produkte, die das Windows-Sicherheitscenter kennt; auf Servern (ohne Sicherheitscenter) keine.</summary>
-    private static List<(string Name, bool On, bool Current)> SecurityCenter(string cls)
-    {
-        try { return WindowsState.SecurityCenter(cls); }
-        catch (ManagementException) { return []; }
-    }
+    private static List<(string Name, bool On, bool Current)> SecurityCenter(string cls) => WindowsState.SecurityCenterOrNone(cls);
 
     public static (CheckStatus, string) Probe(string id) => id switch
     {

@@ -34,23 +34,15 @@ public static class WindowsPosture
             if (k?.GetValue("ProductName") is string p) d["os"] = p + (k.GetValue("DisplayVersion") is string v ? " " + v : "");
             if (k?.GetValue("CurrentBuild") is string b) d["osVersion"] = $"10.0.{b}.{k.GetValue("UBR") ?? 0}";
         });
+        Try(() => d["firewall"] = Firewall(WindowsState.FirewallProfiles.Select(p => WindowsState.Firewall(p.Key)).ToList(),
+            WindowsState.SecurityCenterOrNone("FirewallProduct").Any(p => p.On)));
         Try(() =>
         {
-            // All three profiles (domain, private, public) must be switched on.
-            var on = WindowsState.FirewallProfiles.Select(p => WindowsState.Firewall(p.Key)).ToList();
-            if (on.All(v => v != null)) d["firewall"] = on.All(v => v == 1) ? "on" : "off";
-        });
-        Try(() =>
-        {
-            // Security Center (client Windows): bit 0x1000 of productState means real-time protection on.
-            var av = WindowsState.SecurityCenter("AntiVirusProduct");
-            if (av.Count > 0)
-            {
-                d["antivirus"] = av.Any(p => p.On) ? "on" : "off";
-                d["antivirusName"] = string.Join(", ", av.Select(p => p.Name).Distinct());
-            }
-            else if (Query(@"root\Microsoft\Windows\Defender", "SELECT RealTimeProtectionEnabled FROM MSFT_MpComputerStatus").FirstOrDefault() is { } mp)
-                (d["antivirus"], d["antivirusName"]) = (mp["RealTimeProtectionEnabled"] is true ? "on" : "off", "Microsoft Defender");
+            var (state, name) = Antivirus(WindowsState.SecurityCenterOrNone("AntiVirusProduct"), () =>
+                Query(@"root\Microsoft\Windows\Defender", "SELECT RealTimeProtectionEnabled FROM MSFT_MpComputerStatus").FirstOrDefault() is { } mp
+                    ? mp["RealTimeProtectionEnabled"] is true : null);
+            d["antivirus"] = state;
+            if (name != null) d["antivirusName"] = name;
         });
         Try(() =>
         {
@@ -64,6 +56,17 @@ public static class WindowsPosture
                 .Max();
             if (last != null) d["lastUpdate"] = last.Value.ToString("yyyy-MM-dd");
         });
+    }
+
+    /// <summary>Wie Cockpit und Compliance: ein aktives Firewall-Produkt des Sicherheitscenters genügt, sonst müssen alle drei Profile an sein.</summary>
+    internal static string Firewall(List<int?> profiles, bool productOn) =>
+        productOn ? "on" : profiles.Any(v => v == null) ? "unknown" : profiles.All(v => v == 1) ? "on" : "off";
+
+    /// <summary>Sicherheitscenter (Bit 0x1000 = Echtzeitschutz an); wo es fehlt oder leer ist (Windows Server), Microsoft Defender selbst.</summary>
+    internal static (string State, string? Name) Antivirus(List<(string Name, bool On, bool Current)> products, Func<bool?> defender)
+    {
+        if (products.Count > 0) return (products.Any(p => p.On) ? "on" : "off", string.Join(", ", products.Select(p => p.Name).Distinct()));
+        return defender() is { } on ? (on ? "on" : "off", "Microsoft Defender") : ("unknown", null);
     }
 
     [SupportedOSPlatform("windows")]

@@ -23,6 +23,13 @@ internal static class WindowsState
             .Select(o => (o["displayName"] as string ?? "?", Convert.ToUInt32(o["productState"])))
             .Select(p => (p.Item1, (p.Item2 & 0x1000) != 0, (p.Item2 & 0x10) == 0)).ToList();
 
+    /// <summary>Wie <see cref="SecurityCenter"/>; ohne Sicherheitscenter (Windows Server) keine Produkte statt eines Fehlers.</summary>
+    public static List<(string Name, bool On, bool Current)> SecurityCenterOrNone(string cls)
+    {
+        try { return SecurityCenter(cls); }
+        catch (ManagementException) { return []; }
+    }
+
     /// <summary>EnableFirewall eines Profils; ein Gruppenrichtlinienwert geht dem lokalen vor. null = nicht lesbar.</summary>
     public static int? Firewall(string profileKey) =>
         Dword(@"HKEY_LOCAL_MACHINE\SOFTWARE\Policies\Microsoft\WindowsFirewall\" + profileKey, "EnableFirewall")

@@ -147,6 +147,15 @@ public sealed class DeviceTests : IDisposable
         Assert.DoesNotContain(a.State.LastError, msg); // the page shows LastError already
     }
 
+    [Fact]
+    public void Posture_falls_back_to_defender_and_accepts_a_firewall_product()
+    {
+        // Windows Server: no Security Center products, so Defender itself is asked.
+        Assert.Equal(("off", "Microsoft Defender"), WindowsPosture.Antivirus([], () => false));
+        Assert.Equal("on", WindowsPosture.Firewall([0, 0, 0], productOn: true));
+        Assert.Equal("off", WindowsPosture.Firewall([1, 0, 1], productOn: false));
+    }
+
     [Theory]
     [InlineData("", "Zielrechner")]
     [InlineData("host\nfull address:s:evil", "Zeilenumbrüche")]
