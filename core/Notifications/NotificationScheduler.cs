@@ -126,8 +126,9 @@ public sealed class NotificationScheduler : IDisposable
         var lines = new List<string>
         {
             $"{week.Count(e => e.Level == EventLevel.Critical)} kritische Ereignisse, {week.Count(e => e.Level == EventLevel.Warning)} Warnungen, {week.Count} Ereignisse insgesamt.",
-            _signaturesNewest() is { } s ? $"Signaturen vom {s:dd.MM.yyyy}." : "Signaturen: kein Stand bekannt.",
-            _lastIntegrityRun() is { } i ? $"Letzte Integritätsprüfung: {i:dd.MM.yyyy}." : "Noch keine Integritätsprüfung.",
+            // The message is composed, so the page can't translate it whole: its fixed lines are translated here.
+            _signaturesNewest() is { } s ? $"Signaturen vom {s:dd.MM.yyyy}." : Loc.T("Signaturen: kein Stand bekannt."),
+            _lastIntegrityRun() is { } i ? $"Letzte Integritätsprüfung: {i:dd.MM.yyyy}." : Loc.T("Noch keine Integritätsprüfung."),
         };
         if (_complianceScore() is { } score) lines.Add($"Compliance: {score} %.");
         _notes.Notify("report", NotifyKind.Report, EventLevel.Info, "Wochenbericht", string.Join("\n", lines), "Ereignisse");

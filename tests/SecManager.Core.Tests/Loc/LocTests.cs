@@ -1,5 +1,8 @@
 using System.Globalization;
+using SecManager.Core.Events;
 using SecManager.Core.Licensing;
+using SecManager.Core.Notifications;
+using SecManager.Core.Security;
 using CoreLoc = SecManager.Core.Loc;
 
 namespace SecManager.Core.Tests.Loc;
@@ -36,6 +39,32 @@ public class LocTests
             Assert.Equal(en ? "Remove the license from this computer? The free version applies again." : box, CoreLoc.T(box));
             Assert.All(Pages.Split('|').Concat(Plans()), t => Assert.Equal(en, CoreLoc.T(t) != t));
             Assert.Equal("Kein Text der Tabelle", CoreLoc.T("Kein Text der Tabelle"));
+        }
+        finally { CoreLoc.Lang = before; }
+    }
+
+    [Fact]
+    public async Task Scheduled_notices_and_the_pages_notices_have_english_fixed_texts()
+    {
+        using var dir = new TempDir();
+        var now = new DateTime(2026, 12, 1, 9, 0, 0);
+        var notes = new NotificationService(AppSettings.Load(dir.File("settings.json")), dir.File("notify-state.json"), () => false) { Now = () => now };
+        var s = new NotificationScheduler(notes, new EventLog(dir.File("events.jsonl")), () => false, () => null, () => null,
+            () => Task.FromResult<IReadOnlyList<StatusItem>>([]), () => true, () => null);
+        var before = CoreLoc.Lang;
+        try
+        {
+            CoreLoc.Lang = "en";
+            await s.TickAsync();
+            now = now.AddDays(8);
+            await s.TickAsync();
+            Assert.Equal(["tip", "report", "integrity", "signatures", "welcome"], notes.Recent.Select(n => n.Key));
+            Assert.All(notes.Recent, n => Assert.NotEqual(n.Title, CoreLoc.T(n.Title)));
+            Assert.All(notes.Recent.Where(n => n.Key != "report"), n => Assert.NotEqual(n.Message, CoreLoc.T(n.Message)));
+            Assert.EndsWith("\nSignatures: no version known.\nNo integrity check yet.", notes.Recent[1].Message);
+            // MessagesView's kind label and test notice, Services' licence and update notices
+            Assert.All(new[] { "Sicherheit", "Testmeldung", "Premium aktiviert", "Die Neuerungen finden Sie unter „Info“." },
+                t => Assert.NotEqual(t, CoreLoc.T(t)));
         }
         finally { CoreLoc.Lang = before; }
     }
