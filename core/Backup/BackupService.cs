@@ -267,10 +267,10 @@ public sealed class BackupService(Func<AppSettings> settings, EventLog events, s
         return folder;
     }
 
-    /// <summary>Neueste vollständige, geprüfte Generation, die nicht bei einem Alarm entstand.</summary>
-    public BackupGeneration? LastClean()
+    /// <summary>Neueste vollständige, geprüfte Generation, die nicht bei einem Alarm entstand (mit <paramref name="beforeUtc"/>: davor).</summary>
+    public BackupGeneration? LastClean(DateTime? beforeUtc = null)
     {
-        lock (_lock) return Index().FirstOrDefault(IsClean);
+        lock (_lock) return Index().FirstOrDefault(g => IsClean(g) && !(g.TimeUtc >= beforeUtc));
     }
 
     internal static bool IsClean(BackupGeneration g) => g.Complete && g.Verified && g.Kind != "alert";

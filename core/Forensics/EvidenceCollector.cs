@@ -57,7 +57,7 @@ public sealed class EvidenceCollector
     /// <summary>
     /// Writes a zip with the alert, its events, samples of the encrypted-looking files it names
     /// (numbered, never programs, large files cut) and the ransom notes; with IncludeOriginals
-    /// also the same files from the last clean backup generation.
+    /// also the same files from the last clean backup generation before the alert.
     /// </summary>
     public EvidenceResult Collect(DetectionAlert alert, string dir, EvidenceOptions options)
     {
@@ -83,6 +83,7 @@ public sealed class EvidenceCollector
         }
         var samples = encrypted.Take(MaxSamples).ToList();
         var manifest = new List<object>();
+        var hashes = new List<string>();
         using (var zip = ZipFile.Open(zipPath, ZipArchiveMode.Create))
         {
             for (int i = 0; i < samples.Count; i++)
@@ -91,17 +92,17 @@ public sealed class EvidenceCollector
                 using (var src = Open(f.FullName))
                 using (var dst = zip.CreateEntry($"stichproben/{i + 1:000}.bin").Open())
                     CopyAtMost(src, dst, SampleBytes);
-                using var all = Open(f.FullName);
+                using (var all = Open(f.FullName)) hashes.Add(Convert.ToHexStringLower(SHA256.HashData(all)));
                 manifest.Add(new
                 {
                     Nr = i + 1, Endung = f.Extension, Bytes = f.Length, Gekuerzt = f.Length > SampleBytes,
-                    Sha256 = Convert.ToHexStringLower(SHA256.HashData(all)), Entropie = Math.Round(h, 3),
+                    Sha256 = hashes[i], Entropie = Math.Round(h, 3),
                     Dateikopf = Convert.ToHexString(head, 0, 16), Erstellt = f.CreationTime, Geaendert = f.LastWriteTime
                 });
             }
             for (int i = 0; i < notes.Count; i++)
                 zip.CreateEntryFromFile(notes[i].FullName, $"notizen/{i + 1:00}{notes[i].Extension}");
-            if (options.IncludeOriginals) Originals(zip, samples.Select(s => s.File).ToList(), warnings);
+            if (options.IncludeOriginals) Originals(zip, alert, samples.Select(s => s.File).ToList(), hashes, warnings);
             var events = _events.Recent(2000).Reverse()
                 .Where(e => e.Time >= alert.FirstTime.AddHours(-1) && e.Time <= alert.LastTime.AddHours(1) || alert.Hints.Any(h => h.EventId == e.Id));
             Add(zip, "ereignisse.jsonl", string.Concat(events.Select(e => _scrub(JsonSerializer.Serialize(e)) + "\n")));
@@ -132,12 +133,15 @@ public sealed class EvidenceCollector
             .DistinctBy(f => f.FullName, StringComparer.OrdinalIgnoreCase);
     }
 
-    /// <summary>Legt die Originale der Stichproben aus der letzten sauberen Generation bei (nur unverändert gespeicherte).</summary>
-    private void Originals(ZipArchive zip, List<FileInfo> samples, List<string> warnings)
+    /// <summary>
+    /// Legt die Originale der Stichproben aus der letzten sauberen Generation vor der Warnung bei (wie das Zurückholen;
+    /// nur unverändert gespeicherte, nie eine Kopie mit dem Inhalt der Stichprobe selbst).
+    /// </summary>
+    private void Originals(ZipArchive zip, DetectionAlert alert, List<FileInfo> samples, List<string> hashes, List<string> warnings)
     {
-        if (_backup.LastClean() is not { } gen)
+        if (_backup.LastClean(alert.FirstTime.ToUniversalTime()) is not { } gen)
         {
-            warnings.Add("Es gibt keine saubere Sicherung; Originale wurden nicht beigelegt.");
+            warnings.Add("Es gibt keine saubere Sicherung vor dem Vorfall; Originale wurden nicht beigelegt.");
             return;
         }
         var stored = _backup.FilesOf(gen.Id).ToList();
@@ -147,7 +151,7 @@ public sealed class EvidenceCollector
             var f = samples[i];
             // Ransomware mostly appends its own extension: "bericht.docx.locked" was "bericht.docx".
             var names = new[] { f.FullName, Path.Combine(f.DirectoryName ?? "", Path.GetFileNameWithoutExtension(f.Name)) };
-            var match = stored.FirstOrDefault(s => names.Contains(Path.GetFullPath(s.Original), StringComparer.OrdinalIgnoreCase));
+            var match = stored.FirstOrDefault(s => s.Hash != hashes[i] && names.Contains(Path.GetFullPath(s.Original), StringComparer.OrdinalIgnoreCase));
             if (match.Blob == null || !File.Exists(match.Blob) || BackupService.HashFile(match.Blob) != match.Hash) continue;
             zip.CreateEntryFromFile(match.Blob, $"originale/{i + 1:000}{Path.GetExtension(match.Original)}");
             found++;

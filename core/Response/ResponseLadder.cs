@@ -174,11 +174,7 @@ public sealed class ResponseLadder
     }
 
     /// <summary>Letzte saubere, geprüfte Generation vor dem Vorfall.</summary>
-    public BackupGeneration? RollbackTarget(DetectionAlert alert)
-    {
-        var start = alert.FirstTime.ToUniversalTime();
-        return _backup.Generations.FirstOrDefault(g => BackupService.IsClean(g) && g.TimeUtc < start);
-    }
+    public BackupGeneration? RollbackTarget(DetectionAlert alert) => _backup.LastClean(alert.FirstTime.ToUniversalTime());
 
     /// <summary>Holt die Dateien an ihren Ort zurück; abweichende kommen vorher in den Rücknahme-Ordner.</summary>
     public MeasureResult Rollback(DetectionAlert alert, string by)

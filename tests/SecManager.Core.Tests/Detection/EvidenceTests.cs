@@ -48,4 +48,36 @@ public class EvidenceTests
         Assert.DoesNotContain(Environment.MachineName, events);
         Assert.DoesNotContain("bericht", new StreamReader(zip.GetEntry("manifest.json")!.Open()).ReadToEnd());
     }
+
+    [Fact]
+    public async Task Originals_come_from_the_last_clean_backup_before_the_alert_and_never_hold_the_sample_itself()
+    {
+        using var dir = new TempDir();
+        var docs = Directory.CreateDirectory(dir.File("docs")).FullName;
+        var s = new AppSettings();
+        s.Backup.Sources = [docs];
+        var backup = new BackupService(() => s, new EventLog(dir.File("backup-events.jsonl")), dir.Path, new WmiVssEngine());
+        void Encrypt(string name)
+        {
+            File.Delete(Path.Combine(docs, name));
+            File.WriteAllBytes(Path.Combine(docs, name + ".locked"), RandomNumberGenerator.GetBytes(8192));
+        }
+        File.WriteAllText(Path.Combine(docs, "a.docx"), "A");
+        File.WriteAllText(Path.Combine(docs, "b.docx"), "B");
+        Assert.NotNull(await backup.RunAsync("manual", "t"));
+        Encrypt("a.docx");
+        Assert.NotNull(await backup.RunAsync("manual", "t"));   // before the alert: holds a.docx.locked and b.docx
+        using var svc = DetectionTests.New(dir, s, out var log);
+        log.Write(EventLevel.Critical, "Überwachung", "Ransomware-Verdacht: 40 Dateien in 20 s umbenannt", docs);
+        var alert = Assert.Single(svc.RunOnce());
+        Encrypt("b.docx");
+        Assert.NotNull(await backup.RunAsync("manual", "t"));   // "Jetzt sichern" after the alert
+
+        var r = new EvidenceCollector(() => s, log, dir.Path, backup, null, "2.0.0")
+            .Collect(alert, dir.File("out"), new EvidenceOptions { IncludeOriginals = true });
+        Assert.Equal(2, r.Samples);
+        using var zip = ZipFile.OpenRead(r.ZipPath);
+        var original = Assert.Single(zip.Entries, e => e.FullName.StartsWith("originale/"));
+        Assert.Equal((".docx", "B"), (Path.GetExtension(original.FullName), new StreamReader(original.Open()).ReadToEnd()));
+    }
 }
