@@ -48,13 +48,15 @@ internal static class Rules
         if (e.Level == EventLevel.Info || e.Source == Own) return null;
         bool crit = e.Level == EventLevel.Critical;
         var text = string.IsNullOrEmpty(e.Detail) ? e.Message : $"{e.Message} ({e.Detail})";
-        // The ransomware watch is matched by level and wording, whatever source it writes under.
+        // The ransomware watch is matched by level and wording, whatever source it writes under. Of the
+        // file guard and the integrity watch only their findings count (a scan verdict's message is the
+        // file's path), not their own failures such as an unwatchable download folder.
         var kind = e.Source switch
         {
             "Deception" => crit ? "decoy" : null,
-            "Dateiwächter" => crit ? "malware" : "suspicious",
+            "Dateiwächter" when Path.IsPathFullyQualified(e.Message) => crit ? "malware" : "suspicious",
             _ when crit && Ransom.IsMatch(e.Source + " " + text) => "ransomware",
-            "Integrität" => "integrity",
+            "Integrität" when e.Message.StartsWith("Integritätsprüfung: ") => "integrity",
             "USB" => "usb",
             _ => null
         };

@@ -42,6 +42,16 @@ public class DetectionTests
     }
 
     [Fact]
+    public void The_monitors_own_failures_raise_no_alert()
+    {
+        using var dir = new TempDir();
+        using var svc = New(dir, new AppSettings(), out var log);
+        log.Write(EventLevel.Warning, "Dateiwächter", "Downloadordner kann nicht überwacht werden.", dir.File("Downloads") + ": fehlt");
+        log.Write(EventLevel.Warning, "Integrität", "Integritätsprüfung fehlgeschlagen.", "Zugriff verweigert");
+        Assert.Empty(svc.RunOnce());
+    }
+
+    [Fact]
     public void Seen_stays_open_dismissed_closes_and_only_a_worse_situation_reopens()
     {
         using var dir = new TempDir();
@@ -100,7 +110,7 @@ public class DetectionTests
         File.WriteAllLines(dir.File("events.jsonl"), new[]
         {
             new SecurityEvent("e1", now.AddMinutes(-5 - minutesApart), EventLevel.Critical, "Dateiwächter", "/x/a.exe", null),
-            new SecurityEvent("e2", now.AddMinutes(-5), EventLevel.Critical, "Integrität", "Neuer Administrator", null),
+            new SecurityEvent("e2", now.AddMinutes(-5), EventLevel.Critical, "Integrität", "Integritätsprüfung: 0 neue Abweichung(en), 1 neue(s) Risiko(en).", "Risiko: Neuer Administrator"),
         }.Select(e => JsonSerializer.Serialize(e)));
         using var svc = New(dir, new AppSettings(), out _);
         Assert.Equal(alerts, svc.RunOnce().Count);
@@ -189,7 +199,7 @@ public class DetectionTests
         File.WriteAllText(file, "x");
         using var svc = New(dir, new AppSettings(), out var log);
         log.Write(EventLevel.Critical, "Dateiwächter", file, "Trojaner");
-        log.Write(EventLevel.Warning, "Integrität", "Neuer Autostart-Eintrag", dir.File("weg.exe"));
+        log.Write(EventLevel.Warning, "Integrität", "Integritätsprüfung: 1 neue Abweichung(en), 0 neue(s) Risiko(en).", "Autostart hinzugefügt: " + dir.File("weg.exe"));
         var a = Assert.Single(svc.RunOnce());
 
         var rep = svc.AnalyzeVector(a.Id);
