@@ -297,8 +297,8 @@ public sealed class DetectionService : IDisposable
     // The same quarantine folder and record as the AI and the Autopilot use, so the file can be put back.
     private MeasureResult Quarantine(string path, string user)
     {
-        SecManager.Core.Ai.ResponseExecutor.MoveToQuarantine(_quarantine, path, user, Now());
-        return new(true, $"{Path.GetFileName(path)} wurde in die Quarantäne verschoben: {path}");
+        var token = SecManager.Core.Ai.ResponseExecutor.MoveToQuarantine(_quarantine, path, user, Now());
+        return new(true, $"{Path.GetFileName(path)} wurde in die Quarantäne verschoben: {path} → {Path.Combine(_quarantine, token + ".quarantine")}");
     }
 
     private static MeasureResult Kill(int pid)

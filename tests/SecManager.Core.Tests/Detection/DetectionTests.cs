@@ -146,9 +146,11 @@ public class DetectionTests
         var r = svc.Apply(a.Id, check, "t");
         Assert.True(r.Ok);
         Assert.Contains("Malicious: EICAR", r.Message);
-        Assert.True(svc.Apply(a.Id, m.Single(x => x.Kind == MeasureKind.Quarantine), "t").Ok);
+        var q = svc.Apply(a.Id, m.Single(x => x.Kind == MeasureKind.Quarantine), "t");
         Assert.False(File.Exists(eicar));
-        Assert.Contains("EICAR-STANDARD", File.ReadAllText(Assert.Single(Directory.GetFiles(dir.File("quarantine"), "*.quarantine"))));
+        var moved = Assert.Single(Directory.GetFiles(dir.File("quarantine"), "*.quarantine"));
+        Assert.Contains("EICAR-STANDARD", File.ReadAllText(moved));
+        Assert.True(q.Ok && q.Message.EndsWith("→ " + moved), q.Message);
         Assert.Equal((AlertStatus.Bearbeitet, 2), (svc.Alerts[0].Status, svc.Alerts[0].Actions.Count));
         Assert.False(svc.Apply(a.Id, check, "t").Ok);
     }
