@@ -242,7 +242,7 @@ public sealed class ResponseLadder
         Save();
         _events.Write(EventLevel.Info, Src, $"Zurückgenommen: {e.Measure.Description} (durch {by})");
         Changed?.Invoke();
-        return new(true, $"Zurückgenommen: {e.Measure.Description}. {r.Message}".TrimEnd());
+        return new(true, $"Zurückgenommen: {e.Measure.Description.TrimEnd('.')}. {r.Message}".TrimEnd());
     }
 
     private MeasureResult Elevated(string[] args) => _runner.Run(args) is var rc && rc == 0 ? new(true, "") : Failed(rc, "Die Rücknahme");
