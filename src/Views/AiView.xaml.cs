@@ -24,9 +24,9 @@ public partial class AiView : IRefreshable
         // The admin PC is offered only levels 0–2, matching the clamp to 2 in Load.
         foreach (var s in stufen.Take(3)) AdminLevelBox.Items.Add(s);
         foreach (var m in ModelSuggestions) ModelBox.Items.Add(m);
-        Services.Ai.Changed += OnChanged;
-        // Unsubscribing on Unloaded stops the service from calling into a view that is no longer
-        // shown.
+        // Subscribed on every Loaded, as MainWindow reuses the page (its Refresh runs on each visit);
+        // unsubscribing on Unloaded stops the service from calling into a view that is no longer shown.
+        Loaded += (_, _) => Services.Ai.Changed += OnChanged;
         Unloaded += (_, _) => Services.Ai.Changed -= OnChanged;
         Load();
         LoadProposals();

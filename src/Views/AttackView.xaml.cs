@@ -23,9 +23,9 @@ public partial class AttackView : UserControl
         InitializeComponent();
         // Load ends in Refresh, so the controls are filled before any Changed event can arrive.
         Load();
-        Services.Detection.Changed += OnChanged;
-        // Unsubscribing on Unloaded drops the service's reference to this view. The subscription
-        // is made only in the constructor.
+        // MainWindow reuses the page, so it subscribes on every Loaded (refreshing what changed
+        // meanwhile) and unsubscribes on Unloaded, which drops the service's reference to this view.
+        Loaded += (_, _) => { Services.Detection.Changed += OnChanged; Refresh(); };
         Unloaded += (_, _) => Services.Detection.Changed -= OnChanged;
     }
 

@@ -19,11 +19,16 @@ public partial class SecureView : UserControl
     {
         InitializeComponent();
         Load();
-        Services.Backup.Changed += OnChanged;
-        Services.Response.Changed += OnChanged;
-        Services.Events.Raised += OnEvent;
         // The services outlive this view, so the handlers are removed on unload; otherwise they
-        // would keep the control alive and keep refreshing it.
+        // would keep the control alive and keep refreshing it. MainWindow reuses the page, so they
+        // are added on every Loaded, with a refresh for what changed meanwhile.
+        Loaded += (_, _) =>
+        {
+            Services.Backup.Changed += OnChanged;
+            Services.Response.Changed += OnChanged;
+            Services.Events.Raised += OnEvent;
+            Refresh();
+        };
         Unloaded += (_, _) =>
         {
             Services.Backup.Changed -= OnChanged;
