@@ -73,7 +73,7 @@ public sealed class AiService
         _clock = clock ?? (() => DateTime.Now);
         Key = key ?? new ApiKeyStore(Path.Combine(dataDir, "ai-key.bin"));
         _executor = executor ?? new ResponseExecutor(() => Effective(), Path.Combine(dataDir, "quarantine"), _clock, _ => null);
-        Ledger = new UsageLedger(Path.Combine(dataDir, "ai-usage.json"), _clock);
+        Ledger = new UsageLedger(Path.Combine(dataDir, "ai-usage.json"), _clock, () => settings().Ai.Provider == "Cloud");
         Audit = new AuditLog(Path.Combine(dataDir, "ai-audit.jsonl"), () => settings().Ai.RetentionDays, () => _clock().ToUniversalTime());
     }
 

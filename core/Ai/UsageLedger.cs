@@ -2,7 +2,7 @@ using System.Text.Json;
 
 namespace SecManager.Core.Ai;
 
-/// <summary>Aufrufe und Token des laufenden Monats (ai-usage.json); dazu die Aufrufe der letzten Stunde.</summary>
+/// <summary>Cloud-Aufrufe und ihre Token des laufenden Monats (ai-usage.json); dazu die Cloud-Aufrufe der letzten Stunde.</summary>
 public sealed class UsageLedger
 {
     private sealed class State
@@ -17,11 +17,13 @@ public sealed class UsageLedger
     private readonly object _lock = new();
     private readonly string _path;
     private readonly Func<DateTime> _clock;
+    private readonly Func<bool> _cloud;
     private State _s = new();
 
-    internal UsageLedger(string path, Func<DateTime> clock)
+    /// <param name="cloud">Geht ein Aufruf jetzt an die Cloud (der eingestellte Anbieter)?</param>
+    internal UsageLedger(string path, Func<DateTime> clock, Func<bool> cloud)
     {
-        _path = path; _clock = clock;
+        _path = path; _clock = clock; _cloud = cloud;
         try { if (File.Exists(path)) _s = JsonSerializer.Deserialize<State>(File.ReadAllText(path)) ?? new(); }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException) { }
         _s.Recent ??= new();
@@ -48,8 +50,10 @@ public sealed class UsageLedger
         lock (_lock) return (Now.InputTokens * s.InputPricePerMTokEur + Now.OutputTokens * s.OutputPricePerMTokEur) / 1_000_000m;
     }
 
+    /// <summary>Zählt einen Aufruf; lokale Aufrufe (Ollama) kosten nichts und zählen für kein Cloud-Limit.</summary>
     public void Record(int inputTokens, int outputTokens)
     {
+        if (!_cloud()) return;
         lock (_lock)
         {
             var s = Now; var t = _clock();

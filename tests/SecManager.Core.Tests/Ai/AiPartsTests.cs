@@ -50,8 +50,8 @@ public class AiPartsTests
     {
         using var d = new TempDir();
         var now = new DateTime(2026, 3, 31, 23, 0, 0);
-        new UsageLedger(d.File("u"), () => now).Record(1_000_000, 500_000);
-        var l = new UsageLedger(d.File("u"), () => now);
+        new UsageLedger(d.File("u"), () => now, () => true).Record(1_000_000, 500_000);
+        var l = new UsageLedger(d.File("u"), () => now, () => true);
         Assert.Equal((1, 500_000L), (l.Calls, l.OutputTokens));
         Assert.Equal(4m, l.CostEur(new() { InputPricePerMTokEur = 3, OutputPricePerMTokEur = 2 }));
         now = now.AddHours(2);

@@ -73,6 +73,21 @@ public class AiServiceTests
         Assert.Equal(2, model.Calls);
     }
 
+    [Fact]
+    public async Task Local_calls_count_against_no_cloud_limit_or_budget()
+    {
+        using var d = new TempDir();
+        var (ai, log, set) = Make(d, new FakeModel(Hint));
+        (set.Ai.MaxCloudCallsPerHour, set.Ai.InputPricePerMTokEur) = (1, 1);
+        log.Write(EventLevel.Critical, "W", "x");
+        await ai.AnalyzeAsync(default);
+        ai.Ledger.Record(100, 50); // the page's connection test against Ollama
+        Assert.Equal(0m, ai.Ledger.CostEur(set.Ai));
+        set.Ai.Provider = "Cloud";
+        Assert.Equal(AiOutcome.Ok, (await ai.AnalyzeAsync(default)).Outcome);
+        Assert.Equal(AiOutcome.LimitReached, (await ai.AnalyzeAsync(default)).Outcome);
+    }
+
     [Theory]
     [InlineData(QuarantineFile, "/a", 2, 0.9, ApprovalNeeded)]
     [InlineData(QuarantineFile, "/a", 3, 0.9, HigherLevel)]
