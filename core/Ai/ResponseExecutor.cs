@@ -1,7 +1,7 @@
 using System.Diagnostics;
-using System.Runtime.Versioning;
 using System.Text.Json;
 using System.Text.RegularExpressions;
+using SecManager.Core.Response;
 
 namespace SecManager.Core.Ai;
 
@@ -20,6 +20,8 @@ public sealed class ResponseExecutor
     private readonly string _dir;
     private readonly Func<DateTime> _clock;
     private readonly Func<string, string?> _scan;
+    // USB lock and network isolation need administrator rights: the program starts itself elevated for them.
+    private readonly SelfElevatingRunner _elevation = new();
 
     public ResponseExecutor(Func<AiSettings> settings, string quarantineDir, Func<DateTime>? clock, Func<string, string?> scanForMeasure)
     {
@@ -53,8 +55,10 @@ public sealed class ResponseExecutor
                 ActionType.QuarantineFile => Quarantine(t, approvedBy, dryRun),
                 ActionType.TerminateProcess => Terminate(t, dryRun),
                 _ when !OperatingSystem.IsWindows() => new(false, "Nur unter Windows verfügbar.", null),
-                ActionType.RestrictUsb => dryRun ? new(true, "Würde USB-Massenspeicher sperren.", null) : RestrictUsb(),
-                _ => dryRun ? new(true, "Würde das Netzwerk über die Windows-Firewall isolieren.", null) : IsolateNetwork(),
+                ActionType.RestrictUsb => dryRun ? new(true, "Würde USB-Massenspeicher sperren.", null)
+                    : Elevated("usb-block", "USB-Massenspeicher gesperrt (Aufheben: Wert Start von USBSTOR wieder auf 3 setzen).", "USB-Massenspeicher nicht gesperrt"),
+                _ => dryRun ? new(true, "Würde das Netzwerk über die Windows-Firewall isolieren.", null)
+                    : Elevated("network-isolate", "Netzwerk isoliert: Die Windows-Firewall sperrt ein- und ausgehend (Aufheben: firewallpolicy blockinbound,allowoutbound).", "Netzwerk nicht isoliert"),
             };
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or System.Security.SecurityException or InvalidOperationException or System.ComponentModel.Win32Exception)
@@ -117,23 +121,10 @@ public sealed class ResponseExecutor
         return new(true, $"{procs.Length} Prozess(e) „{procs[0].ProcessName}“ beendet.", null);
     }
 
-    [SupportedOSPlatform("windows")]
-    private static ExecutionResult RestrictUsb()
+    private ExecutionResult Elevated(string step, string done, string failed) => _elevation.Run(step) switch
     {
-        using var k = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Services\USBSTOR", true);
-        if (k == null) return new(false, "USB-Speichertreiber nicht gefunden.", null);
-        k.SetValue("Start", 4, Microsoft.Win32.RegistryValueKind.DWord);
-        return new(true, "USB-Massenspeicher gesperrt (Aufheben: Wert Start von USBSTOR wieder auf 3 setzen).", null);
-    }
-
-    [SupportedOSPlatform("windows")]
-    private static ExecutionResult IsolateNetwork()
-    {
-        using var p = Process.Start(new ProcessStartInfo("netsh", "advfirewall set allprofiles firewallpolicy blockinbound,blockoutbound")
-        { UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true })!;
-        var output = p.StandardOutput.ReadToEnd();
-        if (!p.WaitForExit(30000) || p.ExitCode != 0)
-            return new(false, "Netzwerk nicht isoliert (Administratorrechte nötig?): " + output.Trim(), null);
-        return new(true, "Netzwerk isoliert: Die Windows-Firewall sperrt ein- und ausgehend (Aufheben: firewallpolicy blockinbound,allowoutbound).", null);
-    }
+        0 => new(true, done, null),
+        SelfElevatingRunner.Declined => new(false, failed + ": Die Windows-Rückfrage wurde abgelehnt.", null),
+        var rc => new(false, $"{failed} (Code {rc}).", null),
+    };
 }

@@ -48,17 +48,18 @@ public static class ElevatedActions
         "NisSrv", "MpDefenderCoreService", "SecurityHealthService", "MsSense", "smartscreen", "init", "systemd"
     };
 
-    /// <summary>firewall-add Regel Programm, firewall-remove Regel, adapter-off/-on Namen…; gibt den Exit-Code zurück.</summary>
+    /// <summary>firewall-add Regel Programm, firewall-remove Regel, adapter-off/-on Namen…, usb-block, network-isolate; gibt den Exit-Code zurück.</summary>
     public static int HelperMain(string[] args)
     {
         var a = args.SkipWhile(x => x != "--elevated").Skip(1).ToArray();
-        if (a.Length < 2 || a.Skip(1).Any(x => x.Length == 0 || x.Contains('"'))) return SelfElevatingRunner.BadRequest;
+        if (a.Length == 0 || a.Skip(1).Any(x => x.Length == 0 || x.Contains('"'))) return SelfElevatingRunner.BadRequest;
         // Only rules this program made are touched, and never a system or security program.
         var valid = a[0] switch
         {
             "firewall-add" => a.Length == 3 && a[1].StartsWith(RulePrefix) && !IsNeverBlocked(a[2]),
             "firewall-remove" => a.Length == 2 && a[1].StartsWith(RulePrefix),
-            "adapter-off" or "adapter-on" => true,
+            "adapter-off" or "adapter-on" => a.Length >= 2,
+            "usb-block" or "network-isolate" => a.Length == 1,
             _ => false
         };
         if (!valid) return SelfElevatingRunner.BadRequest;
@@ -71,6 +72,8 @@ public static class ElevatedActions
         {
             "firewall-add" => Netsh($"advfirewall firewall add rule name=\"{a[1]}\" dir=out action=block program=\"{a[2]}\" enable=yes"),
             "firewall-remove" => Netsh($"advfirewall firewall delete rule name=\"{a[1]}\""),
+            "usb-block" => BlockUsb(),
+            "network-isolate" => Netsh("advfirewall set allprofiles firewallpolicy blockinbound,blockoutbound"),
             _ => a.Skip(1).Select(n => Netsh($"interface set interface name=\"{n}\" admin={(a[0] == "adapter-off" ? "disabled" : "enabled")}"))
                 .ToList().FirstOrDefault(rc => rc != 0)
         };
@@ -93,6 +96,20 @@ public static class ElevatedActions
             Path.Combine(pd, "Microsoft", "Windows Defender")
         ];
         return dirs.Any(d => BackupService.Under(full, d));
+    }
+
+    /// <summary>Schaltet den USB-Speichertreiber ab (USBSTOR Start = 4).</summary>
+    [SupportedOSPlatform("windows")]
+    private static int BlockUsb()
+    {
+        try
+        {
+            using var k = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Services\USBSTOR", true);
+            if (k == null) return 2; // ERROR_FILE_NOT_FOUND: no USB storage driver
+            k.SetValue("Start", 4, Microsoft.Win32.RegistryValueKind.DWord);
+            return 0;
+        }
+        catch (Exception ex) when (ex is UnauthorizedAccessException or System.Security.SecurityException) { return 5; } // ERROR_ACCESS_DENIED
     }
 
     [SupportedOSPlatform("windows")]

@@ -91,6 +91,9 @@ public class ResponseTests : IDisposable
     {
         Assert.Equal(87, ElevatedActions.HelperMain(["--elevated", "firewall-remove", "Fremde Regel"]));
         Assert.Equal(87, ElevatedActions.HelperMain(["--elevated", "firewall-add", "SecManager-Sperre-1", "/x/svchost.exe"]));
+        // The KI-Assistent's USB lock and network isolation take no argument; off Windows a valid request is only "not available".
+        Assert.Equal(87, ElevatedActions.HelperMain(["--elevated", "usb-block", "x"]));
+        if (!OperatingSystem.IsWindows()) Assert.Equal(-2, ElevatedActions.HelperMain(["--elevated", "network-isolate"]));
     }
 
     [Fact]
