@@ -351,8 +351,8 @@ public sealed class AutopilotService : IDisposable
                 if (!_limited && !Handled("limit", TimeSpan.FromHours(1)))
                 {
                     Mark("limit");
+                    // A warning becomes a notice by itself (Notifications.Attach).
                     _events.Write(EventLevel.Warning, Src, $"Stundengrenze von {max} Maßnahmen erreicht; weitere warten.");
-                    _host.Notify("Autopilot: Stundengrenze erreicht", $"Höchstens {max} Maßnahmen pro Stunde; weitere warten.", EventLevel.Warning);
                 }
                 _limited = true;
                 return false;
@@ -373,7 +373,8 @@ public sealed class AutopilotService : IDisposable
         Save();
         var title = $"Autopilot ({d.Mode}): {action}";
         _events.Write(level, Src, $"{title} – {target}", d.Result);
-        _host.Notify(title, $"{target}\n{d.Result}", level);
+        // Warnings and critical events already become a notice (Notifications.Attach): one notice per decision.
+        if (level < EventLevel.Warning) _host.Notify(title, $"{target}\n{d.Result}", level);
         Changed?.Invoke();
         return true;
     }

@@ -4,6 +4,7 @@ using SecManager.Core.Compliance;
 using SecManager.Core.Detection;
 using SecManager.Core.Engine;
 using SecManager.Core.Events;
+using SecManager.Core.Notifications;
 using SecManager.Core.Response;
 
 namespace SecManager.Core.Tests.Autopilot;
@@ -48,6 +49,22 @@ public class AutopilotTests
         var again = Make(dir, new AutopilotHost()).A.Decisions;
         Assert.Equal(["Aktiv", "Beobachten"], again.Select(d => d.Mode));
         Assert.Equal(("quarantine", "t1", 1), (again[0].UndoKind, again[0].UndoData, a.ActionsLastHour));
+    }
+
+    [Fact]
+    public async Task A_decision_reaches_the_user_as_one_notice()
+    {
+        using var dir = new TempDir();
+        var s = AppSettings.Load(dir.File("settings.json"));
+        (s.Autopilot.Mode, s.Autopilot.ConsentAt) = (AutopilotMode.Active, DateTime.Now);
+        var log = new EventLog(dir.File("events.jsonl"));
+        var notes = new NotificationService(s, dir.File("notify-state.json"), () => false);
+        notes.Attach(log);
+        var host = Malware([], dir.File("bad.exe"));
+        // As Services.Init joins them.
+        host.Notify = (t, m, l) => notes.Notify("autopilot|" + t + "|" + DateTime.Now.Ticks, NotifyKind.Info, l, t, m, "Autopilot", TimeSpan.FromSeconds(5));
+        await new AutopilotService(() => s, log, dir.Path, host) { Licensed = () => true }.Tick();
+        Assert.Single(notes.Recent, n => n.Message.Contains(dir.File("bad.exe")) && n.Message.Contains("verschoben"));
     }
 
     [Fact]
