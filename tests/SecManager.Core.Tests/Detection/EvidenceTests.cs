@@ -8,15 +8,20 @@ namespace SecManager.Core.Tests.Detection;
 
 public class EvidenceTests
 {
+    // A backup of the folder "docs"; its own log stays apart from the detection's events.jsonl.
+    private static BackupService Backup(TempDir dir, out string docs, out AppSettings s)
+    {
+        docs = Directory.CreateDirectory(dir.File("docs")).FullName;
+        var settings = s = new AppSettings();
+        s.Backup.Sources = [docs];
+        return new BackupService(() => settings, new EventLog(dir.File("backup-events.jsonl")), dir.Path, new WmiVssEngine());
+    }
+
     [Fact]
     public async Task Ransomware_alert_gives_a_zip_with_numbered_samples_notes_scrubbed_events_and_its_hash()
     {
         using var dir = new TempDir();
-        var docs = Directory.CreateDirectory(dir.File("docs")).FullName;
-        var s = new AppSettings();
-        s.Backup.Sources = [docs];
-        using var log0 = new TempDir();
-        var backup = new BackupService(() => s, new EventLog(log0.File("events.jsonl")), dir.Path, new WmiVssEngine());
+        var backup = Backup(dir, out var docs, out var s);
         File.WriteAllText(Path.Combine(docs, "bericht.docx"), "Original");
         Assert.NotNull(await backup.RunAsync("manual", "t"));
         File.Delete(Path.Combine(docs, "bericht.docx"));
@@ -53,10 +58,7 @@ public class EvidenceTests
     public async Task Originals_come_from_the_last_clean_backup_before_the_alert_and_never_hold_the_sample_itself()
     {
         using var dir = new TempDir();
-        var docs = Directory.CreateDirectory(dir.File("docs")).FullName;
-        var s = new AppSettings();
-        s.Backup.Sources = [docs];
-        var backup = new BackupService(() => s, new EventLog(dir.File("backup-events.jsonl")), dir.Path, new WmiVssEngine());
+        var backup = Backup(dir, out var docs, out var s);
         void Encrypt(string name)
         {
             File.Delete(Path.Combine(docs, name));
