@@ -10,14 +10,14 @@ public sealed class PdfService
 {
     /// <summary>
     /// Öffnet eine PDF-Datei. Beschädigte oder fremde Dateien (PDFsharp wirft dann auch schlichte Exceptions)
-    /// werden zur InvalidDataException mit deutschem Text, die PdfView und MetadataView abfangen.
+    /// werden zur PdfReaderException mit deutschem Text, die PdfView und MetadataView abfangen.
     /// </summary>
     internal static PdfDocument Open(string path, PdfDocumentOpenMode mode)
     {
         try { return PdfReader.Open(path, mode); }
         catch (Exception ex) when (ex is not (IOException or UnauthorizedAccessException))
         {
-            throw new InvalidDataException($"„{Path.GetFileName(path)}“ ist keine lesbare PDF-Datei (beschädigt oder unvollständig).", ex);
+            throw new PdfReaderException($"„{Path.GetFileName(path)}“ ist keine lesbare PDF-Datei (beschädigt oder unvollständig).", ex);
         }
     }
 

@@ -68,6 +68,6 @@ public class PdfServiceTests : WithTemp
         File.WriteAllBytes(F("half.pdf"), bytes[..(bytes.Length / 2)]); // an interrupted download
         foreach (var act in new Action[] { () => PdfService.GetPageCount(F("half.pdf")), () => _pdf.Rotate(F("half.pdf"), F("r.pdf"), 90, ""),
                      () => MetadataService.Inspect(F("half.pdf")) })
-            Assert.Contains("keine lesbare PDF-Datei", Assert.Throws<InvalidDataException>(act).Message);
+            Assert.Contains("keine lesbare PDF-Datei", Assert.Throws<PdfReaderException>(act).Message);
     }
 }
