@@ -45,8 +45,8 @@ public partial class SiemView : System.Windows.Controls.UserControl, IRefreshabl
         HbUrl.Text = set.HeartbeatUrl;
         HbMin.Text = set.HeartbeatMinutes.ToString();
 
-        _loading = false;
         Mode_Changed(null, null);
+        _loading = false;
         Status();
     }
 
