@@ -144,7 +144,8 @@ public partial class FinderView : System.Windows.Controls.UserControl
             else PreviewTxt.Text = "Keine Vorschau für diesen Dateityp.";
         }
         catch (System.Exception ex) when (ex is System.IO.IOException
-            || ex is System.UnauthorizedAccessException || ex is System.NotSupportedException)
+            || ex is System.UnauthorizedAccessException || ex is System.NotSupportedException
+            || ex is System.IO.FileFormatException)
         {
             PreviewTxt.Text = "Vorschau nicht möglich: " + ex.Message;
         }
