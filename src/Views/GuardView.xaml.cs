@@ -51,9 +51,8 @@ namespace SecManager.App.Views
             info += "\nMicrosoft Defender als zweite Meinung: " + (DefenderBridge.FindMpCmdRun() == null ? "nicht verfügbar." : "verfügbar.");
             EngineInfo.Text = info;
 
-            // Mirror_Click disables this button and calls Refresh in its finally block, which
-            // re-enables it even when the update throws.
-            MirrorBtn.IsEnabled = true;
+            // Mirror_Click disables this button and re-enables it in its finally block, even when
+            // the update throws; a scan or reload finishing meanwhile leaves it off.
             MirrorBtn.ToolTip = Services.Settings.AutoUpdateSignatures
                 ? $"Automatische Aktualisierung alle {Services.Settings.SignatureUpdateHours} Stunden"
                 : "Automatische Aktualisierung ist aus";
@@ -106,6 +105,7 @@ namespace SecManager.App.Views
             }
             finally
             {
+                MirrorBtn.IsEnabled = true;
                 Refresh();
             }
         }
