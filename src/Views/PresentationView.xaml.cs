@@ -208,6 +208,7 @@ public partial class PrivacyView : System.Windows.Controls.UserControl
     {
         _cts = new System.Threading.CancellationTokenSource();
         CancelBtn.IsEnabled = true;
+        FolderBtn.IsEnabled = FilesBtn.IsEnabled = false;
         Status.Text = "Prüfung läuft …";
         Grid.ItemsSource = null;
         try
@@ -243,6 +244,7 @@ public partial class PrivacyView : System.Windows.Controls.UserControl
         finally
         {
             CancelBtn.IsEnabled = false;
+            FolderBtn.IsEnabled = FilesBtn.IsEnabled = true;
         }
     }
 }
