@@ -57,12 +57,7 @@ public partial class SecureConnectView : UserControl
                 Path.GetTempPath(),
                 "secureconnect-" + System.Guid.NewGuid().ToString("N")[..8] + ".rdp");
             File.WriteAllText(temp, content);
-            // Quotes keep a temp path with spaces as one argument.
-            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("mstsc.exe", "\"" + temp + "\"")
-            {
-                UseShellExecute = true
-            });
-            Msg.Text = "Verbindung wird geöffnet. Bitte das Serverzertifikat beim ersten Mal prüfen.";
+            // Scheduled before the launch, so the file is deleted even when mstsc fails to start.
             // The two-minute delay gives mstsc time to read the file; an IOException leaves it in
             // place.
             _ = System.Threading.Tasks.Task.Run(async () =>
@@ -76,6 +71,13 @@ public partial class SecureConnectView : UserControl
                 {
                 }
             });
+            // Quotes keep a temp path with spaces as one argument. Only the launch is needed, so
+            // the process handle is released at once.
+            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("mstsc.exe", "\"" + temp + "\"")
+            {
+                UseShellExecute = true
+            })?.Dispose();
+            Msg.Text = "Verbindung wird geöffnet. Bitte das Serverzertifikat beim ersten Mal prüfen.";
         }
         catch (System.Exception ex)
             when (ex is IOException or System.ComponentModel.Win32Exception or System.UnauthorizedAccessException)
