@@ -150,8 +150,7 @@ public static class Services
             () => License.IsBusiness);
 
         // AllowExtended must be set before LoadSignatures so the reload uses the new tier. The
-        // reload runs off the calling thread, and IO and access errors are dropped without a log
-        // entry.
+        // reload runs off the calling thread; IO and access errors are logged as at the start.
         License.Changed += () =>
         {
             Notifications.Notify("license", NotifyKind.Set, EventLevel.Info,
@@ -163,7 +162,7 @@ public static class Services
             Events.Write(EventLevel.Info, "Lizenz",
                 License.IsPro ? "Premium aktiviert." : $"Lizenz geändert: {License.Edition}.");
             Engine.Signatures.AllowExtended = License.IsPro;
-            _ = System.Threading.Tasks.Task.Run(() => { try { Engine.LoadSignatures(); } catch (IOException) { } catch (UnauthorizedAccessException) { } });
+            _ = System.Threading.Tasks.Task.Run(() => { try { Engine.LoadSignatures(); } catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { Events.Write(EventLevel.Warning, "Engine", "Signaturen konnten nicht geladen werden.", ex.Message); } });
             // Monitor restarts only if it is enabled; Business always restarts and checks the
             // license itself.
             if (Settings.MonitorEnabled || Settings.DownloadScanEnabled || Settings.AutoUpdateSignatures) Monitor.Restart();
@@ -307,7 +306,7 @@ public static class Services
     private static void SaveLocalPolicy()
     {
         try { Policy.Save(LocalPolicyPath); }
-        catch (IOException) { }
+        catch (IOException ex) { Events.Write(EventLevel.Warning, "Richtlinie", "Richtlinie konnte nicht gespeichert werden.", ex.Message); }
     }
 
     /// <summary>Speichert Einstellungen und Richtlinie und startet die abhängigen Dienste neu.</summary>
