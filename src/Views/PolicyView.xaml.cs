@@ -182,7 +182,7 @@ public partial class PolicyView : IRefreshable
             Services.Settings.Save();
             Refresh();
         }
-        catch (Exception ex) when (ex is IOException or JsonException or FormatException
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException or FormatException
                                     or System.Security.Cryptography.CryptographicException or ArgumentException)
         {
             Ui.Error("Das ist keine gültige Schlüsseldatei.");
