@@ -21,7 +21,7 @@ public partial class MetadataView : System.Windows.Controls.UserControl {
 
     /// <summary>
     /// _file and the file name are set before inspection. A file that cannot be read still replaces
-    /// the previous choice, but CleanBtn is disabled.
+    /// the previous choice, with the grid cleared and CleanBtn disabled.
     /// </summary>
     private void Pick_Click(object s, System.Windows.RoutedEventArgs e) {
         var dlg = new OpenFileDialog { Filter = "Dokumente (*.pdf;*.docx;*.xlsx;*.pptx)|*.pdf;*.docx;*.xlsx;*.pptx;*.docm;*.xlsm;*.pptm" };
@@ -35,6 +35,8 @@ public partial class MetadataView : System.Windows.Controls.UserControl {
             Result.Foreground = System.Windows.Media.Brushes.Black;
             Result.Text = _before.Count == 0 ? "Keine Metadaten gefunden." : $"{_before.Count} Eigenschaft(en) gefunden.";
         } catch (System.Exception ex) when (ex is System.IO.IOException or System.IO.InvalidDataException or System.NotSupportedException or PdfSharp.Pdf.IO.PdfReaderException) {
+            _before = new();
+            Grid.ItemsSource = null;
             Result.Text = "Datei nicht lesbar: " + ex.Message;
             Result.Foreground = System.Windows.Media.Brushes.Firebrick;
             CleanBtn.IsEnabled = false;
