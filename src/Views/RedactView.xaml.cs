@@ -8,6 +8,8 @@ using SecManager.Core.Privacy;
 
 namespace SecManager.App.Views;
 
+public sealed record RedactRow(string Where, string Preview);
+
 /// <summary>
 /// Schwärzen aus der App. Vorschau zuerst, ersetzen erst mit
 /// ausdrücklicher Bestätigung; das Original bleibt immer unverändert.
