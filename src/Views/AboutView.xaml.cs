@@ -16,7 +16,7 @@ public partial class AboutView : UserControl, IRefreshable
     {
         InitializeComponent();
         DisplayText.Text = AppInfo.Display;
-        ProductText.Text = $"TALVITIX NEMESIS Shield";
+        ProductText.Text = AppInfo.Product;
         BuildText.Text = $"Version {AppInfo.Full} · Build {AppInfo.BuildDate:dd.MM.yyyy HH:mm}\n{AppInfo.Runtime}";
         BuildNotes();
         // Changed may be raised off the UI thread, so BeginInvoke queues Refresh onto this

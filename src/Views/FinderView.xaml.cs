@@ -50,8 +50,7 @@ public partial class FinderView : System.Windows.Controls.UserControl
             ? OcrProvider.Get() : null;
         // The search still runs, just without text recognition.
         if (OcrBox.IsChecked == true && ocr is null)
-            Ui.Info("Texterkennung nicht verfügbar: In den Windows-Einstellungen unter "
-                  + "Zeit und Sprache › Sprache bei Deutsch die Option „Texterkennung“ installieren.");
+            Ui.Info(OcrProvider.MissingHint);
 
         var roots = Roots.Items.Cast<string>().ToList();
         var name  = NameBox.Text;

@@ -44,7 +44,7 @@ public partial class PrivacyView : System.Windows.Controls.UserControl
             IPdfOcr? ocr = OcrBox.IsChecked == true ? OcrProvider.Get() : null;
             // The scan still runs, just without OCR.
             if (OcrBox.IsChecked == true && ocr is null)
-                Ui.Info("Texterkennung nicht verfügbar: In den Windows-Einstellungen unter Zeit und Sprache › Sprache bei Deutsch die Option „Texterkennung“ installieren.");
+                Ui.Info(OcrProvider.MissingHint);
 
             // Scanning runs on the thread pool. After the await, execution returns to the UI
             // thread, so the controls can be updated.

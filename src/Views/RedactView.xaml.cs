@@ -82,8 +82,7 @@ public partial class RedactView : UserControl
             var ocr = OcrBox.IsChecked == true ? OcrProvider.Get() : null;
             // Without OCR the search still runs, just without text recognition.
             if (OcrBox.IsChecked == true && ocr is null)
-                Notes.Text = "Texterkennung nicht verfügbar: In den Windows-Einstellungen unter "
-                             + "Zeit und Sprache › Sprache bei Deutsch die Option „Texterkennung“ installieren.";
+                Notes.Text = OcrProvider.MissingHint;
             // Search runs off the UI thread; the grid and text are updated after the await, back
             // on the UI thread.
             var hits = await System.Threading.Tasks.Task.Run(() => Redactor.Preview(file, spec, ocr));
