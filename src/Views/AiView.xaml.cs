@@ -36,7 +36,7 @@ public partial class AiView : IRefreshable
     /// <summary>
     /// Changed may be raised off the UI thread, so the refresh is marshalled to the dispatcher.
     /// </summary>
-    private void OnChanged() => Dispatcher.BeginInvoke(new Action(() => { LoadProposals(); UpdateUsage(); }));
+    private void OnChanged() => Dispatcher.BeginInvoke(() => { LoadProposals(); UpdateUsage(); });
 
     // -------------------------------------------------------------------------- Einstellungen
 

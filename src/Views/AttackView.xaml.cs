@@ -95,7 +95,7 @@ public partial class AttackView : UserControl
         // Red only when cooperation is on and the Defender state is known but not active. Every
         // other case is gray.
         DefenderText.Foreground = settings.DefenderFirst && def.Known && !def.Active
-            ? Brushes.Firebrick : (Brush)Brushes.Gray;
+            ? Brushes.Firebrick : Brushes.Gray;
 
         // The tag is the upper-cased severity name plus the last time. A status suffix is added
         // only for Neu, Bearbeitet and Ignoriert, so other statuses such as Gesehen get none.

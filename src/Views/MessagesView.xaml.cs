@@ -27,7 +27,7 @@ public partial class MessagesView : UserControl, IRefreshable
         InitializeComponent();
         // BeginInvoke queues Refresh on the UI thread, so a Posted raised elsewhere never touches
         // controls directly.
-        Services.Notifications.Posted += (_, _) => Dispatcher.BeginInvoke(new Action(Refresh));
+        Services.Notifications.Posted += (_, _) => Dispatcher.BeginInvoke(Refresh);
         Refresh();
     }
 

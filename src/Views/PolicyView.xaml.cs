@@ -14,8 +14,8 @@ public partial class PolicyView : IRefreshable
         InitializeComponent();
         // These events may be raised off the UI thread (SyncOnce runs on a pool thread), so
         // Refresh is queued onto the dispatcher instead of being called directly.
-        Services.PolicyChanged += () => Dispatcher.BeginInvoke((Action)Refresh);
-        Services.License.Changed += () => Dispatcher.BeginInvoke((Action)Refresh);
+        Services.PolicyChanged += () => Dispatcher.BeginInvoke(Refresh);
+        Services.License.Changed += () => Dispatcher.BeginInvoke(Refresh);
         Refresh();
     }
 
