@@ -109,8 +109,8 @@ public partial class DashboardView : UserControl, IRefreshable
     }
 
     /// <summary>
-    /// T appends a tile and its health together, so call order is display order. Only states
-    /// gathered through T feed the headline.
+    /// AddTile appends a tile and its health together, so call order is display order. Only states
+    /// gathered through AddTile feed the headline.
     /// </summary>
     private void BuildTiles()
     {
@@ -120,16 +120,16 @@ public partial class DashboardView : UserControl, IRefreshable
         var engineStore = Services.Engine.Signatures;
         if (!engineStore.Loaded)
         {
-            T("NEMESIS Engine", "Lädt …", "Signaturen werden geladen", "\uEA18", Health.Unknown, "Dateiwächter");
+            AddTile("NEMESIS Engine", "Lädt …", "Signaturen werden geladen", "\uEA18", Health.Unknown, "Dateiwächter");
         }
         else if (engineStore.Count == 0)
         {
-            T("NEMESIS Engine", "Eingeschränkt", "Keine Hash-Signaturen geladen", "\uEA18", Health.Warning, "Dateiwächter");
+            AddTile("NEMESIS Engine", "Eingeschränkt", "Keine Hash-Signaturen geladen", "\uEA18", Health.Warning, "Dateiwächter");
         }
         else
         {
             // A stale store shows "Veraltet" with a Warning, and the date is then left out.
-            T("NEMESIS Engine", engineStore.IsStale(14) ? "Veraltet" : "Aktiv",
+            AddTile("NEMESIS Engine", engineStore.IsStale(14) ? "Veraltet" : "Aktiv",
                 $"{engineStore.Count:N0} Signaturen" + (engineStore.IsStale(14) ? " – bitte aktualisieren" : $", Stand {engineStore.Newest:dd.MM.yyyy}"),
                 "\uEA18", engineStore.IsStale(14) ? Health.Warning : Health.Good, "Dateiwächter");
         }
@@ -137,88 +137,88 @@ public partial class DashboardView : UserControl, IRefreshable
         // Der dauerhafte Datei-Wächter ist eine Pro-Funktion – in kostenlosen Editionen ausdrücklich nicht aktiv.
         if (!Services.License.IsPro)
         {
-            T("Dauerhafte Überwachung", "Pro", "Mit Pro: Integrität und Downloads laufend prüfen", "\uE7B3", Health.Unknown, "Lizenz");
+            AddTile("Dauerhafte Überwachung", "Pro", "Mit Pro: Integrität und Downloads laufend prüfen", "\uE7B3", Health.Unknown, "Lizenz");
         }
         else
         {
-            T("Dauerhafte Überwachung", Services.Monitor.Running ? "Aktiv" : "Aus",
+            AddTile("Dauerhafte Überwachung", Services.Monitor.Running ? "Aktiv" : "Aus",
                 Services.Monitor.Running ? "Integrität und Downloads werden geprüft" : "Überwachung ist ausgeschaltet",
                 "\uE7B3", Services.Monitor.Running ? Health.Good : Health.Warning, "Integrität");
         }
 
         if (!Services.Settings.Detection.Enabled)
         {
-            T("Angriffserkennung", "Aus", "Nicht aktiv", "\uEA18", Health.Warning, "Angriffserkennung");
+            AddTile("Angriffserkennung", "Aus", "Nicht aktiv", "\uEA18", Health.Warning, "Angriffserkennung");
         }
         else if (Services.Detection.OpenCount > 0)
         {
-            T("Angriffserkennung", $"{Services.Detection.OpenCount} Warnung(en)", "Bitte prüfen und Maßnahmen wählen",
+            AddTile("Angriffserkennung", $"{Services.Detection.OpenCount} Warnung(en)", "Bitte prüfen und Maßnahmen wählen",
                 "\uEA18", Services.Detection.WorstOpen >= Core.Detection.AlertSeverity.Gefahr ? Health.Critical : Health.Warning, "Angriffserkennung");
         }
         else
         {
-            T("Angriffserkennung", "Aktiv", "Keine offene Warnung", "\uEA18", Health.Good, "Angriffserkennung");
+            AddTile("Angriffserkennung", "Aktiv", "Keine offene Warnung", "\uEA18", Health.Good, "Angriffserkennung");
         }
 
         var report = Services.Integrity.LastReport;
         if (report is null)
         {
-            T("Integrität", "Nicht geprüft", "Jetzt prüfen", "\uE9D9", Health.Unknown, "Integrität");
+            AddTile("Integrität", "Nicht geprüft", "Jetzt prüfen", "\uE9D9", Health.Unknown, "Integrität");
         }
         else
         {
             // Both lists count toward the total, and one Critical item in either list makes the
             // tile Critical. Example: 2 changes and 1 risk with none critical give "3 Hinweis(e)"
             // and a Warning.
-            var risks = report.Changes.Count + report.Risks.Count;
-            var h = risks == 0 ? Health.Good
+            var hints = report.Changes.Count + report.Risks.Count;
+            var h = hints == 0 ? Health.Good
                 : report.Risks.Any(x => x.Severity == Core.Integrity.Severity.Critical) || report.Changes.Any(x => x.Severity == Core.Integrity.Severity.Critical)
                     ? Health.Critical : Health.Warning;
-            T("Integrität", risks == 0 ? "Unverändert" : $"{risks} Hinweis(e)",
+            AddTile("Integrität", hints == 0 ? "Unverändert" : $"{hints} Hinweis(e)",
                 $"{report.Changes.Count} Abweichung(en), {report.Risks.Count} Risiko(en) · {report.Current.Taken:HH:mm}", "\uE9D9", h, "Integrität");
         }
 
         // Only the newest 300 events are looked at, so an older warning from the same 24 hours is
         // not counted.
-        var levels = Services.Events.Recent(300).Where(x => x.Level != EventLevel.Info && (DateTime.Now - x.Time).TotalHours < 24).ToList();
-        var crit = levels.Count(x => x.Level == EventLevel.Critical);
-        T("Ereignisse (24 Std.)", levels.Count == 0 ? "Keine" : $"{levels.Count} Meldung(en)",
-            crit > 0 ? $"{crit} kritisch" : levels.Count == 0 ? "Keine Warnungen" : "Warnungen vorhanden",
-            "\uE81C", crit > 0 ? Health.Critical : levels.Count > 0 ? Health.Warning : Health.Good, "Ereignisse");
+        var warnings = Services.Events.Recent(300).Where(x => x.Level != EventLevel.Info && (DateTime.Now - x.Time).TotalHours < 24).ToList();
+        var crit = warnings.Count(x => x.Level == EventLevel.Critical);
+        AddTile("Ereignisse (24 Std.)", warnings.Count == 0 ? "Keine" : $"{warnings.Count} Meldung(en)",
+            crit > 0 ? $"{crit} kritisch" : warnings.Count == 0 ? "Keine Warnungen" : "Warnungen vorhanden",
+            "\uE81C", crit > 0 ? Health.Critical : warnings.Count > 0 ? Health.Warning : Health.Good, "Ereignisse");
 
         // Compliance und SIEM sind Business-Funktionen – in kostenlosen Editionen ausdrücklich als „nicht enthalten“ gekennzeichnet.
         var compliance = Services.Compliance.LastReport;
         if (!Services.License.IsBusiness)
         {
-            T("Compliance", "Business", "Basislinie prüfen, Berichte erstellen", "\uE73E", Health.Unknown, "Compliance");
+            AddTile("Compliance", "Business", "Basislinie prüfen, Berichte erstellen", "\uE73E", Health.Unknown, "Compliance");
         }
         else if (compliance is null || compliance.Known == 0)
         {
             // Known == 0 means nothing could be evaluated, so no score is shown.
-            T("Compliance", compliance is null ? "Nicht geprüft" : "Unbekannt", "Jetzt prüfen", "\uE73E", Health.Unknown, "Compliance");
+            AddTile("Compliance", compliance is null ? "Nicht geprüft" : "Unbekannt", "Jetzt prüfen", "\uE73E", Health.Unknown, "Compliance");
         }
         else
         {
             // A score of 90 or more is Good, 70 to 89 is Warning and below 70 is Critical.
             // Example: 85 gives a Warning.
-            T("Compliance", compliance.Score + " %", $"{compliance.Failed} nicht erfüllt, {compliance.UnknownCount} unbekannt · {compliance.PolicyName}",
+            AddTile("Compliance", compliance.Score + " %", $"{compliance.Failed} nicht erfüllt, {compliance.UnknownCount} unbekannt · {compliance.PolicyName}",
                 "\uE73E", compliance.Score >= 90 ? Health.Good : compliance.Score >= 70 ? Health.Warning : Health.Critical, "Compliance");
         }
 
         var siem = Services.Business?.Siem;
         if (!Services.License.IsBusiness)
         {
-            T("SIEM-Anbindung", "Business", "Ereignisse an Ihr SIEM weiterleiten", "\uE774", Health.Unknown, "SIEM-Anbindung");
+            AddTile("SIEM-Anbindung", "Business", "Ereignisse an Ihr SIEM weiterleiten", "\uE774", Health.Unknown, "SIEM-Anbindung");
         }
         else if (!Services.Settings.Siem.Enabled)
         {
-            T("SIEM-Anbindung", "Aus", "Nicht eingerichtet", "\uE774", Health.Unknown, "SIEM-Anbindung");
+            AddTile("SIEM-Anbindung", "Aus", "Nicht eingerichtet", "\uE774", Health.Unknown, "SIEM-Anbindung");
         }
         else
         {
             var error = siem?.LastError;
             // siem may be null here, so the counters fall back to 0.
-            T("SIEM-Anbindung", error is null ? "Verbunden" : "Gestört",
+            AddTile("SIEM-Anbindung", error is null ? "Verbunden" : "Gestört",
                 error is null ? $"{siem?.Sent ?? 0} gesendet · {siem?.Pending ?? 0} in Warteschlange" : $"{siem?.Pending ?? 0} in Warteschlange · {error}",
                 "\uE774", error is null ? Health.Good : Health.Critical, "SIEM-Anbindung");
         }
@@ -239,17 +239,17 @@ public partial class DashboardView : UserControl, IRefreshable
             var s = _os.FirstOrDefault(x => x.Area == area);
             if (s is null)
             {
-                T(title, "Prüfe …", "Status wird ermittelt", glyph, Health.Unknown, "Sicherheits-Cockpit");
+                AddTile(title, "Prüfe …", "Status wird ermittelt", glyph, Health.Unknown, "Sicherheits-Cockpit");
             }
             else
             {
-                T(title, HealthStyle.Label(s.Health), s.Summary, glyph, s.Health, "Sicherheits-Cockpit");
+                AddTile(title, HealthStyle.Label(s.Health), s.Summary, glyph, s.Health, "Sicherheits-Cockpit");
             }
         }
 
         // ---- Lizenz -----------------------------------------------------------------
         var edition = Services.License.Edition;
-        // Added without T, so the licence tile never counts toward the headline and carries no
+        // Added without AddTile, so the licence tile never counts toward the headline and carries no
         // glyph.
         tiles.Add(new TileVm("Lizenz", edition == Core.Licensing.Edition.Business ? "Business" : edition == Core.Licensing.Edition.Pro ? "Pro" : "Free",
             edition == Core.Licensing.Edition.Business ? "Alle Funktionen freigeschaltet"
@@ -271,7 +271,7 @@ public partial class DashboardView : UserControl, IRefreshable
             : "Alles in Ordnung.";
 
         // Lokale Funktion: fügt Kachel und Zustand den gemeinsamen Listen hinzu.
-        void T(string title, string value, string detail, string glyph, Health h, string target)
+        void AddTile(string title, string value, string detail, string glyph, Health h, string target)
         {
             tiles.Add(new TileVm(title, value, detail, glyph, Color(h), target));
             states.Add(h);
