@@ -26,23 +26,23 @@ public partial class CockpitView : UserControl, IRefreshable
         try
         {
             var items = await new SecurityStatusService().GetStatusAsync();
-            // Adv holds the advice text, and Advice hides that line when NextStep is null.
+            // AdviceVisibility hides the advice line when NextStep is null.
             Items.ItemsSource = items.Select(i => new
             {
                 Area = i.Area,
                 Summary = i.Summary,
-                Adv = i.NextStep,
+                Advice = i.NextStep,
                 HealthLabel = HealthStyle.Label(i.Health),
                 HealthColor = HealthStyle.Color(i.Health),
-                Advice = i.NextStep is null ? Visibility.Collapsed : Visibility.Visible,
+                AdviceVisibility = i.NextStep is null ? Visibility.Collapsed : Visibility.Visible,
             }).ToList();
             var bad = items.Count(i => i.Health == Health.Critical);
             // Warning and Unknown both count as hints. For example, 1 Critical and 2 Warning
             // give "1 Problem(e), 2 Hinweis(e)/unbekannt."
-            var unknown = items.Count(i => i.Health is Health.Warning or Health.Unknown);
-            Summary.Text = bad + unknown == 0
+            var hints = items.Count(i => i.Health is Health.Warning or Health.Unknown);
+            Summary.Text = bad + hints == 0
                 ? "Alles in Ordnung."
-                : $"{bad} Problem(e), {unknown} Hinweis(e)/unbekannt.";
+                : $"{bad} Problem(e), {hints} Hinweis(e)/unbekannt.";
             AppState.Record("Cockpit", Summary.Text);
             _loaded = true;
         }
