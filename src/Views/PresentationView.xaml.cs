@@ -45,7 +45,7 @@ public partial class PresentationView : System.Windows.Controls.UserControl
         NameBox.Text = Current.Name;
         BindItems();
         MinBox.IsChecked = Current.MinimizeOtherWindows;
-        CheckBox.IsChecked = Current.CheckDocumentsForSensitiveContent;
+        CheckDocumentsBox.IsChecked = Current.CheckDocumentsForSensitiveContent;
         _loading = false;
     }
 
@@ -56,7 +56,7 @@ public partial class PresentationView : System.Windows.Controls.UserControl
         if (_loading || Current is null) return;
         Current.Name = NameBox.Text;
         Current.MinimizeOtherWindows = MinBox.IsChecked == true;
-        Current.CheckDocumentsForSensitiveContent = CheckBox.IsChecked == true;
+        Current.CheckDocumentsForSensitiveContent = CheckDocumentsBox.IsChecked == true;
         Persist();
     }
 
