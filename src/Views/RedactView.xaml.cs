@@ -63,7 +63,7 @@ public partial class RedactView : UserControl
     /// Cancellation and out-of-memory are not caught, so they leave the handler instead of showing
     /// as an unreadable file.
     /// </summary>
-    private static bool Readable(System.Exception ex)
+    private static bool Reportable(System.Exception ex)
         => ex is not (System.OperationCanceledException or System.OutOfMemoryException);
 
     private async void Preview_Click(object sender, RoutedEventArgs e)
@@ -86,12 +86,12 @@ public partial class RedactView : UserControl
             // Search runs off the UI thread; the grid and text are updated after the await, back
             // on the UI thread.
             var hits = await System.Threading.Tasks.Task.Run(() => Redactor.Preview(file, spec, ocr));
-            Grid.ItemsSource = hits.Select(h => new RedactRow(h.Item1, h.Item2)).ToList();
+            Grid.ItemsSource = hits.Select(h => new RedactRow(h.Where, h.Preview)).ToList();
             Result.Text = hits.Count == 0
                 ? "Keine Treffer. Gescannte PDFs werden nur mit eingeschalteter Texterkennung gelesen."
                 : $"{hits.Count} Treffer (nichts wurde verändert).";
         }
-        catch (System.Exception ex) when (Readable(ex))
+        catch (System.Exception ex) when (Reportable(ex))
         {
             Result.Text = "Datei nicht lesbar: " + ex.Message;
             Result.Foreground = Brushes.Firebrick;
@@ -137,7 +137,7 @@ public partial class RedactView : UserControl
                                          + (report.Verified ? "" : " (Rest gemeldet)"));
             Ui.Reveal(report.OutputPath);
         }
-        catch (System.Exception ex) when (Readable(ex))
+        catch (System.Exception ex) when (Reportable(ex))
         {
             Result.Text = "Schwärzung nicht möglich: " + ex.Message;
             Result.Foreground = Brushes.Firebrick;
