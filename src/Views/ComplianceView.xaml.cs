@@ -101,7 +101,7 @@ public partial class ComplianceView : UserControl, IRefreshable
         return b;
     }
 
-    private ComplianceReport? Need(string feature)
+    private ComplianceReport? RequireReport(string feature)
     {
         if (!Services.RequireBusiness(feature)) return null;
         if (Services.Compliance.LastReport is null)
@@ -120,7 +120,7 @@ public partial class ComplianceView : UserControl, IRefreshable
 
     private void Export(string feature, string filter, string name, Func<ComplianceReport, string, string> render)
     {
-        var report = Need(feature);
+        var report = RequireReport(feature);
         if (report is null) return;
         var dlg = new SaveFileDialog { Filter = filter, FileName = name };
         if (dlg.ShowDialog() != true) return;
