@@ -69,7 +69,7 @@ public partial class SecureView : UserControl
         // While this is set, BkSave_Click ignores clicks.
         _loading = true;
         var b = Services.Settings.Backup;
-        var ex = Services.Settings.Export;
+        var export = Services.Settings.Export;
         BkEnabled.IsChecked = b.Enabled;
         BkAlert.IsChecked = b.SnapshotOnAlert;
         BkVss.IsChecked = b.UseVss;
@@ -80,13 +80,13 @@ public partial class SecureView : UserControl
         BkInterval.Text = b.IntervalHours.ToString();
         BkSize.Text = b.MaxSizeGb.ToString();
 
-        ExpEnabled.IsChecked = ex.Enabled;
-        ExpJson.IsChecked = ex.Json;
-        ExpSyslog.IsChecked = ex.Syslog;
-        ExpInfo.IsChecked = ex.IncludeInfo;
-        ExpDir.Text = ex.Directory;
+        ExpEnabled.IsChecked = export.Enabled;
+        ExpJson.IsChecked = export.Json;
+        ExpSyslog.IsChecked = export.Syslog;
+        ExpInfo.IsChecked = export.IncludeInfo;
+        ExpDir.Text = export.Directory;
         foreach (var item in ExpFormat.Items.OfType<ComboBoxItem>())
-            if ((string)item.Tag == ex.SyslogFormat) ExpFormat.SelectedItem = item;
+            if ((string)item.Tag == export.SyslogFormat) ExpFormat.SelectedItem = item;
         // A stored format that matches no item falls back to the first entry, RFC 5424.
         if (ExpFormat.SelectedItem is null) ExpFormat.SelectedIndex = 0;
 
@@ -141,9 +141,9 @@ public partial class SecureView : UserControl
         UndoBtn.IsEnabled = active.Count > 0;
 
         // SIEM
-        var ex = Services.Settings.Export;
+        var export = Services.Settings.Export;
         // The export status is never red: green when export is on, gray when it is off.
-        Say(ExpStatus, ex.Enabled ? "Export aktiv: " + Services.Export.Directory : "Export ist aus.", ex.Enabled ? true : null);
+        Say(ExpStatus, export.Enabled ? "Export aktiv: " + Services.Export.Directory : "Export ist aus.", export.Enabled ? true : null);
     }
 
     // === Köder ===
@@ -382,14 +382,14 @@ public partial class SecureView : UserControl
 
     private void ExpSave_Click(object s, RoutedEventArgs e)
     {
-        var ex = Services.Settings.Export;
-        ex.Enabled = ExpEnabled.IsChecked == true;
-        ex.Json = ExpJson.IsChecked == true;
-        ex.Syslog = ExpSyslog.IsChecked == true;
-        ex.IncludeInfo = ExpInfo.IsChecked == true;
-        ex.Directory = ExpDir.Text.Trim();
+        var export = Services.Settings.Export;
+        export.Enabled = ExpEnabled.IsChecked == true;
+        export.Json = ExpJson.IsChecked == true;
+        export.Syslog = ExpSyslog.IsChecked == true;
+        export.IncludeInfo = ExpInfo.IsChecked == true;
+        export.Directory = ExpDir.Text.Trim();
         // Uses "rfc5424" when nothing is selected or the item has no string tag.
-        ex.SyslogFormat = (ExpFormat.SelectedItem as ComboBoxItem)?.Tag as string ?? "rfc5424";
+        export.SyslogFormat = (ExpFormat.SelectedItem as ComboBoxItem)?.Tag as string ?? "rfc5424";
         Services.Settings.Save();
         Refresh();
     }
