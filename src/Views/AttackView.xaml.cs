@@ -97,7 +97,7 @@ public partial class AttackView : UserControl
         DefenderText.Foreground = settings.DefenderFirst && def.Known && !def.Active
             ? Brushes.Firebrick : Brushes.Gray;
 
-        // The tag is the upper-cased severity name plus the last time. A status suffix is added
+        // The head is the upper-cased severity name plus the last time. A status suffix is added
         // only for Neu, Bearbeitet and Ignoriert, so other statuses such as Gesehen get none.
         var rows = svc.Alerts.Select(a => new AlertRow(
             a.Id, $"{DetectionService.SeverityName(a.Severity).ToUpperInvariant()} · {a.LastTime:dd.MM. HH:mm}" +

@@ -251,7 +251,7 @@ namespace SecManager.App.Views
                             ? $"{report.MaliciousCount} Schadsoftware, {report.SuspiciousCount} verdächtig"
                             : report.Complete ? "keine Treffer" : "unvollständig");
 
-                    // One event per engine finding: malicious is written as Error, suspicious as
+                    // One event per engine finding: malicious is written as Critical, suspicious as
                     // Warning.
                     foreach (FileVerdict finding in report.Findings)
                     {

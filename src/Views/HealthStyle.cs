@@ -7,7 +7,7 @@ namespace SecManager.App.Views
     {
         public static Brush Color(Health h)
         {
-            // Any state other than Ok, Warning or Problem falls back to grey. A new brush is built
+            // Any state other than Good, Warning or Critical falls back to grey. A new brush is built
             // on every call.
             return h switch
             {

@@ -349,7 +349,7 @@ public partial class SecureView : UserControl
     private async void Undo_Click(object s, RoutedEventArgs e)
     {
         if (ActiveList.SelectedItem is not ListBoxItem { Tag: ActiveMeasure m }) { Ui.Info("Bitte eine Maßnahme auswählen."); return; }
-        // Undoing a Contain or Isolate measure needs administrator rights, so the user is warned
+        // Undoing a program block or network cut needs administrator rights, so the user is warned
         // about the Windows prompt.
         var elevated = m.Stage is ResponseStage.NetzwerkProgramm or ResponseStage.Netzwerk;
         if (!Ui.Confirm("Zurücknehmen: " + m.Description + (elevated ? "\n\nDazu erscheint die Windows-Rückfrage (Administratorrechte)." : "") + "\n\nFortfahren?"))
