@@ -80,7 +80,6 @@ public partial class AutopilotView : UserControl, IRefreshable
             { Refresh(); return; }
             set.ConsentAt = DateTime.Now;
         }
-        if (newMode != AutopilotMode.Active) set.ConsentAt = set.ConsentAt; // unverändert
         set.Mode = newMode;
         // When nothing is selected, SelectedIndex is -1 and Level is stored as 1.
         set.Level = Math.Max(1, LevelBox.SelectedIndex + 1);
