@@ -47,16 +47,16 @@ public partial class App : System.Windows.Application
     protected override void OnStartup(StartupEventArgs e)
     {
         // Tray-Symbole für alle Zustände als PNG erzeugen.
-        int td = Array.IndexOf(e.Args, "--dump-tray-icons");
-        if (td >= 0 && td + 1 < e.Args.Length)
+        int dump = Array.IndexOf(e.Args, "--dump-tray-icons");
+        if (dump >= 0 && dump + 1 < e.Args.Length)
         {
-            Directory.CreateDirectory(e.Args[td + 1]);
-            foreach (var s in new[] { ("ruhig", (EventLevel?)null), ("info", EventLevel.Info),
+            Directory.CreateDirectory(e.Args[dump + 1]);
+            foreach (var (state, level) in new[] { ("ruhig", (EventLevel?)null), ("info", EventLevel.Info),
                                       ("warnung", EventLevel.Warning), ("kritisch", EventLevel.Critical) })
             {
-                using var icon = TrayIcon.Render(s.Item2, 128);
+                using var icon = TrayIcon.Render(level, 128);
                 using var bitmap = icon.ToBitmap();
-                bitmap.Save(Path.Combine(e.Args[td + 1], $"tray-{s.Item1}.png"));
+                bitmap.Save(Path.Combine(e.Args[dump + 1], $"tray-{state}.png"));
             }
             Shutdown();
             return;
