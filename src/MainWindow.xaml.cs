@@ -76,7 +76,7 @@ public partial class MainWindow : Window
             new("Info", "\uE946", null, () => new AboutView()),
             new("Lizenz", "\uE735", null, () => new LicenseView()),
         };
-        Title = AppInfo.Display + " – TALVITIX NEMESIS Shield";
+        Title = AppInfo.Display + " – " + AppInfo.Product;
         FooterText.Text = AppInfo.Display + "\nStrg+Alt+D Übersicht · P PDF · F Finder · S Cockpit";
         BuildNav();
         Services.NavigateRequested += n => Dispatcher.BeginInvoke(() => Navigate(n));
@@ -174,7 +174,7 @@ public partial class MainWindow : Window
     private const string Security = "Sicherheit", Business = "Business", Tools = "Werkzeuge";
     private void BuildNav()
     {
-        var mono = new FontFamily("Segoe MDL2 Assets");
+        var glyphFont = new FontFamily("Segoe MDL2 Assets");
         var gray = (Brush)FindResource("LogoGray");
 
         var itemStyle = (Style)FindResource("NavItem");
@@ -185,7 +185,7 @@ public partial class MainWindow : Window
             var cp = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal };
             cp.Children.Add(new TextBlock
             {
-                Text = p.Glyph, FontFamily = mono, FontSize = 16, Width = 30,
+                Text = p.Glyph, FontFamily = glyphFont, FontSize = 16, Width = 30,
                 VerticalAlignment = System.Windows.VerticalAlignment.Center,
                 Foreground = Brushes.White
             });
@@ -247,7 +247,7 @@ public partial class MainWindow : Window
 
         foreach (var group in new[] { Security, Business, Tools })
         {
-            var chevron = new TextBlock { FontFamily = mono, FontSize = 11, Foreground = Brushes.Gray };
+            var chevron = new TextBlock { FontFamily = glyphFont, FontSize = 11, Foreground = Brushes.Gray };
             chevron.VerticalAlignment = System.Windows.VerticalAlignment.Center;
             var label = new TextBlock { Text = group.ToUpperInvariant(), FontSize = 11, FontWeight = FontWeights.SemiBold, Foreground = (Brush)FindResource("Muted") };
             label.VerticalAlignment = System.Windows.VerticalAlignment.Center;
@@ -277,12 +277,10 @@ public partial class MainWindow : Window
         }
         // Lizenz is placed before Info regardless of array order. First throws if either name
         // changes.
-        var pLic = _pages.First(p => p.Name == "Lizenz");
-        var licenseItem = MakeItem(pLic, 0);
+        var licenseItem = MakeItem(_pages.First(p => p.Name == "Lizenz"), 0);
         licenseItem.Margin = new Thickness(0, 12, 0, 0);
         NavPanel.Children.Add(licenseItem);
-        var pInfo = _pages.First(p => p.Name == "Info");
-        NavPanel.Children.Add(MakeItem(pInfo, 0));
+        NavPanel.Children.Add(MakeItem(_pages.First(p => p.Name == "Info"), 0));
     }
 
     public void Navigate(string name)
@@ -395,7 +393,7 @@ public partial class MainWindow : Window
                 bmp.Render(v);
                 var enc = new PngBitmapEncoder();
                 enc.Frames.Add(BitmapFrame.Create(bmp));
-                using var fs = File.Create(Path.Combine(dir, GeFile(p.Name) + ".png"));
+                using var fs = File.Create(Path.Combine(dir, ScreenshotFileName(p.Name) + ".png"));
                 enc.Save(fs);
             }
             catch (Exception ex) when (ex is not OutOfMemoryException)
@@ -410,7 +408,7 @@ public partial class MainWindow : Window
     /// Lower-casing first means only lower-case umlauts need replacing. For example, "Übersicht"
     /// becomes "uebersicht" and "NEMESIS Master" becomes "nemesis-master".
     /// </summary>
-    internal static string GeFile(string s) => s.ToLowerInvariant()
+    internal static string ScreenshotFileName(string s) => s.ToLowerInvariant()
         .Replace("ä", "ae").Replace("ö", "oe").Replace("ü", "ue").Replace("ß", "ss").Replace(' ', '-');
 
     private void ShowPage(string name)
