@@ -89,8 +89,7 @@ public static class Services
         Settings = AppSettings.Load(Path.Combine(dir, "settings.json"));
         Loc.Lang = Loc.Resolve(Settings.Language);
         // Gekoppelte Einstellungen übernehmen, falls vorhanden
-        var linked = SuiteLink.FetchSettings();
-        if (linked is { } s)
+        if (SuiteLink.FetchSettings() is { } s)
             SuiteLink.Apply(Settings, s);
 
         Events = new EventLog(Path.Combine(dir, "events.jsonl"));
@@ -232,7 +231,7 @@ public static class Services
         };
         Device.Start();
         // LocUi.Start is queued on the UI dispatcher; without a current Application it never runs.
-        Application.Current?.Dispatcher.BeginInvoke((System.Action)LocUi.Start);
+        Application.Current?.Dispatcher.BeginInvoke(LocUi.Start);
 
         var apExecutor = new SecManager.Core.Ai.ResponseExecutor(
             () => Settings.Ai, Path.Combine(dir, "quarantine"), null,
