@@ -77,9 +77,9 @@ public sealed class WinPdfOcr : IPdfOcr
 
     public List<OcrWord> RecognizeImage(byte[] png, double dpi)
     {
-        // Converts pixels at the given dpi to PDF points (1/72 inch). At 200 dpi, px = 0.36, so a
-        // word at x = 500 px maps to 180 pt.
-        double px = 72.0 / dpi;
+        // Converts pixels at the given dpi to PDF points (1/72 inch). At 200 dpi, pointsPerPixel =
+        // 0.36, so a word at x = 500 px maps to 180 pt.
+        double pointsPerPixel = 72.0 / dpi;
         using var stream = new InMemoryRandomAccessStream();
         using (var writer = new DataWriter(stream))
         {
@@ -107,7 +107,7 @@ public sealed class WinPdfOcr : IPdfOcr
             {
                 var r = w.BoundingRect;
                 words.Add(new OcrWord(w.Text,
-                    r.X * px, r.Y * px, r.Width * px, r.Height * px, line));
+                    r.X * pointsPerPixel, r.Y * pointsPerPixel, r.Width * pointsPerPixel, r.Height * pointsPerPixel, line));
             }
             line++;
         }

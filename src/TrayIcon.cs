@@ -43,8 +43,8 @@ public static class TrayIcon
                 using var ring = new System.Drawing.SolidBrush(System.Drawing.Color.White);
                 using var dot = new System.Drawing.SolidBrush(color);
                 // Schutzzone als weiß unterlegter Ring, dann der farbige Punkt.
-                float ring2 = size * 0.06f;
-                g.FillEllipse(ring, x - ring2, y - ring2, d + 2 * ring2, d + 2 * ring2);
+                float ringWidth = size * 0.06f;
+                g.FillEllipse(ring, x - ringWidth, y - ringWidth, d + 2 * ringWidth, d + 2 * ringWidth);
                 g.FillEllipse(dot, x, y, d, d);
             }
         }
