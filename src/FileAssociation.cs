@@ -4,7 +4,7 @@ using Microsoft.Win32;
 namespace SecManager.App;
 
 /// <summary>
-/// Dateityp-Verknuepfung fuer .secprofile ‚ÄĒ HKCU, keine Adminrechte. Oeffnen einer Profildatei
+/// Dateityp-Verknuepfung fuer .secprofile — HKCU, keine Adminrechte. Oeffnen einer Profildatei
 /// startet die App mit --import-profile.
 /// </summary>
 public static class FileAssociation
