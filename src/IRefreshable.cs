@@ -1,7 +1,7 @@
 namespace SecManager.App
 {
     /// <summary>
-    /// SiemView implements this to re-read forwarding and heartbeat status.
+    /// MainWindow calls Refresh each time it shows a page that implements this.
     /// </summary>
     public interface IRefreshable
     {

@@ -61,7 +61,7 @@ public partial class ProfileExportWindow
             Ui.Info("Bitte den privaten Schlüssel zum Signieren wählen.");
             return;
         }
-        if (MonBox.IsChecked != true && NotBox.IsChecked != true && SiemBox.IsChecked != true
+        if (MonBox.IsChecked != true && NotifyBox.IsChecked != true && SiemBox.IsChecked != true
             && HbBox.IsChecked != true && CompBox.IsChecked != true)
         {
             Ui.Info("Bitte mindestens einen Bereich auswählen."); return;
@@ -77,7 +77,7 @@ public partial class ProfileExportWindow
         {
             var opt = new ExportOptions(
                 NameBox.Text.Trim(), DescBox.Text.Trim(), IssuerBox.Text.Trim(),
-                MonBox.IsChecked == true, NotBox.IsChecked == true, SiemBox.IsChecked == true,
+                MonBox.IsChecked == true, NotifyBox.IsChecked == true, SiemBox.IsChecked == true,
                 HbBox.IsChecked == true, CompBox.IsChecked == true, false);
 
             File.WriteAllText(dlg.FileName,

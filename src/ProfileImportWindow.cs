@@ -15,7 +15,7 @@ namespace SecManager.App
 
     public partial class ProfileImportWindow
     {
-        private readonly LoadedProfile _p;
+        private readonly LoadedProfile _profile;
         private readonly string _source;
         private readonly bool _restore;
 
@@ -25,7 +25,7 @@ namespace SecManager.App
                                    string source, bool restore = false)
         {
             InitializeComponent();
-            _p = profile;
+            _profile = profile;
             _source = source;
             _restore = restore;
 
@@ -110,13 +110,13 @@ namespace SecManager.App
         {
             // The key is added before applying, so it stays in the list even if ApplyProfile
             // throws.
-            if (TrustBox.IsChecked == true && _p.Signature is { } sig)
+            if (TrustBox.IsChecked == true && _profile.Signature is { } sig)
             {
                 // Same fallback label as the TrustBox caption, so the stored name matches what the
                 // user saw.
-                string name = string.IsNullOrWhiteSpace(_p.Payload.Meta.Issuer)
+                string name = string.IsNullOrWhiteSpace(_profile.Payload.Meta.Issuer)
                               ? "Aussteller " + sig.KeyId
-                              : _p.Payload.Meta.Issuer!;
+                              : _profile.Payload.Meta.Issuer!;
                 // Duplicates are detected by public key, not by name, so a known key is never
                 // added twice under another label.
                 if (!Services.Settings.TrustedKeys.Any(k => k.PublicKey == sig.PublicKey))
@@ -124,7 +124,7 @@ namespace SecManager.App
             }
             try
             {
-                Services.ApplyProfile(_p, _source, _restore);
+                Services.ApplyProfile(_profile, _source, _restore);
                 Applied = true;
                 DialogResult = true;
             }

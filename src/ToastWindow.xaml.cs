@@ -12,7 +12,7 @@ namespace SecManager.App;
 
 public partial class ToastWindow : Window
 {
-    private readonly UserNotification _n;
+    private readonly UserNotification _notification;
     private readonly DispatcherTimer _timer = new();
     private bool _closing;
 
@@ -29,7 +29,7 @@ public partial class ToastWindow : Window
     public ToastWindow(UserNotification n)
     {
         InitializeComponent();
-        _n = n;
+        _notification = n;
         TitleText.Text = n.Title;
         MessageText.Text = n.Message;
         HintText.Text = n.Target is null ? "" : "Klicken zum Öffnen";
@@ -126,7 +126,7 @@ public partial class ToastWindow : Window
     private void Card_Click(object s, MouseButtonEventArgs e)
     {
         // A notice without a Target opens the "Mitteilungen" view instead.
-        Services.RequestNavigate(_n.Target ?? "Mitteilungen");
+        Services.RequestNavigate(_notification.Target ?? "Mitteilungen");
         Dismiss();
     }
 }
