@@ -37,7 +37,7 @@ public static class Dialogs
         // A single entry is preselected so that a button can be pressed at once.
         if (items.Count == 1) list.SelectedIndex = 0;
         panel.Children.Add(list);
-        var row2 = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right,
+        var buttonRow = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right,
             Margin = new Thickness(0, 14, 0, 0) };
         int pressed = -1;
         for (int i = 0; i < buttons.Length; i++)
@@ -48,16 +48,16 @@ public static class Dialogs
             var b = new Button { Content = buttons[i], Margin = new Thickness(8, 0, 0, 0), IsEnabled = false };
             // Setting DialogResult closes the window and makes ShowDialog return true.
             b.Click += (_, _) => { pressed = idx; win.DialogResult = true; };
-            row2.Children.Add(b);
+            buttonRow.Children.Add(b);
         }
         // IsCancel lets Esc trigger this button, which closes the dialog with a non-true result.
         var cancel = new Button { Content = "Abbrechen", Margin = new Thickness(8, 0, 0, 0), IsCancel = true };
-        row2.Children.Add(cancel);
-        panel.Children.Add(row2);
+        buttonRow.Children.Add(cancel);
+        panel.Children.Add(buttonRow);
         void updateButtons()
         {
             // Cancel is skipped so it stays usable while nothing is selected.
-            foreach (var b in row2.Children.OfType<Button>().Where(x => x != cancel)) b.IsEnabled = list.SelectedItems.Count > 0;
+            foreach (var b in buttonRow.Children.OfType<Button>().Where(x => x != cancel)) b.IsEnabled = list.SelectedItems.Count > 0;
         }
         list.SelectionChanged += (_, _) => updateButtons();
         updateButtons();
