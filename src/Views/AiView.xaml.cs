@@ -53,7 +53,7 @@ public partial class AiView : IRefreshable
     /// <summary>
     /// The fallback is returned when nothing is selected or the selected item has no string tag.
     /// </summary>
-    private static string Tag(ComboBox b, string fallback) => (b.SelectedItem as ComboBoxItem)?.Tag as string ?? fallback;
+    private static string SelectedTag(ComboBox b, string fallback) => (b.SelectedItem as ComboBoxItem)?.Tag as string ?? fallback;
     private static string Num(decimal d) => d.ToString(System.Globalization.CultureInfo.CurrentCulture);
 
     private void Load()
@@ -102,12 +102,12 @@ public partial class AiView : IRefreshable
         // stored values.
         var n = Services.Settings.Ai.Clone();
         n.Enabled = EnabledBox.IsChecked == true;
-        n.Provider = Tag(ProviderBox, "None");
+        n.Provider = SelectedTag(ProviderBox, "None");
         n.Model = (ModelBox.Text ?? "").Trim();
         n.OllamaUrl = OllamaBox.Text.Trim();
         n.AutonomyUserPc = UserLevelBox.SelectedIndex;
         n.AutonomyAdminPc = AdminLevelBox.SelectedIndex;
-        n.ProcessTermination = Tag(TermBox, "warn_and_decide");
+        n.ProcessTermination = SelectedTag(TermBox, "warn_and_decide");
         var c = System.Globalization.CultureInfo.CurrentCulture;
         if (!double.TryParse(ConfBox.Text, System.Globalization.NumberStyles.Float, c, out var conf)) { Ui.Error("Ungültige Mindest-Konfidenz."); return null; }
         if (!int.TryParse(MaxActBox.Text, out var actions) || !int.TryParse(MaxCallsBox.Text, out var calls) || !int.TryParse(RetentionBox.Text, out var days))
