@@ -1,7 +1,6 @@
 using Microsoft.Win32;
 using SecManager.Core.Notifications;
 using SecManager.Core.Presentation;
-using SecManager.Core.Privacy;
 
 namespace SecManager.App.Views;
 
