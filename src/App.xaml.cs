@@ -52,7 +52,7 @@ public partial class App : System.Windows.Application
         {
             Directory.CreateDirectory(e.Args[dump + 1]);
             foreach (var (state, level) in new[] { ("ruhig", (EventLevel?)null), ("info", EventLevel.Info),
-                                      ("warnung", EventLevel.Warning), ("kritisch", EventLevel.Critical) })
+                                                   ("warnung", EventLevel.Warning), ("kritisch", EventLevel.Critical) })
             {
                 using var icon = TrayIcon.Render(level, 128);
                 using var bitmap = icon.ToBitmap();
